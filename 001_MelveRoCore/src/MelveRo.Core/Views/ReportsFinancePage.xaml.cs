@@ -1,0 +1,152 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using MelveRo.Core.Controls;
+using MelveRo.Core.Models;
+using MelveRo.Core.Services;
+using MelveRo.Core.Services.Demo;
+
+namespace MelveRo.Core.Views;
+
+/// <summary>
+/// «التقرير المالي»: تجميع المعاملات (التحصيل والمرتجعات والمعلّقة) مع العمليات
+/// نفسها. بيقرأ المعاملات بنفس فلتر النطاق وبيجمّعها محلياً في نفس الفترة.
+/// الملغية مش محصَّلة ولا مرتجعة فمش بتدخل في الأرقام الثلاثة، بس بتتعرض جنب
+/// المعلّقة عشان صاحب المتجر يلاقيها في قائمة العمليات.
+/// </summary>
+public partial class ReportsFinancePage : Page
+{
+    private readonly MainWindow _main;
+    private bool _loading;
+    private List<PaymentTransaction> _tx = new();
+
+    public ReportsFinancePage(MainWindow main)
+    {
+        _main = main;
+        InitializeComponent();
+        RangeBar.Title = "التقرير المالي";
+        RangeBar.RangeLoaded += OnRangeChanged;
+        TxPager.PageChanged += OnTxPage;
+        Loaded += async (_, _) =>
+        {
+            await RangeBar.EnsureLoadedAsync();
+            await LoadAsync();
+        };
+    }
+
+    // لفة الصفحة: الـ KPIs بتعتمد على كل الصفوف اللي في الـ range مش صفحة
+    // بعينها، فمفيش تجميع محلي متشعي، بنقسم شريحة العمليات بس.
+    private void OnTxPage(int _) => TxList.ItemsSource =
+        TxPager.Slice(_tx, $"{_tx.Count} عملية").ToList();
+
+    private void OnRangeChanged() => LoadAsync();
+
+    // فتح الطلب من صف العملية: OrderId لو موجود، لو لأ ReferenceId.
+    private async void Row_Click(object sender, MouseButtonEventArgs e)
+    {
+        if (!RowInteraction.IsRowActivation(e)) return;
+        if (sender is not FrameworkElement fe || fe.Tag is not PaymentTransaction t) return;
+        long orderId = t.OrderId > 0 ? t.OrderId : t.ReferenceId;
+        if (orderId <= 0) return;
+        await _main.OpenOrderAsync(orderId);
+    }
+
+    private async Task LoadAsync()
+    {
+        if (_loading) return;
+        if (!ServiceHost.Session.IsConnected && !DemoData.Enabled)
+        {
+            ShowNoData("المتجر غير مربوط.");
+            return;
+        }
+        _loading = true;
+        try
+        {
+            TxPager.Reset();
+            var r = ServiceHost.Reports;
+            string? from = r.IsLoaded ? r.From.ToString("yyyy-MM-dd") : null;
+            string? to = r.IsLoaded ? r.To.ToString("yyyy-MM-dd") : null;
+            var page = DemoData.Enabled
+                ? DemoData.Transactions()
+                : await ServiceHost.Api.ListTransactionsAsync(1, 100, null, from, to);
+            _tx = page.Items;
+            Render();
+        }
+        catch (Exception ex)
+        {
+            ShowNoData("تعذّر جلب العمليات المالية: " + ex.Message);
+        }
+        finally { _loading = false; }
+    }
+
+    private void Render()
+    {
+        string currency = _tx.FirstOrDefault(t => t.Currency.Length > 0)?.Currency ?? ServiceHost.Reports.Currency ?? "";
+
+        var collected = _tx.Where(t => t.IsPaid).ToList();
+        var refunded = _tx.Where(t => t.IsRefund).ToList();
+        var pending = _tx.Where(t => t.IsPending).ToList();
+        double collectedSum = collected.Sum(t => t.Amount);
+        double refundedSum = refunded.Sum(t => t.Amount);
+        double netSum = collectedSum - refundedSum;
+
+        KpiCollected.Text = $"{collectedSum:0.##} {currency}".Trim();
+        KpiCollectedSub.Text = $"{collected.Count} عملية";
+        KpiRefunded.Text = $"{refundedSum:0.##} {currency}".Trim();
+        KpiRefundedSub.Text = $"{refunded.Count} عملية";
+        KpiNet.Text = $"{netSum:0.##} {currency}".Trim();
+        KpiPending.Text = $"{pending.Sum(t => t.Amount):0.##} {currency}".Trim();
+        KpiPendingSub.Text = $"{pending.Count} عملية";
+
+        var canceled = _tx.Where(t => t.IsCanceled).ToList();
+        if (canceled.Count > 0)
+        {
+            CanceledNote.Text = $"وكمان {canceled.Count} عملية ملغية بقيمة " +
+                $"{canceled.Sum(t => t.Amount):0.##} {currency}، مش داخلة في الأرقام فوق " +
+                "لأنها لا محصَّلة ولا مرتجعة، وبتلاقيها في قائمة العمليات تحت.";
+            CanceledNote.Visibility = Visibility.Visible;
+        }
+        else
+        {
+            CanceledNote.Visibility = Visibility.Collapsed;
+        }
+
+        // طرق الدفع (من التحصيلات فقط، مش المرتجعات ولا المعلّقة).
+        var methods = collected
+            .GroupBy(t => t.MethodText.Length > 0 ? t.MethodText : "غير محدّد")
+            .Select(g => (Method: g.Key, Amount: g.Sum(x => x.Amount), Count: g.Count()))
+            .OrderByDescending(g => g.Amount)
+            .ToList();
+        double max = methods.Count > 0 ? methods[0].Amount : 0;
+        MethodsList.ItemsSource = methods
+            .Select(g => new MethodRow(g.Method, g.Amount, g.Count, currency, max))
+            .ToList();
+        MethodsEmpty.Visibility = methods.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        TxPager.PageSize = 25;
+        TxList.ItemsSource = TxPager.Slice(_tx, $"{_tx.Count} عملية").ToList();
+        TxEmpty.Text = _tx.Count == 0 ? "لا توجد عمليات في هذه الفترة." : "";
+        TxEmpty.Visibility = _tx.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void ShowNoData(string msg)
+    {
+        KpiCollected.Text = KpiRefunded.Text = KpiNet.Text = KpiPending.Text = "—";
+        KpiCollectedSub.Text = KpiRefundedSub.Text = KpiPendingSub.Text = "";
+        MethodsList.ItemsSource = null;
+        MethodsEmpty.Text = msg;
+        MethodsEmpty.Visibility = Visibility.Visible;
+        TxList.ItemsSource = null;
+        TxEmpty.Text = msg;
+        TxEmpty.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>صف «حسب طريقة الدفع» جاهز للـ Binding.</summary>
+    private sealed record MethodRow(string Method, double Amount, int Count, string Currency, double MaxAmount)
+    {
+        public string AmountText => $"{Amount:0.##} {Currency}".Trim();
+        public string CountText => $"{Count} عملية";
+        // أقصى عرض 260px، تناسب خطي مع أكبر طريقة.
+        public double BarWidth => MaxAmount <= 0 ? 0 : Math.Max(4, Amount / MaxAmount * 260);
+    }
+}

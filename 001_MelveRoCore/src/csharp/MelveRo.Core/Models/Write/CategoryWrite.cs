@@ -1,0 +1,3 @@
+namespace MelveRo.Core.Models.Write;
+
+public enum CategoryStatus { Active, Hidden }

@@ -1,0 +1,9 @@
+namespace MelveRo.Core.Services.Auth;
+
+public enum PermLevel
+{
+    None,
+    View,
+    Edit,
+    Full,
+}

@@ -1,0 +1,7 @@
+namespace MelveRo.Core.Services;
+
+public enum LicenseStatus
+{
+    NeedsActivation,
+    Activated,
+}

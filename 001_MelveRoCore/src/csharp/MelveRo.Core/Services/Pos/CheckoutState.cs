@@ -1,0 +1,9 @@
+namespace MelveRo.Core.Services.Pos;
+
+public enum CheckoutState
+{
+    Success,
+    Queued,
+    Failed,
+    NeedsSetup,
+}

@@ -1,0 +1,9 @@
+namespace MelveRo.Core.Services.Reports;
+
+public enum ColKind
+{
+    Text,
+    Money,
+    Number,
+    Percent,
+}
