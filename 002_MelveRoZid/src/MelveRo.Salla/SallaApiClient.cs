@@ -1369,7 +1369,7 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <summary>جلب متغيرات المنتج مع ربطها بمعرّفات قيم الأبعاد (related_option_values).</summary>
-    public async Task<List<(EntityId variantId, List<EntityId> relatedValueIds)>> GetProductVariantsAsync(EntityId productId, CancellationToken ct = default)
+    public async Task<List<(EntityId VariantId, List<EntityId> OptionValueIds)>> GetProductVariantsAsync(EntityId productId, CancellationToken ct = default)
     {
         using var resp = await SendAsync(HttpMethod.Get, $"products/{productId}/variants", null, null, ct);
         var root = await ReadJsonAsync(resp, ct);
@@ -1500,7 +1500,7 @@ public sealed class SallaApiClient : IStoreApi
     };
 
     /// <inheritdoc/>
-    public IReadOnlyList<(string key, string label)> ExportTypes => SallaExportTypes;
+    public IReadOnlyList<(string Type, string Label)> ExportTypes => SallaExportTypes;
 
     /// <summary>طلب تصدير ملف — سلة تحضّره في الخلفية وترجع رسالة تأكيد.</summary>
     public async Task<string> RequestExportAsync(string type, string format = "xlsx", CancellationToken ct = default)

@@ -129,7 +129,7 @@ public sealed class StoreBackup
             {
                 var body = BuildBody(p, nameToId);
                 var newId = await _api.CreateProductAsync(body, ct);
-                if (ProductStatusText.FromToken(p.Status) is { } status && status != ProductStatus.Active)
+                if (ProductStatusText.FromToken(p.Status) is { } status && status != ProductStatus.Available)
                     try { await _api.UpdateProductAsync(newId, new ProductWrite { Status = status }, ct); } catch { }
                 bool first = true;
                 foreach (var url in p.ImageUrls.Take(10))

@@ -19,7 +19,7 @@ public sealed record OrderReportRow(
     string Currency,
     string StatusName,
     DateTime Date,
-    List<(string Sku, double Qty)> Items,
+    List<(string Name, double Qty)> Items,
     string PaymentMethod,
     string City,
     string Customer,

@@ -406,7 +406,7 @@ public sealed partial class ZidApiClient : IStoreApi
     public async Task<List<VariantDetail>> GetProductVariantsFullAsync(EntityId productId, CancellationToken ct = default)
         => MapVariants(await GetProductNodeAsync(productId, ct));
 
-    public async Task<List<(EntityId VariantId, List<EntityId> ValueIds)>> GetProductVariantsAsync(EntityId productId, CancellationToken ct = default)
+    public async Task<List<(EntityId VariantId, List<EntityId> OptionValueIds)>> GetProductVariantsAsync(EntityId productId, CancellationToken ct = default)
         => MapVariants(await GetProductNodeAsync(productId, ct)).Select(v => (v.Id, v.ValueIds)).ToList();
 
     // المنتج بكامل بنيته.

@@ -25,7 +25,7 @@ public static class DemoData
     };
 
     public static AbandonedCartsPage Carts() => new(
-        Data: new List<AbandonedCart>
+        Items: new List<AbandonedCart>
         {
             Cart(1, who: 0, total: 487.50, items: 3,  ageMin: 12,  mobile: "0551234567", city: "الرياض",  coupon: "SAVE10"),
             Cart(2, who: 1, total: 1240.00, items: 2, ageMin: 47,  mobile: "0509876543", city: "جدة",      coupon: ""),
@@ -36,7 +36,7 @@ public static class DemoData
             Cart(7, who: 6, total: 1580.00, items: 4, ageMin: 2880,mobile: "0544556677", city: "المدينة",  coupon: ""),
             Cart(8, who: 7, total: 728.75,  items: 3, ageMin: 4320,mobile: "0522334455", city: "الخبر",    coupon: "EID20"),
         },
-        Page: 1, LastPage: 3, Total: 61);
+        CurrentPage: 1, TotalPages: 3, Total: 61);
 
     private static AbandonedCart Cart(long id, int who, double total, int items, int ageMin, string mobile, string city, string coupon) => new()
     {
@@ -64,7 +64,7 @@ public static class DemoData
     };
 
     public static FeedbacksPage Feedbacks() => new(
-        Data: new List<Models.Feedback>
+        Items: new List<Models.Feedback>
         {
             Fb(1, "ask",    0, "هل المقاس M يجي على ١٦٥ سم؟ ومتوفر بلون كحلي؟", false, 0, 0, "منذ ساعتين"),
             Fb(2, "rating", 2, "الطلب وصل متأخر ٤ أيام والتغليف كان مفتوح.", false, 1, 3, "أمس"),
@@ -75,7 +75,7 @@ public static class DemoData
             Fb(7, "rating", 5, "ثاني مرة أشتري منهم، ما قصّروا أبد.", true, 6, 4, "منذ أسبوع"),
             Fb(8, "ask",    0, "متى يرجع متوفر؟ أبغى ٣ حبات.", false, 7, 8, "منذ أسبوع"),
         },
-        Page: 1, LastPage: 2, Total: 34);
+        CurrentPage: 1, TotalPages: 2, Total: 34);
 
     private static Models.Feedback Fb(long id, string type, int rating, string content, bool published,
         int who, int prod, string when) => new()
@@ -93,7 +93,7 @@ public static class DemoData
 
     // ---------- Shipments ----------
     public static ShipmentsPage Shipments() => new(
-        Data: new List<Shipment>
+        Items: new List<Shipment>
         {
             Sh("1", "SHP-10241", "SMSA7719840321", "delivered",  "تم التسليم",        "سمسا",   23.0, "الرياض", "جدة",   1),
             Sh("2", "SHP-10240", "ARX9930127745", "in_transit",  "في الطريق",          "أرامكس", 27.5, "الرياض", "الدمام", 2),
@@ -103,7 +103,7 @@ public static class DemoData
             Sh("6", "SHP-10236", "ARX9930127690", "returned",    "مرتجع",              "أرامكس", 27.5, "الرياض", "أبها",    1),
             Sh("7", "SHP-10235", "SMSA7719840233", "delivered",  "تم التسليم",        "سمسا",   23.0, "الرياض", "الخبر",   2),
         },
-        Page: 1, LastPage: 4, Total: 88);
+        CurrentPage: 1, TotalPages: 4, Total: 88);
 
     private static Shipment Sh(string id, string num, string track, string status, string statusText,
         string courier, double cost, string from, string to, int pkgs, bool intl = false) => new()
@@ -160,7 +160,7 @@ public static class DemoData
                 CreatedAtText = $"٢٠٢٦-٠٧-{30 - (i / 3):00}",
             });
         }
-        return new TransactionsPage(list, Page: 1, LastPage: 1, Total: list.Count);
+        return new TransactionsPage(list, CurrentPage: 1, TotalPages: 1, Total: list.Count);
     }
 
     // ---------- SEO ----------

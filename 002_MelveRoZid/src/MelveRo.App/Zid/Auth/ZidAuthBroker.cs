@@ -8,7 +8,6 @@ using MelveRo.Core.Abstractions;
 using MelveRo.Core.Config;
 using MelveRo.Core.Models;
 using MelveRo.Core.Services;
-using MelveRo.Core.ServiceHost;
 using MelveRo.Zid.Api;
 
 namespace MelveRo.Zid.Auth;
@@ -330,7 +329,7 @@ public sealed class ZidAuthBroker : IAuthBroker, IKeyClaimingBroker
         _store.Save(_tokens);
     }
 
-    public (string AccessToken, string RefreshToken, DateTime ExpiresAtUtc)? TokensForPublish() => null;
+    public (string Access, string Refresh, DateTime ExpiresUtc)? TokensForPublish() => null;
 
     private static void OpenBrowser(string url)
     {

@@ -1,0 +1,440 @@
+// Stand-in for Salla: the Admin API (https://api.salla.dev/admin/v2/) and the OAuth token endpoint
+// (https://accounts.salla.sa/oauth2/token). In-memory store; answers in Salla's JSON shape
+// (numeric ids, {amount,currency} money, pagination, {date:…} objects, error{message,fields}).
+using System.Text.Json.Nodes;
+using static MelveRo.Stubs.StubServer;
+
+namespace MelveRo.Stubs;
+
+public sealed class SallaStub
+{
+    private readonly object _gate = new();
+    private readonly HashSet<string> _accessTokens = new();
+    private readonly HashSet<string> _refreshTokens = new();
+    private readonly Dictionary<long, JsonObject> _products = new();
+    private readonly Dictionary<long, JsonObject> _categories = new();
+    private readonly Dictionary<long, JsonObject> _variants = new();
+    private readonly Dictionary<long, byte[]> _imageBytes = new();
+    private long _nextId = 1000;
+
+    public JsonObject Store { get; } = new()
+    {
+        ["id"] = 734211L, ["name"] = "متجر التجربة", ["domain"] = "https://demo-store.salla.example",
+        ["currency"] = "SAR", ["licenses"] = new JsonObject { ["tax_number"] = "300000000000003" },
+    };
+
+    /// <summary>Ends every issued access token, as Salla does when a token expires early.</summary>
+    public void RevokeAccessTokens() { lock (_gate) _accessTokens.Clear(); }
+
+    private long NextId() => ++_nextId;
+
+    public void Map(WebApplication app)
+    {
+        app.MapPost("/oauth2/token", Token);
+        var api = app.MapGroup("/admin/v2").AddEndpointFilter(async (ctx, next) =>
+        {
+            var auth = ctx.HttpContext.Request.Headers.Authorization.ToString();
+            bool ok;
+            lock (_gate) ok = auth.StartsWith("Bearer ") && _accessTokens.Contains(auth[7..]);
+            return ok ? await next(ctx) : Error(401, "Unauthorized", "التوكن غير صالح أو منتهي.");
+        });
+
+        api.MapGet("/store/info", () => Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = Store.DeepClone() }));
+
+        // ---- products ----
+        api.MapGet("/products", (HttpRequest r) => ListProducts(r));
+        api.MapGet("/products/{id:long}", (long id) => WithProduct(id, p => Data(p.DeepClone())));
+        api.MapPost("/products", async (HttpRequest r) => CreateProduct(await BodyAsync(r)));
+        api.MapPut("/products/{id:long}", async (long id, HttpRequest r) => UpdateProduct(id, await BodyAsync(r)));
+        api.MapDelete("/products/{id:long}", (long id) => Delete(_products, id, "المنتج غير موجود."));
+        api.MapPost("/products/{id:long}/images", async (long id, HttpRequest r) => await AddImage(id, r));
+        api.MapPost("/products/images/{imageId:long}", async (long imageId, HttpRequest r) => UpdateImage(imageId, await BodyAsync(r)));
+        api.MapDelete("/products/images/{imageId:long}", (long imageId) => DeleteImage(imageId));
+        app.MapGet("/stub-images/{imageId:long}", (long imageId) =>
+        {
+            lock (_gate)
+                return _imageBytes.TryGetValue(imageId, out var b) ? Results.Bytes(b, "image/jpeg") : Results.NotFound();
+        });
+        api.MapPost("/products/{id:long}/options", async (long id, HttpRequest r) => AddOption(id, await BodyAsync(r)));
+        api.MapGet("/products/{id:long}/variants", (long id) => WithProduct(id, p =>
+        {
+            var list = new JsonArray();
+            lock (_gate)
+                foreach (var v in _variants.Values.Where(v => (long)v["product_id"]! == id)) list.Add(v.DeepClone());
+            return Data(list);
+        }));
+        api.MapPut("/products/variants/{id:long}", async (long id, HttpRequest r) => UpdateVariant(id, await BodyAsync(r)));
+
+        // ---- categories ----
+        api.MapGet("/categories", (HttpRequest r) => Page(r, Categories(null).Select(c => Render(c, deep: true))));
+        api.MapGet("/categories/{id:long}/children", (long id, HttpRequest r) => Page(r, Categories(id).Select(c => Render(c, deep: true))));
+        api.MapGet("/categories/{id:long}", (long id, HttpRequest r) => GetCategory(id, r));
+        api.MapPost("/categories", async (HttpRequest r) => SaveCategory(null, await BodyAsync(r)));
+        api.MapPut("/categories/{id:long}", async (long id, HttpRequest r) => SaveCategory(id, await BodyAsync(r)));
+        api.MapDelete("/categories/{id:long}", (long id) => DeleteCategory(id));
+    }
+
+    // ---------- OAuth ----------
+
+    private async Task<IResult> Token(HttpRequest r)
+    {
+        var form = await r.ReadFormAsync();
+        var grant = form["grant_type"].ToString();
+        lock (_gate)
+        {
+            if (grant == "authorization_code" && form["code"].ToString().Length > 0) { }
+            else if (grant == "refresh_token" && _refreshTokens.Remove(form["refresh_token"].ToString())) { }
+            else return Json(new JsonObject { ["error"] = "invalid_grant", ["error_description"] = "The refresh token or code is invalid." }, 400);
+            var access = "sa-" + Guid.NewGuid().ToString("N");
+            var refresh = "sr-" + Guid.NewGuid().ToString("N");
+            _accessTokens.Add(access);
+            _refreshTokens.Add(refresh);
+            return Json(new JsonObject
+            {
+                ["access_token"] = access, ["refresh_token"] = refresh, ["expires_in"] = 1209600,
+                ["token_type"] = "bearer", ["scope"] = "offline_access",
+            });
+        }
+    }
+
+    // ---------- shared ----------
+
+    internal static IResult Error(int status, string code, string message, JsonObject? fields = null)
+    {
+        var error = new JsonObject { ["code"] = code, ["message"] = message };
+        if (fields != null) error["fields"] = fields;
+        return Json(new JsonObject { ["status"] = status, ["success"] = false, ["error"] = error }, status);
+    }
+
+    private static IResult Data(JsonNode data) => Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = data });
+
+    private static IResult Page(HttpRequest r, IEnumerable<JsonNode> all)
+    {
+        var list = all.ToList();
+        int page = Math.Max(1, int.TryParse(r.Query["page"], out var p) ? p : 1);
+        int per = Math.Clamp(int.TryParse(r.Query["per_page"], out var pp) ? pp : 15, 1, 100);
+        var items = new JsonArray(list.Skip((page - 1) * per).Take(per).Select(n => n.DeepClone()).ToArray());
+        return Json(new JsonObject
+        {
+            ["status"] = 200, ["success"] = true, ["data"] = items,
+            ["pagination"] = new JsonObject
+            {
+                ["count"] = items.Count, ["total"] = list.Count, ["perPage"] = per,
+                ["currentPage"] = page, ["totalPages"] = Math.Max(1, (list.Count + per - 1) / per),
+            },
+        });
+    }
+
+    private IResult Delete(Dictionary<long, JsonObject> set, long id, string notFound)
+    {
+        lock (_gate)
+            return set.Remove(id) ? Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = new JsonObject { ["message"] = "تم الحذف" } })
+                                  : Error(404, "not_found", notFound);
+    }
+
+    private static string Text(JsonNode? n) => n?.ToString() ?? "";
+    private static bool IsNumber(JsonNode? n) => n is JsonValue v && v.TryGetValue<double>(out _);
+    private static JsonObject Money(double amount, string currency = "SAR") => new() { ["amount"] = amount, ["currency"] = currency };
+
+    // ---------- products ----------
+
+    private IResult WithProduct(long id, Func<JsonObject, IResult> f)
+    {
+        lock (_gate) return _products.TryGetValue(id, out var p) ? f(p) : Error(404, "not_found", "المنتج غير موجود.");
+    }
+
+    private IResult ListProducts(HttpRequest r)
+    {
+        var keyword = r.Query["keyword"].ToString().Trim();
+        var status = r.Query["status"].ToString();
+        long? category = long.TryParse(r.Query["category"], out var c) ? c : null;
+        List<JsonNode> list;
+        lock (_gate)
+            list = _products.Values
+                .Where(p => keyword.Length == 0 || Text(p["name"]).Contains(keyword, StringComparison.OrdinalIgnoreCase)
+                                                || Text(p["sku"]).Contains(keyword, StringComparison.OrdinalIgnoreCase))
+                .Where(p => status.Length == 0 || Text(p["status"]) == status)
+                .Where(p => category == null || ((JsonArray)p["categories"]!).Any(x => (long)x!["id"]! == category))
+                .OrderByDescending(p => (long)p["id"]!)
+                .Select(p => (JsonNode)p).ToList();
+        return Page(r, list);
+    }
+
+    private IResult CreateProduct(JsonObject body)
+    {
+        var fields = new JsonObject();
+        if (Text(body["name"]).Trim().Length == 0) fields["name"] = new JsonArray("حقل اسم المنتج مطلوب.");
+        if (!IsNumber(body["price"])) fields["price"] = new JsonArray("حقل السعر مطلوب ويجب أن يكون رقمًا.");
+        if (fields.Count > 0) return Error(422, "error", "alert.invalid_fields", fields);
+        lock (_gate)
+        {
+            var id = NextId();
+            var p = new JsonObject
+            {
+                ["id"] = id, ["name"] = "", ["description"] = "", ["subtitle"] = "", ["sku"] = "", ["mpn"] = "", ["gtin"] = "",
+                ["type"] = Text(body["product_type"]), ["status"] = "sale", ["quantity"] = 0, ["unlimited_quantity"] = false,
+                ["price"] = Money(0), ["sale_price"] = Money(0), ["cost_price"] = 0, ["weight"] = 0, ["weight_type"] = "kg",
+                ["require_shipping"] = true, ["metadata_title"] = "", ["metadata_description"] = "", ["metadata_url"] = "",
+                ["categories"] = new JsonArray(), ["tags"] = new JsonArray(), ["images"] = new JsonArray(),
+                ["options"] = new JsonArray(), ["urls"] = new JsonObject { ["customer"] = $"https://demo-store.salla.example/p{id}" },
+            };
+            _products[id] = p;
+            var err = Apply(p, body);
+            if (err != null) { _products.Remove(id); return err; }
+            return Data(p.DeepClone());
+        }
+    }
+
+    private IResult UpdateProduct(long id, JsonObject body)
+    {
+        lock (_gate)
+        {
+            if (!_products.TryGetValue(id, out var p)) return Error(404, "not_found", "المنتج غير موجود.");
+            if (body.Count == 0) return Error(422, "error", "Missing request body");
+            return Apply(p, body) ?? Data(p.DeepClone());
+        }
+    }
+
+    /// <summary>Writes the request's fields onto the stored product; null when valid.</summary>
+    private IResult? Apply(JsonObject p, JsonObject body)
+    {
+        foreach (var (key, value) in body)
+        {
+            switch (key)
+            {
+                case "price" or "sale_price":
+                    if (!IsNumber(value)) return Error(422, "error", "alert.invalid_fields", new JsonObject { [key] = new JsonArray("يجب أن يكون رقمًا.") });
+                    p[key] = Money(value!.GetValue<double>());
+                    break;
+                case "status":
+                    if (Text(value) is not ("sale" or "hidden" or "out"))
+                        return Error(422, "error", "alert.invalid_fields", new JsonObject { ["status"] = new JsonArray("حالة غير معروفة.") });
+                    p["status"] = Text(value);
+                    break;
+                case "categories":
+                    var cats = new JsonArray();
+                    foreach (var c in (value as JsonArray) ?? new JsonArray())
+                    {
+                        var cid = c!.GetValue<long>();
+                        if (!_categories.TryGetValue(cid, out var cat))
+                            return Error(422, "error", "alert.invalid_fields", new JsonObject { ["categories"] = new JsonArray($"التصنيف {cid} غير موجود.") });
+                        cats.Add(new JsonObject { ["id"] = cid, ["name"] = Text(cat["name"]) });
+                    }
+                    p["categories"] = cats;
+                    break;
+                case "brand_id":
+                    p["brand"] = value == null ? null : new JsonObject { ["id"] = value.DeepClone() };
+                    break;
+                case "product_type":
+                    p["type"] = value?.DeepClone();
+                    break;
+                case "translations":
+                    p["translations"] = value?.DeepClone();
+                    break;
+                default:
+                    p[key] = value?.DeepClone();
+                    break;
+            }
+        }
+        return null;
+    }
+
+    private async Task<IResult> AddImage(long productId, HttpRequest r)
+    {
+        string url;
+        bool main;
+        byte[]? bytes = null;
+        if (r.HasFormContentType)
+        {
+            var form = await r.ReadFormAsync();
+            var file = form.Files["photo"];
+            if (file == null || file.Length == 0) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["photo"] = new JsonArray("الصورة مطلوبة.") });
+            using var ms = new MemoryStream();
+            await file.CopyToAsync(ms);
+            bytes = ms.ToArray();
+            main = form["main"] == "true";
+            url = "";
+        }
+        else
+        {
+            var body = await BodyAsync(r);
+            url = Text(body["original"]);
+            if (!Uri.IsWellFormedUriString(url, UriKind.Absolute)) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["original"] = new JsonArray("رابط الصورة غير صالح.") });
+            main = body["main"]?.GetValue<bool>() == true;
+        }
+        lock (_gate)
+        {
+            if (!_products.TryGetValue(productId, out var p)) return Error(404, "not_found", "المنتج غير موجود.");
+            var id = NextId();
+            if (bytes != null) { _imageBytes[id] = bytes; url = $"{r.Scheme}://{r.Host}/stub-images/{id}"; }
+            var images = (JsonArray)p["images"]!;
+            if (main || images.Count == 0)
+                foreach (var i in images) i!["main"] = false;
+            var img = new JsonObject { ["id"] = id, ["url"] = url, ["main"] = main || images.Count == 0, ["sort"] = images.Count + 1 };
+            images.Add(img);
+            return Data(img.DeepClone());
+        }
+    }
+
+    private (JsonObject Product, JsonObject Image)? FindImage(long imageId)
+    {
+        foreach (var p in _products.Values)
+            foreach (var i in (JsonArray)p["images"]!)
+                if ((long)i!["id"]! == imageId) return (p, (JsonObject)i);
+        return null;
+    }
+
+    private IResult UpdateImage(long imageId, JsonObject body)
+    {
+        lock (_gate)
+        {
+            if (FindImage(imageId) is not var (p, img)) return Error(404, "not_found", "الصورة غير موجودة.");
+            var images = (JsonArray)p["images"]!;
+            if (body["main"]?.GetValue<bool>() == true)
+                foreach (var i in images) i!["main"] = ReferenceEquals(i, img);
+            if (body["sort"] is JsonValue sort)
+            {
+                images.Remove(img);
+                images.Insert(Math.Clamp(sort.GetValue<int>() - 1, 0, images.Count), img);
+                for (int k = 0; k < images.Count; k++) images[k]!["sort"] = k + 1;
+            }
+            return Data(img.DeepClone());
+        }
+    }
+
+    private IResult DeleteImage(long imageId)
+    {
+        lock (_gate)
+        {
+            if (FindImage(imageId) is not var (p, img)) return Error(404, "not_found", "الصورة غير موجودة.");
+            var images = (JsonArray)p["images"]!;
+            images.Remove(img);
+            _imageBytes.Remove(imageId);
+            if (img["main"]!.GetValue<bool>() && images.Count > 0) images[0]!["main"] = true;
+            return Data(new JsonObject { ["message"] = "تم الحذف" });
+        }
+    }
+
+    /// <summary>Adds an option with its values and rebuilds the product's variants from every option's values.</summary>
+    private IResult AddOption(long productId, JsonObject body)
+    {
+        var values = (body["values"] as JsonArray)?.Select(v => Text(v?["name"]).Trim()).Where(v => v.Length > 0).ToList() ?? new();
+        if (Text(body["name"]).Trim().Length == 0 || values.Count == 0)
+            return Error(422, "error", "alert.invalid_fields", new JsonObject { ["values"] = new JsonArray("اسم الخيار وقيمه مطلوبة.") });
+        lock (_gate)
+        {
+            if (!_products.TryGetValue(productId, out var p)) return Error(404, "not_found", "المنتج غير موجود.");
+            var option = new JsonObject
+            {
+                ["id"] = NextId(), ["name"] = Text(body["name"]), ["type"] = Text(body["type"]), ["purpose"] = "variants",
+                ["values"] = new JsonArray(values.Select(v => (JsonNode)new JsonObject { ["id"] = NextId(), ["name"] = v }).ToArray()),
+            };
+            ((JsonArray)p["options"]!).Add(option);
+            foreach (var old in _variants.Where(v => (long)v.Value["product_id"]! == productId).Select(v => v.Key).ToList())
+                _variants.Remove(old);
+            IEnumerable<List<long>> combos = new[] { new List<long>() };
+            foreach (var o in (JsonArray)p["options"]!)
+                combos = combos.SelectMany(c => ((JsonArray)o!["values"]!).Select(v => c.Append((long)v!["id"]!).ToList())).ToList();
+            foreach (var combo in combos)
+            {
+                var vid = NextId();
+                _variants[vid] = new JsonObject
+                {
+                    ["id"] = vid, ["product_id"] = productId, ["sku"] = "", ["barcode"] = "", ["stock_quantity"] = 0,
+                    ["unlimited_quantity"] = false, ["price"] = p["price"]!.DeepClone(),
+                    ["related_option_values"] = new JsonArray(combo.Select(x => (JsonNode)x).ToArray()),
+                };
+            }
+            return Data(option.DeepClone());
+        }
+    }
+
+    private IResult UpdateVariant(long id, JsonObject body)
+    {
+        lock (_gate)
+        {
+            if (!_variants.TryGetValue(id, out var v)) return Error(404, "not_found", "النسخة غير موجودة.");
+            if (body["price"] != null) { if (!IsNumber(body["price"])) return Error(422, "error", "السعر يجب أن يكون رقمًا."); v["price"] = Money(body["price"]!.GetValue<double>()); }
+            if (body["quantity"] != null) v["stock_quantity"] = body["quantity"]!.DeepClone();
+            if (body["sku"] != null) v["sku"] = Text(body["sku"]);
+            return Data(v.DeepClone());
+        }
+    }
+
+    // ---------- categories ----------
+
+    private List<JsonObject> Categories(long? parent)
+    {
+        lock (_gate)
+            return _categories.Values.Where(c => (c["parent_id"]?.GetValue<long>()) == parent).OrderBy(c => (long)c["id"]!).ToList();
+    }
+
+    private JsonObject Render(JsonObject c, bool deep)
+    {
+        var o = (JsonObject)c.DeepClone();
+        o.Remove("translations");
+        if (deep) o["sub_categories"] = new JsonArray(Categories((long)c["id"]!).Select(k => (JsonNode)Render(k, true)).ToArray());
+        return o;
+    }
+
+    private IResult GetCategory(long id, HttpRequest r)
+    {
+        lock (_gate)
+        {
+            if (!_categories.TryGetValue(id, out var c)) return Error(404, "not_found", "التصنيف غير موجود.");
+            var o = Render(c, false);
+            if (r.Headers.AcceptLanguage.ToString().StartsWith("en"))
+                o["name"] = Text(c["translations"]?["en"]?["name"]) is { Length: > 0 } en ? en : Text(c["name"]);
+            return Data(o);
+        }
+    }
+
+    private IResult SaveCategory(long? id, JsonObject body)
+    {
+        lock (_gate)
+        {
+            JsonObject c;
+            if (id is long existing)
+            {
+                if (!_categories.TryGetValue(existing, out c!)) return Error(404, "not_found", "التصنيف غير موجود.");
+            }
+            else
+            {
+                if (Text(body["name"]).Trim().Length == 0)
+                    return Error(422, "error", "alert.invalid_fields", new JsonObject { ["name"] = new JsonArray("حقل اسم التصنيف مطلوب.") });
+                var nid = NextId();
+                c = new JsonObject { ["id"] = nid, ["name"] = "", ["status"] = "active", ["parent_id"] = null, ["image"] = null };
+                _categories[nid] = c;
+            }
+            if (body["parent_id"] is JsonValue pv)
+            {
+                var parent = pv.GetValue<long>();
+                if (parent == c["id"]!.GetValue<long>() || !_categories.ContainsKey(parent))
+                    return Error(422, "error", "alert.invalid_fields", new JsonObject { ["parent_id"] = new JsonArray("التصنيف الأب غير صالح.") });
+                c["parent_id"] = parent;
+            }
+            else if (body.ContainsKey("parent_id")) c["parent_id"] = null;
+            foreach (var key in new[] { "name", "status", "image", "translations" })
+                if (body.ContainsKey(key)) c[key] = body[key]?.DeepClone();
+            return Data(Render(c, false));
+        }
+    }
+
+    private IResult DeleteCategory(long id)
+    {
+        lock (_gate)
+        {
+            if (!_categories.ContainsKey(id)) return Error(404, "not_found", "التصنيف غير موجود.");
+            var doomed = new List<long> { id };
+            for (int i = 0; i < doomed.Count; i++)
+                doomed.AddRange(_categories.Values.Where(c => c["parent_id"]?.GetValue<long>() == doomed[i]).Select(c => (long)c["id"]!));
+            foreach (var d in doomed) _categories.Remove(d);
+            foreach (var p in _products.Values)
+            {
+                var cats = (JsonArray)p["categories"]!;
+                foreach (var gone in cats.Where(x => doomed.Contains((long)x!["id"]!)).ToList()) cats.Remove(gone);
+            }
+            return Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = new JsonObject { ["message"] = "تم الحذف" } });
+        }
+    }
+}

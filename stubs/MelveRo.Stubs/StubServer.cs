@@ -1,0 +1,35 @@
+// Stand-in host: one in-memory web app on 127.0.0.1 serving every stand-in of this folder.
+using System.Text.Json.Nodes;
+
+namespace MelveRo.Stubs;
+
+public static class StubServer
+{
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.ClearProviders();
+        builder.Services.AddSingleton<SallaStub>();
+        var app = builder.Build();
+        app.Services.GetRequiredService<SallaStub>().Map(app);
+        return app;
+    }
+
+    /// <summary>Starts the stand-ins on a free loopback port and returns the app and its base URL.</summary>
+    public static async Task<(WebApplication App, string BaseUrl)> StartAsync()
+    {
+        var app = Create(new[] { "--urls", "http://127.0.0.1:0" });
+        await app.StartAsync();
+        var url = app.Urls.First().TrimEnd('/');
+        return (app, url);
+    }
+
+    internal static async Task<JsonObject> BodyAsync(HttpRequest req)
+    {
+        try { return JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()) as JsonObject ?? new JsonObject(); }
+        catch { return new JsonObject(); }
+    }
+
+    internal static IResult Json(JsonNode node, int status = 200)
+        => Results.Content(node.ToJsonString(), "application/json; charset=utf-8", null, status);
+}

@@ -1,0 +1,63 @@
+using MelveRo.Core;
+using MelveRo.Stubs;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MelveRo.Tests;
+
+/// <summary>
+/// The stand-ins started in-process on 127.0.0.1, the app data folder moved to a temporary one,
+/// and ServiceHost built for a profile with an HttpClient whose handler sends the outside hosts to the stand-ins.
+/// </summary>
+public sealed class Harness : IAsyncDisposable
+{
+    public WebApplication App { get; private init; } = null!;
+    public string BaseUrl { get; private init; } = "";
+    public HttpClient Http { get; private init; } = null!;
+
+    public T Stub<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    public static async Task<Harness> StartAsync(PlatformProfile profile)
+    {
+        var data = Directory.CreateTempSubdirectory("melvero-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", data);
+        Environment.SetEnvironmentVariable("HOME", data);
+        var (app, url) = await StubServer.StartAsync();
+        Environment.SetEnvironmentVariable("MELVERO_PLATFORM_URL", url);
+        var http = new HttpClient(new ToStandIn(new Uri(url)));
+        ServiceHost.Init(profile, http);
+        return new Harness { App = app, BaseUrl = url, Http = http };
+    }
+
+    /// <summary>Connects the Salla store the way the browser ends the OAuth flow: a code on the redirect URI.</summary>
+    public async Task ConnectSallaAsync()
+    {
+        var connected = new TaskCompletionSource();
+        ServiceHost.Session.Connected += () => connected.TrySetResult();
+        ServiceHost.Callback!.Start();
+        using var plain = new HttpClient();
+        (await plain.GetAsync(ServiceHost.Callback.RedirectUri + "?code=test-code&state=s")).EnsureSuccessStatusCode();
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        ServiceHost.Callback?.Dispose();
+        await App.StopAsync();
+        await App.DisposeAsync();
+    }
+
+    /// <summary>Sends every https request for an outside host to the stand-in, keeping the path.</summary>
+    private sealed class ToStandIn(Uri target) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var u = request.RequestUri!;
+            if (u.Scheme == "https")
+                request.RequestUri = new UriBuilder(u) { Scheme = "http", Host = target.Host, Port = target.Port }.Uri;
+            return base.SendAsync(request, ct);
+        }
+    }
+}
