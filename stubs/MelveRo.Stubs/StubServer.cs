@@ -10,8 +10,12 @@ public static class StubServer
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.ClearProviders();
         builder.Services.AddSingleton<SallaStub>();
+        builder.Services.AddSingleton<ZidStub>();
+        builder.Services.AddSingleton<PlatformStub>();
         var app = builder.Build();
         app.Services.GetRequiredService<SallaStub>().Map(app);
+        app.Services.GetRequiredService<ZidStub>().Map(app);
+        app.Services.GetRequiredService<PlatformStub>().Map(app);
         return app;
     }
 

@@ -42,6 +42,18 @@ public sealed class Harness : IAsyncDisposable
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    /// <summary>Connects the Zid store through the platform's pairing, the merchant approving it meanwhile.</summary>
+    public async Task ConnectZidAsync()
+    {
+        var connected = new TaskCompletionSource();
+        ServiceHost.Session.Connected += () => connected.TrySetResult();
+        ServiceHost.Session.ConnectFailed += m => connected.TrySetException(new InvalidOperationException(m));
+        ServiceHost.Session.BeginConnect();
+        await Task.Delay(300);
+        Stub<PlatformStub>().ApprovePending();
+        await connected.Task.WaitAsync(TimeSpan.FromSeconds(15));
+    }
+
     public async ValueTask DisposeAsync()
     {
         ServiceHost.Callback?.Dispose();

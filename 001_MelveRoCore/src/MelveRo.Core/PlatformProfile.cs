@@ -3,6 +3,8 @@ using MelveRo.Core.Abstractions;
 using MelveRo.Core.Services;
 using MelveRo.Salla.Api;
 using MelveRo.Salla.Auth;
+using MelveRo.Zid.Api;
+using MelveRo.Zid.Auth;
 
 namespace MelveRo.Core;
 
@@ -62,6 +64,35 @@ public sealed class PlatformProfile
             var session = new SessionManager(new TokenStore(),
                 new OAuthService(http, "YOUR_SALLA_CLIENT_ID", "YOUR_SALLA_CLIENT_SECRET", callback.RedirectUri), callback);
             return (session, new SallaApiClient(http, session), callback);
+        },
+    };
+
+    public static readonly PlatformProfile Zid = new()
+    {
+        PlatformName = "زد",
+        PlatformNameEn = "Zid",
+        PlatformKey = "zid",
+        AppId = "melvero-zid",
+        KeyPageUrl = "https://app.example/zid/key",
+        PartnerClientId = "YOUR_ZID_CLIENT_ID",
+        PartnerAppId = "YOUR_ZID_APP_ID",
+        LicenseEntropy = Entropy("zid.license"),
+        TrialEntropy = Entropy("zid.trial"),
+        AiEntropy = Entropy("zid.ai"),
+        TokenEntropy = Entropy("zid.tokens"),
+        ThemePalette = DefaultPalette("#7C5CFF", "#5B3FD9"),
+        ReportColors = ("#5B3FD9", "#F3F0FF", "#DDD5FF"),
+        FeedbackWriteSupported = false,
+        CategoryDeleteIsHide = false,
+        UnsupportedSections = new HashSet<string>
+        {
+            "ProductSubtitleField", "ProductMpnField", "ProductBrandField", "ProductTagsField",
+            "CategoryImageField", "StoreKeywordsField",
+        },
+        CreateStore = http =>
+        {
+            var broker = new ZidAuthBroker(http);
+            return (broker, new ZidApiClient(http, broker), null);
         },
     };
 

@@ -12,9 +12,26 @@ namespace MelveRo.Zid.Api;
 
 public sealed partial class ZidApiClient : IStoreApi
 {
+    /// <summary>موضع الصفحة التالية في قوائم زد (الرابط next) وهل فيه صفحات بعدها.</summary>
     internal readonly partial struct PageCursor : IEquatable<PageCursor>
     {
-        public override bool Equals(object obj) =>
+        private readonly string fe;
+        private readonly bool ff;
+
+        public PageCursor(string next, bool hasMore)
+        {
+            fe = next;
+            ff = hasMore;
+        }
+
+        public string Next => fe;
+        public bool HasMore => ff;
+
+        public override int GetHashCode() => HashCode.Combine(fe, ff);
+        public static bool operator ==(PageCursor a, PageCursor b) => a.Equals(b);
+        public static bool operator !=(PageCursor a, PageCursor b) => !a.Equals(b);
+
+        public override bool Equals(object? obj) =>
             obj is PageCursor other && Equals(other);
 
         public bool Equals(PageCursor other) =>
@@ -27,10 +44,23 @@ public sealed partial class ZidApiClient : IStoreApi
         }
     }
 
+    /// <summary>الصفحة التالية من رد قائمة زد: next غير فارغ يعني فيه صفحات بعدها.</summary>
+    internal static PageCursor ReadCursor(JsonNode page)
+    {
+        var next = Str(page["next"]);
+        return new PageCursor(next, next.Length > 0);
+    }
+
     /// <summary>
     /// العميل الافتراضي اللي الفواتير بترتبط بيه — كونتاكت + عنوان من endpoints القراءة.
     /// </summary>
     private sealed record ZidCheckoutCustomer(JsonObject Contact, JsonObject Address);
+
+    /// <summary>طلب الكاشير بشكل الواجهة؛ زد ما فيه فروع ولا حالة مكتملة للمسودّة فيُمرّر للشكل الأصلي.</summary>
+    public Task<PosOrderResult> CreatePosOrderAsync(long customerId, IReadOnlyList<PosOrderLine> lines,
+        string currency, EntityId branchId, string? couponCode = null, long? completedStatusId = null,
+        CancellationToken ct = default)
+        => CreatePosOrderAsync(lines, customerId, currency, couponCode ?? "", ct);
 
     public async Task<PosOrderResult> CreatePosOrderAsync(
         IReadOnlyList<PosOrderLine> lines,

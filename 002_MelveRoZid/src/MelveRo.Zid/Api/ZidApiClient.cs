@@ -6,6 +6,8 @@ using MelveRo.Core.Abstractions;
 using MelveRo.Core.Models;
 using MelveRo.Core.Models.Write;
 using MelveRo.Core.Services;
+using MelveRo.Salla.Api;
+using MelveRo.Zid.Auth;
 
 namespace MelveRo.Zid.Api;
 
@@ -14,6 +16,133 @@ namespace MelveRo.Zid.Api;
 /// </summary>
 public sealed partial class ZidApiClient : IStoreApi
 {
+    public const string BaseUrl = "https://api.zid.sa/v1/";
+
+    /// <summary>توكنات زد كما يبنيها الوسيط: Authorization، وتوكن المدير (X-Manager-Token)، ورقم المتجر.</summary>
+    public sealed record ZidTokens(string Authorization, string ManagerToken, string StoreId);
+
+    /// <summary>مسارات managers/* بتوكن المدير؛ والكتالوج (products/ و locations/) برقم المتجر ودور المدير كمان.</summary>
+    internal enum Scope { Managers, CatalogCounts }
+
+    private readonly HttpClient _http;
+    private readonly ZidAuthBroker _broker;
+    private JsonNode? _storeCache;
+
+    public ZidApiClient(HttpClient http, ZidAuthBroker broker)
+    {
+        _http = http;
+        _broker = broker;
+    }
+
+    private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, Scope scope, JsonObject? body = null,
+        string? lang = null, CancellationToken ct = default)
+        => SendContentAsync(method, path, scope, body == null ? null : () => new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"), lang, ct);
+
+    /// <summary>يرسل بالتوكنات الحالية؛ 401 يجدّد التوكن مرة ويعيد، و429 يُعاد بعد الانتظار.</summary>
+    private async Task<HttpResponseMessage> SendContentAsync(HttpMethod method, string path, Scope scope,
+        Func<HttpContent>? content, string? lang, CancellationToken ct)
+    {
+        var refreshed = false;
+        for (var attempt = 1; ; attempt++)
+        {
+            var t = await _broker.GetTokensAsync(ct);
+            using var req = new HttpRequestMessage(method, BaseUrl + path) { Content = content?.Invoke() };
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", t.Authorization);
+            req.Headers.TryAddWithoutValidation("X-Manager-Token", t.ManagerToken);
+            req.Headers.TryAddWithoutValidation("Accept", "application/json");
+            req.Headers.TryAddWithoutValidation("Accept-Language", lang ?? "ar");
+            if (scope == Scope.CatalogCounts)
+            {
+                req.Headers.TryAddWithoutValidation("Store-Id", t.StoreId);
+                req.Headers.TryAddWithoutValidation("Role", "Manager");
+            }
+            var resp = await _http.SendAsync(req, ct);
+            if (resp.StatusCode == HttpStatusCode.Unauthorized && !refreshed)
+            {
+                refreshed = true;
+                if (await _broker.ForceRefreshAccessTokenAsync(ct)) { resp.Dispose(); continue; }
+            }
+            if (resp.StatusCode == HttpStatusCode.TooManyRequests && attempt < 4)
+            {
+                var wait = resp.Headers.RetryAfter?.Delta ?? TimeSpan.FromSeconds(attempt * 2);
+                resp.Dispose();
+                await Task.Delay(wait > TimeSpan.FromSeconds(30) ? TimeSpan.FromSeconds(30) : wait, ct);
+                continue;
+            }
+            return resp;
+        }
+    }
+
+    /// <summary>Json الرد؛ عند فشل الطلب يرمي StoreApiException برسالة زد.</summary>
+    internal static async Task<JsonNode?> ReadJsonAsync(HttpResponseMessage resp, CancellationToken ct)
+    {
+        var json = await TryReadJsonAsync(resp, ct);
+        if (!resp.IsSuccessStatusCode)
+        {
+            var msg = ExtractError(json);
+            throw new StoreApiException((int)resp.StatusCode, msg.Length > 0 ? msg : $"خطأ من زد (HTTP {(int)resp.StatusCode}).");
+        }
+        return json;
+    }
+
+    /// <summary>Json بلا رمي — null لو الجسم فارغ أو غير صالح.</summary>
+    internal static async Task<JsonNode?> TryReadJsonAsync(HttpResponseMessage resp, CancellationToken ct)
+    {
+        try
+        {
+            var text = await resp.Content.ReadAsStringAsync(ct);
+            return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
+        }
+        catch { return null; }
+    }
+
+    /// <summary>رسالة خطأ زد: message نصًا أو message.description، وأخطاء الحقول errors، أو detail؛ فارغة لو مفيش.</summary>
+    internal static string ExtractError(JsonNode? node)
+    {
+        if (node is not JsonObject o) return "";
+        var parts = new List<string>();
+        var m = o["message"];
+        var msg = m is JsonObject mo ? Localized(mo["description"]) : Str(m);
+        if (msg.Length > 0) parts.Add(msg);
+        if (o["errors"] is JsonObject errs)
+            foreach (var (_, v) in errs)
+                parts.Add(v is JsonArray a ? string.Join(" · ", a.Select(Str)) : Str(v));
+        if (Str(o["detail"]) is { Length: > 0 } detail) parts.Add(detail);
+        if (parts.Count == 0 && Str(o["error"]) is { Length: > 0 } err) parts.Add(err);
+        return string.Join("\n", parts.Where(p => p.Length > 0));
+    }
+
+    internal static string Str(JsonNode? n) => n is JsonValue ? n.ToString() : "";
+
+    internal static double? Num(JsonNode? n)
+    {
+        if (n is not JsonValue v) return null;
+        if (v.TryGetValue<double>(out var d)) return d;
+        return double.TryParse(v.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d) ? d : null;
+    }
+
+    internal static bool? Bool(JsonNode? n)
+    {
+        if (n is not JsonValue v) return null;
+        if (v.TryGetValue<bool>(out var b)) return b;
+        var s = v.ToString().Trim().ToLowerInvariant();
+        return s is "true" or "1" or "yes" ? true : s is "false" or "0" or "no" ? false : null;
+    }
+
+    internal static bool JBool(JsonNode? n) => Bool(n) ?? false;
+
+    internal static long JLong(JsonNode? n) => (long)(Num(n) ?? 0);
+
+    /// <summary>نص من حقل مزدوج {ar,en} (العربي أولاً) أو من نص مباشر.</summary>
+    internal static string Localized(JsonNode? n) => n is JsonObject o
+        ? (Str(o["ar"]) is { Length: > 0 } ar ? ar : Str(o["en"]))
+        : Str(n);
+
+    /// <summary>النص باللغة المطلوبة من {ar,en}، وإلا الأخرى.</summary>
+    internal static string LocalizedIn(JsonNode? n, string language) => n is JsonObject o
+        ? (Str(o[language]) is { Length: > 0 } t ? t : Localized(o))
+        : Str(n);
+
     // تحديث جزئي — حقل اللغة مزدوج {ar,en}.
     public async Task UpdateProductAsync(EntityId id, ProductWrite p, CancellationToken ct = default)
     {
@@ -256,7 +385,9 @@ public sealed partial class ZidApiClient : IStoreApi
         catch (Exception ex) { return new ReplyResult(false, "تعذّر حفظ SEO المتجر: " + ex.Message); }
     }
 
-    // زد ما فيه طلب تصدير ملف.
+    // زد ما فيه طلب تصدير ملف: القائمة فاضية فصفحة SEO تخفي الخانة.
+    public IReadOnlyList<(string Type, string Label)> ExportTypes { get; } = Array.Empty<(string, string)>();
+
     public Task<string?> RequestExportAsync(string type, string format = "xlsx", CancellationToken ct = default)
         => Task.FromResult<string?>(null);
 
@@ -398,6 +529,160 @@ public sealed partial class ZidApiClient : IStoreApi
         CancellationToken ct = default)
         => Task.FromResult(new ShipmentsPage([], 1, 1, 0));
 
+    // العمليات المالية غير مدعومة هنا — صفحة فارغة.
+    public Task<TransactionsPage> ListTransactionsAsync(int page = 1, int perPage = 50, string? status = null,
+        string? fromDate = null, string? toDate = null, CancellationToken ct = default)
+        => Task.FromResult(new TransactionsPage([], 1, 1, 0));
+
+    // ── التصنيفات (managers/store/categories) ─────────────────────────────
+
+    public async Task<List<CategoryItem>> ListCategoriesAsync(CancellationToken ct = default)
+        => (await ListCategoriesDetailedAsync(ct))
+            .Select(c => new CategoryItem(c.Id, c.Level > 0 ? "— " + c.Name : c.Name)).ToList();
+
+    /// <summary>شجرة التصنيفات: كل تصنيف ثم أبناؤه (sub_categories) بعده مباشرة.</summary>
+    public async Task<List<CategoryFull>> ListCategoriesDetailedAsync(CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, "managers/store/categories", Scope.Managers, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        var list = new List<CategoryFull>();
+        void Walk(JsonNode? arr, long? parent, int level)
+        {
+            if (arr is not JsonArray a || level > 5) return;
+            foreach (var c in a)
+            {
+                var id = JLong(c?["id"]);
+                if (id == 0) continue;
+                list.Add(new CategoryFull(id, Localized(c?["name"]), Bool(c?["is_published"]) == false ? "hidden" : "active",
+                    parent, level, Str(c?["image"])));
+                Walk(c?["sub_categories"], id, level + 1);
+            }
+        }
+        Walk(root?["categories"], null, 0);
+        return list;
+    }
+
+    public async Task<CategoryDetail> GetCategoryDetailAsync(long id, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, $"managers/store/categories/{id}/view", Scope.Managers, ct: ct);
+        var c = (await ReadJsonAsync(resp, ct))?["category"];
+        var parent = JLong(c?["parent_id"]);
+        return new CategoryDetail(LocalizedIn(c?["name"], "ar"), EnglishOf(c?["name"]) ?? "",
+            Bool(c?["is_published"]) == false ? "hidden" : "active", parent > 0 ? parent : null, Str(c?["image"]));
+    }
+
+    /// <summary>جسم التصنيف: الاسم {ar,en} والأب والنشر — المحدّد فقط.</summary>
+    private static JsonObject CategoryBody(CategoryWrite c)
+    {
+        var o = new JsonObject();
+        var hasEn = c.EnglishName.TryGet(out var en);
+        if (c.Name.TryGet(out var name)) o["name"] = Loc(name, hasEn ? en : null);
+        else if (hasEn) o["name"] = new JsonObject { ["en"] = en };
+        if (c.ParentId.TryGet(out var parent)) o["parent_id"] = parent;
+        if (c.Status.TryGet(out var status)) o["is_published"] = status == CategoryStatus.Active;
+        return o;
+    }
+
+    public async Task<long> CreateCategoryAsync(CategoryWrite category, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Post, "managers/store/categories/add", Scope.Managers, CategoryBody(category), ct: ct);
+        return JLong((await ReadJsonAsync(resp, ct))?["category"]?["id"]);
+    }
+
+    public async Task UpdateCategoryAsync(long id, CategoryWrite category, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Post, $"managers/store/categories/{id}/update", Scope.Managers, CategoryBody(category), ct: ct);
+        await ReadJsonAsync(resp, ct);
+    }
+
+    public async Task DeleteCategoryAsync(long id, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Delete, $"managers/store/categories/{id}", Scope.Managers, ct: ct);
+        await ReadJsonAsync(resp, ct);
+    }
+
+    // ── السلال المتروكة (managers/store/abandoned-carts) ─────────────────
+
+    public async Task<AbandonedCartsPage> ListAbandonedCartsAsync(int page = 1, int perPage = 25,
+        string? keyword = null, CancellationToken ct = default)
+    {
+        var size = Math.Clamp(perPage, 1, MaxPageSize);
+        var qs = $"managers/store/abandoned-carts?page={Math.Max(1, page)}&page_size={size}";
+        if (!string.IsNullOrWhiteSpace(keyword)) qs += "&search=" + Uri.EscapeDataString(keyword.Trim());
+        using var resp = await SendAsync(HttpMethod.Get, qs, Scope.Managers, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        var list = new List<AbandonedCart>();
+        if (root?["carts"] is JsonArray arr)
+            foreach (var n in arr)
+            {
+                if (n == null) continue;
+                var created = DateTime.TryParse(Str(n["created_at"]), System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.AssumeUniversal, out var d) ? d : DateTime.UtcNow;
+                var name = Str(n["customer_name"]).Trim();
+                list.Add(new AbandonedCart
+                {
+                    Id = JLong(n["id"]),
+                    CustomerId = JLong(n["customer_id"]),
+                    CustomerName = name.Length > 0 ? name : "زائر",
+                    Mobile = Str(n["customer_mobile"]),
+                    Email = Str(n["customer_email"]),
+                    City = Localized(n["city"]?["name"]),
+                    Total = Num(n["cart_total"]) ?? 0,
+                    Currency = Str(n["currency_code"]),
+                    ItemsCount = (int)(Num(n["products_count"]) ?? 0),
+                    AgeMinutes = (int)Math.Max(0, (DateTime.UtcNow - created.ToUniversalTime()).TotalMinutes),
+                    CheckoutUrl = Str(n["url"]),
+                    CreatedAtText = Str(n["created_at"]),
+                });
+            }
+        var total = (int)(Num(root?["count"]) ?? list.Count);
+        return new AbandonedCartsPage(list, Math.Max(1, page), Math.Max(1, (int)Math.Ceiling(total / (double)size)), total);
+    }
+
+    // ── التقييمات (managers/store/reviews) — قراءة فقط على زد ────────────
+
+    public async Task<FeedbacksPage> ListFeedbacksAsync(int page = 1, string? type = null, IReadOnlyList<int>? stars = null,
+        bool? hasReply = null, bool? published = null, string? keyword = null, CancellationToken ct = default)
+    {
+        var qs = $"managers/store/reviews?page={Math.Max(1, page)}&page_size={MaxPageSize}";
+        if (!string.IsNullOrWhiteSpace(keyword)) qs += "&search=" + Uri.EscapeDataString(keyword.Trim());
+        if (published is bool pub) qs += "&status=" + (pub ? "published" : "pending");
+        if (hasReply is bool hr) qs += "&has_reply=" + (hr ? "true" : "false");
+        foreach (var star in stars ?? Array.Empty<int>()) qs += "&rating[]=" + star;
+        using var resp = await SendAsync(HttpMethod.Get, qs, Scope.Managers, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        var list = new List<Feedback>();
+        if (root?["reviews"] is JsonArray arr)
+            foreach (var n in arr)
+            {
+                if (n == null) continue;
+                var created = Str(n["created_at"]);
+                list.Add(new Feedback
+                {
+                    Id = new EntityId(Str(n["id"])),
+                    Type = "rating",
+                    Rating = (int)(Num(n["rating"]) ?? 0),
+                    Content = Str(n["comment"]),
+                    IsPublished = Str(n["status"]) == "published",
+                    CustomerName = NameOf(n["customer"]),
+                    ProductId = new EntityId(Str(n["product"]?["id"])),
+                    ProductName = Localized(n["product"]?["name"]),
+                    ReplyContent = Str(n["reply"]?["comment"]).Trim(),
+                    CreatedAtText = created.Length >= 16 ? created[..16] : created,
+                });
+            }
+        var total = (int)(Num(root?["total"]) ?? list.Count);
+        return new FeedbacksPage(list, Math.Max(1, page), Math.Max(1, (int)Math.Ceiling(total / (double)MaxPageSize)), total);
+    }
+
+    // الرد والنشر مش متاحين لتطبيقات زد (الملف الشخصي FeedbackWriteSupported = false).
+    public Task<ReplyResult> ReplyToFeedbackAsync(EntityId feedbackId, string content,
+        EntityId existingReplyId = default, CancellationToken ct = default)
+        => Task.FromResult(new ReplyResult(false, "الرد على التقييمات غير مدعوم على زد."));
+
+    public Task<bool> SetFeedbackPublishedAsync(EntityId id, bool published, CancellationToken ct = default)
+        => Task.FromResult(false);
+
     // الماركات والوسوم: قوائم فارغة.
     public Task<List<NamedItem>> ListBrandsAsync(CancellationToken ct = default) => Task.FromResult(new List<NamedItem>());
     public Task<List<NamedItem>> ListTagsAsync(CancellationToken ct = default) => Task.FromResult(new List<NamedItem>());
@@ -408,6 +693,45 @@ public sealed partial class ZidApiClient : IStoreApi
 
     public async Task<List<(EntityId VariantId, List<EntityId> OptionValueIds)>> GetProductVariantsAsync(EntityId productId, CancellationToken ct = default)
         => MapVariants(await GetProductNodeAsync(productId, ct)).Select(v => (v.Id, v.ValueIds)).ToList();
+
+    /// <summary>
+    /// خيار منتج بقيمه — POST products/{id}/options/؛ زد تبني منه نسخ المنتج. يرجع (اسم القيمة ← معرّفها).
+    /// </summary>
+    public async Task<Dictionary<string, EntityId>> CreateProductOptionAsync(EntityId productId, string name,
+        List<string> values, CancellationToken ct = default)
+    {
+        var body = new JsonObject
+        {
+            ["name"] = Loc(name, null),
+            ["values"] = new JsonArray(values.Select(v => (JsonNode)Loc(v, null)).ToArray()),
+        };
+        using var resp = await SendAsync(HttpMethod.Post, $"products/{productId.Value}/options/", Scope.CatalogCounts, body, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        var map = new Dictionary<string, EntityId>(StringComparer.OrdinalIgnoreCase);
+        if (root?["values"] is JsonArray arr)
+            foreach (var v in arr)
+                if (Localized(v?["name"]) is { Length: > 0 } vn) map[vn] = new EntityId(Str(v?["id"]));
+        return map;
+    }
+
+    /// <summary>نسخ المنتج (variants) بأسعارها ومخزونها وقيم الخيارات اللي بتميّزها.</summary>
+    private static List<VariantDetail> MapVariants(JsonNode? product)
+    {
+        var list = new List<VariantDetail>();
+        if (product?["variants"] is not JsonArray arr) return list;
+        foreach (var v in arr)
+        {
+            if (v is not JsonObject o) continue;
+            var attrs = (o["attributes"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+            list.Add(new VariantDetail(
+                new EntityId(Str(o["id"])),
+                attrs.Select(a => new EntityId(Str(a["value_id"]))).ToList(),
+                Str(o["barcode"]), Str(o["sku"]), QuantityOf(o), JBool(o["is_infinite"]), Num(o["price"]) ?? 0,
+                string.Join(" / ", attrs.Select(a => Localized(a["value"]))),
+                attrs.Select(a => new VariantSelection { OptionId = new EntityId(Str(a["id"])), ValueId = new EntityId(Str(a["value_id"])) }).ToList()));
+        }
+        return list;
+    }
 
     // المنتج بكامل بنيته.
     private async Task<JsonNode?> GetProductNodeAsync(EntityId productId, CancellationToken ct)

@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveRo.Core.Abstractions;
 using MelveRo.Core.Models;
+using MelveRo.Core.Models.Write;
 
 namespace MelveRo.Zid.Api;
 
@@ -35,6 +36,121 @@ public sealed partial class ZidApiClient : IStoreApi
         await ReadJsonAsync(resp, ct);
     }
 
+    /// <summary>حالات طلبات زد بالترتيب؛ رقم الحالة في البرنامج = موضعها + 1.</summary>
+    internal static readonly (string Code, string Name)[] OrderStatuses =
+    {
+        ("new", "جديد"),
+        ("preparing", "جاري التجهيز"),
+        ("ready", "جاهز"),
+        ("indelivery", "جاري التوصيل"),
+        ("delivered", "تم التوصيل"),
+        ("cancelled", "ملغي"),
+        ("reversed", "مسترجع"),
+    };
+
+    /// <summary>كود الحالة من رقمها، أو null لرقم غير معروف.</summary>
+    internal static string? StatusCodeOf(long statusId)
+        => statusId >= 1 && statusId <= OrderStatuses.Length ? OrderStatuses[statusId - 1].Code : null;
+
+    public Task<List<OrderStatus>> ListOrderStatusesAsync(CancellationToken ct = default)
+        => Task.FromResult(OrderStatuses.Select((s, i) => new OrderStatus(i + 1, s.Name, s.Code)).ToList());
+
+    /// <summary>قائمة الطلبات — GET managers/store/orders بالحالة (كود) والبحث.</summary>
+    public async Task<OrdersPage> ListOrdersAsync(int page = 1, int perPage = 25, long? statusId = null,
+        string? keyword = null, CancellationToken ct = default)
+    {
+        var size = Math.Clamp(perPage, 1, MaxPageSize);
+        var qs = $"managers/store/orders?page={Math.Max(1, page)}&per_page={size}";
+        if (statusId is long sid && StatusCodeOf(sid) is { } code) qs += "&order_status=" + code;
+        if (!string.IsNullOrWhiteSpace(keyword)) qs += "&search=" + Uri.EscapeDataString(keyword.Trim());
+        using var resp = await SendAsync(HttpMethod.Get, qs, Scope.Managers, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        var items = new List<OrderListItem>();
+        if (root?["orders"] is JsonArray arr)
+            foreach (var n in arr)
+                if (n != null && MapOrderListItem(n) is { } item) items.Add(item);
+        var total = (int)(Num(root?["total_order_count"]) ?? items.Count);
+        return new OrdersPage(items, Math.Max(1, page), Math.Max(1, (int)Math.Ceiling(total / (double)size)), total);
+    }
+
+    private async Task<JsonObject> GetOrderNodeAsync(long orderId, CancellationToken ct)
+    {
+        using var resp = await SendAsync(HttpMethod.Get, $"managers/store/orders/{orderId}/view", Scope.Managers, ct: ct);
+        var root = await ReadJsonAsync(resp, ct);
+        return (root?["order"] ?? root) as JsonObject ?? throw new InvalidOperationException("استجابة غير متوقّعة من زد.");
+    }
+
+    public async Task<OrderListItem?> TryGetOrderListItemAsync(long id, CancellationToken ct = default)
+    {
+        try { return MapOrderListItem(await GetOrderNodeAsync(id, ct)); }
+        catch { return null; }
+    }
+
+    /// <summary>تفاصيل طلب: العميل والعنوان والأصناف والمبالغ من فاتورة زد (والرسوم الإضافية في سطر مستقل).</summary>
+    public async Task<OrderDetail> GetOrderDetailAsync(long orderId, CancellationToken ct = default)
+    {
+        var o = await GetOrderNodeAsync(orderId, ct);
+        var item = MapOrderListItem(o) ?? throw new InvalidOperationException("الطلب غير موجود في زد.");
+        var rows = InvoiceRows(o);
+        var fees = ExtraFees(rows);
+        var address = o["shipping"]?["address"] ?? o["address"];
+        var detail = new OrderDetail
+        {
+            Id = item.Id,
+            ReferenceId = item.ReferenceId,
+            DateText = item.DateText,
+            StatusName = item.StatusName,
+            PaymentMethod = item.PaymentMethod,
+            CustomerName = item.CustomerName,
+            Mobile = item.Mobile,
+            Currency = item.Currency,
+            SubTotal = InvoiceValue(rows, "sub_totals") ?? item.TotalAmount,
+            Shipping = InvoiceValue(rows, "shipping") ?? 0,
+            Fees = fees.Fees,
+            FeesLabel = fees.Label,
+            Total = item.TotalAmount,
+            Address = string.Join("، ", new[] { Localized(address?["city"]?["name"]), Str(address?["district"]), Str(address?["street"]) }
+                .Where(x => !string.IsNullOrWhiteSpace(x))),
+        };
+        if (o["products"] is JsonArray products)
+            foreach (var p in products)
+                detail.Items.Add(new OrderLine { Name = Localized(p?["name"]), Quantity = Num(p?["quantity"]) ?? 0, Price = Num(p?["price"]) ?? 0 });
+        return detail;
+    }
+
+    /// <summary>الطلبات للتقارير صفحة صفحة من الأحدث حتى أقدم من <paramref name="from"/> أو حد الصفحات.</summary>
+    public async Task<OrdersReportFetch> FetchOrdersForReportAsync(DateTime from, int maxPages,
+        IProgress<string>? progress, CancellationToken ct)
+    {
+        var rows = new List<OrderReportRow>();
+        var reachedOlder = false;
+        var page = 1;
+        var totalPages = 1;
+        for (; page <= totalPages && page <= maxPages && !reachedOlder; page++)
+        {
+            using var resp = await SendAsync(HttpMethod.Get, $"managers/store/orders?page={page}&per_page={MaxPageSize}", Scope.Managers, ct: ct);
+            var root = await ReadJsonAsync(resp, ct);
+            totalPages = (int)Math.Ceiling((Num(root?["total_order_count"]) ?? 0) / MaxPageSize);
+            if (root?["orders"] is not JsonArray arr || arr.Count == 0) break;
+            foreach (var n in arr)
+            {
+                if (n is not JsonObject o || MapOrderListItem(o) is not { } item) continue;
+                var date = DateTime.TryParse(item.DateText, System.Globalization.CultureInfo.InvariantCulture,
+                    System.Globalization.DateTimeStyles.None, out var d) ? d : DateTime.MinValue;
+                if (date < from) { reachedOlder = true; continue; }
+                var items = (o["products"] as JsonArray ?? new JsonArray())
+                    .Select(p => (Localized(p?["name"]), Num(p?["quantity"]) ?? 0)).ToList();
+                var city = Localized((o["shipping"]?["address"] ?? o["address"])?["city"]?["name"]);
+                var customerId = JLong(o["customer"]?["id"]);
+                rows.Add(new OrderReportRow(item.TotalAmount, item.Currency, item.StatusName, date, items,
+                    item.PaymentMethod, city, item.CustomerName.Length > 0 ? item.CustomerName : "—", "",
+                    customerId > 0 ? customerId.ToString() : "", item.StatusSlug, item.PaymentLabel));
+            }
+            progress?.Report($"تحليل الطلبات... {rows.Count}");
+        }
+        return new OrdersReportFetch(rows, !reachedOlder && page > maxPages && page <= totalPages);
+    }
+
     /// <summary>عنصر طلب من JsonNode.</summary>
     internal static OrderListItem? MapOrderListItem(JsonNode n)
     {
@@ -58,6 +174,7 @@ public sealed partial class ZidApiClient : IStoreApi
             ReferenceId = referenceId.AsLong,
             StatusId = statusIndex >= 0 ? statusIndex + 1 : 0,
             StatusSlug = statusCode,
+            StatusName = Localized(o["order_status"]?["name"]) is { Length: > 0 } sn ? sn : statusIndex >= 0 ? OrderStatuses[statusIndex].Name : statusCode,
             TotalAmount = Num(o["order_total"]) ?? Num(o["total"]) ?? Num(o["grand_total"]) ?? 0,
             Currency = Str(o["currency_code"]) is { Length: > 0 } cur1 ? cur1 : Str(o["currency"]),
             CustomerName = NameOf(o["customer"]),
@@ -137,6 +254,9 @@ public sealed partial class ZidApiClient : IStoreApi
             await AddressForAsync(found, ct));
     }
 
+    /// <summary>مفاتيح الدول (بلا +) المعروفة في جوالات عملاء زد.</summary>
+    internal static readonly string[] CountryCodes = { "966", "971", "965", "973", "974", "968", "962", "20" };
+
     /// <summary>mobile {country_code, mobile} → مفتاح الاتصال + الجوال المحلي.</summary>
     internal static (string CountryCode, string Mobile) SplitMobile(JsonNode? c)
     {
@@ -197,6 +317,8 @@ public sealed partial class ZidApiClient : IStoreApi
     /// (GET managers/store/payment-methods — التحصيل عند الاستلام أو الاستلام من الفرع مفضّلان).
     /// تُجلب مرة لكل جلسة زد.
     /// </summary>
+    private (long Ship, long Pay)? _checkoutIds;
+
     private async Task<(long Ship, long Pay)> CheckoutIdsAsync(CancellationToken ct)
     {
         if (_checkoutIds is { } fromCache)
@@ -290,13 +412,32 @@ public sealed partial class ZidApiClient : IStoreApi
         var shipping = (InvoiceValue(rows, "shipping") ?? 0.0) + fees;
         var tax = InvoiceValue(rows, "tax") ?? 0.0;
 
-        double surcharge = 0.0;
+        var taxPercent = tax > 0 && total > tax ? Math.Round(tax / (total - tax) * 100, 2) : 0.0;
 
         return new OrderAmounts(
-            subTotal, discount, shipping, tax, surcharge, total,
+            subTotal, discount, shipping, tax, taxPercent, total,
             Str(o["currency_code"]) is { Length: > 0 } cur ? cur : "SAR",
-            IsPaid: true);
+            TaxIncluded: true);
     }
+
+    /// <summary>سطور فاتورة زد (payment.invoice): {code, value, title}.</summary>
+    private static JsonArray InvoiceRows(JsonObject order)
+        => order["payment"]?["invoice"] as JsonArray ?? order["invoice"] as JsonArray ?? new JsonArray();
+
+    private static double? InvoiceValue(JsonArray rows, string code)
+        => rows.FirstOrDefault(r => Str(r?["code"]) == code) is { } row ? Num(row["value"]) : null;
+
+    private static readonly string[] InvoiceKnownCodes = { "sub_totals", "shipping", "tax", "total", "discount", "coupon" };
+
+    /// <summary>الرسوم الإضافية: كل سطر فاتورة خارج المجموع والشحن والضريبة والخصم، مع عنوان أولها.</summary>
+    private static (double Fees, string Label) ExtraFees(JsonArray rows)
+    {
+        var extra = rows.Where(r => !InvoiceKnownCodes.Contains(Str(r?["code"]))).ToList();
+        var label = extra.Select(r => Localized(r?["title"])).FirstOrDefault(t => t.Length > 0) ?? "رسوم إضافية";
+        return (extra.Sum(r => Num(r?["value"]) ?? 0), label);
+    }
+
+    internal const int MaxPageSize = 50;
 
     public async Task<ProductsPage> ListProductsAsync(
         int page = 1, int perPage = 25, string? keyword = null, string? status = null,
@@ -376,6 +517,80 @@ public sealed partial class ZidApiClient : IStoreApi
             RememberImage(img.Id, detail.Id);
         }
         return detail;
+    }
+
+    /// <summary>صورة → منتجها، لأن مسارات الصور في زد تحت المنتج.</summary>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<EntityId, EntityId> _imageProducts = new();
+
+    private void RememberImage(EntityId imageId, EntityId productId) => _imageProducts[imageId] = productId;
+
+    private EntityId ProductOfImage(EntityId imageId) => _imageProducts.TryGetValue(imageId, out var p)
+        ? p : throw new InvalidOperationException("الصورة مش معروفة، افتح المنتج من جديد.");
+
+    /// <summary>منتج جديد — POST products/ بالاسم والسعر، ثم باقي الحقول بمسار التحديث نفسه.</summary>
+    public async Task<EntityId> CreateProductAsync(ProductWrite product, CancellationToken ct = default)
+    {
+        var body = new JsonObject
+        {
+            ["name"] = new JsonObject { ["ar"] = product.Name.TryGet(out var n) ? n : "" },
+            ["price"] = product.Price.TryGet(out var price) ? price : 0,
+            ["is_draft"] = false,
+            ["is_published"] = !(product.Status.TryGet(out var st) && st == ProductStatus.Hidden),
+        };
+        if (product.Sku.TryGet(out var sku)) body["sku"] = sku;
+        if (product.Quantity.TryGet(out var q)) body["quantity"] = q;
+        using var resp = await SendAsync(HttpMethod.Post, "products/", Scope.CatalogCounts, body, ct: ct);
+        var id = new EntityId(Str((await ReadJsonAsync(resp, ct))?["id"]));
+        await UpdateProductAsync(id, product, ct);
+        return id;
+    }
+
+    public async Task DeleteProductAsync(EntityId productId, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Delete, $"products/{productId.Value}/", Scope.CatalogCounts, ct: ct);
+        await ReadJsonAsync(resp, ct);
+    }
+
+    public async Task<EntityId> AttachImageAsync(EntityId productId, string filePath, bool main, CancellationToken ct = default)
+        => await AttachImageBytesAsync(productId, await File.ReadAllBytesAsync(filePath, ct), Path.GetFileName(filePath), main, ct);
+
+    /// <summary>رفع صورة للمنتج — multipart بحقل image، والرئيسية ترتيبها صفر.</summary>
+    public async Task<EntityId> AttachImageBytesAsync(EntityId productId, byte[] bytes, string fileName, bool main, CancellationToken ct = default)
+    {
+        HttpContent Form()
+        {
+            var form = new MultipartFormDataContent();
+            form.Add(new ByteArrayContent(bytes), "image", string.IsNullOrWhiteSpace(fileName) ? "image.jpg" : fileName);
+            if (main) form.Add(new StringContent("0"), "display_order");
+            return form;
+        }
+        using var resp = await SendContentAsync(HttpMethod.Post, $"products/{productId.Value}/images/", Scope.CatalogCounts, Form, null, ct);
+        var id = new EntityId(Str((await ReadJsonAsync(resp, ct))?["id"]));
+        RememberImage(id, productId);
+        return id;
+    }
+
+    /// <summary>زد بترفع الصور كملفات: الصورة تُنزَّل من رابطها ثم تُرفع.</summary>
+    public async Task AttachImageByUrlAsync(EntityId productId, string url, bool main = false, CancellationToken ct = default)
+    {
+        var bytes = await _http.GetByteArrayAsync(url, ct);
+        var name = Path.GetFileName(new Uri(url).AbsolutePath);
+        await AttachImageBytesAsync(productId, bytes, name, main, ct);
+    }
+
+    public async Task UpdateImageAsync(EntityId imageId, bool? main = null, int? sort = null, CancellationToken ct = default)
+    {
+        if (main != true && sort is null) return;
+        var body = new JsonObject { ["display_order"] = main == true ? 0 : sort!.Value };
+        using var resp = await SendAsync(HttpMethod.Patch, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.CatalogCounts, body, ct: ct);
+        await ReadJsonAsync(resp, ct);
+    }
+
+    public async Task DeleteImageAsync(EntityId imageId, CancellationToken ct = default)
+    {
+        using var resp = await SendAsync(HttpMethod.Delete, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.CatalogCounts, ct: ct);
+        await ReadJsonAsync(resp, ct);
+        _imageProducts.TryRemove(imageId, out _);
     }
 
     /// <summary>
