@@ -1,4 +1,7 @@
-// Stand-in for the MelveRo platform server. Zid pairing (/api/v1/zid-app/pair/...) is a plain sign-in:
+// Stand-in for the MelveRo platform server. Every licence-keyed call under /api/v1/mt-store-manager/ (activation,
+// heartbeat, key check, store token, claim key, employees, devices, POS sales, owner e-mail, reset key, log) is
+// refused with {ok:false, code:"invalid_key", message}; its event stream answers with a `revoked` event. It makes
+// no key, token or signature. Zid pairing (/api/v1/zid-app/pair/...) is a plain sign-in:
 // a pairing approved on its pairUrl hands out Zid tokens that the Zid stand-in accepts — never a licence key.
 using System.Text.Json.Nodes;
 using static MelveRo.Stubs.StubServer;
@@ -21,8 +24,21 @@ public sealed class PlatformStub(ZidStub zid)
     /// <summary>The merchant approves every pairing waiting for approval (as from Zid's dashboard).</summary>
     public void ApprovePending() { lock (_gate) foreach (var p in _pairings.Values) p.Approved = true; }
 
+    public const string RefusalMessage = "مفتاح الترخيص غير صالح أو غير مفعّل لهذا المتجر.";
+
     public void Map(WebApplication app)
     {
+        app.MapGet("/api/v1/mt-store-manager/events", async (HttpContext ctx) =>
+        {
+            ctx.Response.ContentType = "text/event-stream";
+            await ctx.Response.WriteAsync(": connected\n\nevent: revoked\ndata: " +
+                new JsonObject { ["code"] = "invalid_key", ["reason"] = RefusalMessage }.ToJsonString() + "\n\n");
+        });
+        app.Map("/api/v1/mt-store-manager/{**path}", () => Json(new JsonObject
+        {
+            ["ok"] = false, ["code"] = "invalid_key", ["message"] = RefusalMessage,
+        }, 403));
+
         app.MapPost("/api/v1/zid-app/pair/start", (HttpRequest r) =>
         {
             var code = Guid.NewGuid().ToString("N")[..8];

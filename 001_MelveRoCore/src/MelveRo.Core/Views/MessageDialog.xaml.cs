@@ -23,7 +23,7 @@ public partial class MessageDialog : Window
     public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button)
         => Show(messageBoxText, caption, button, MessageBoxImage.None);
 
-    public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button, MessageBoxImage icon)
+    public static MessageBoxResult Show(string messageBoxText, string caption, MessageBoxButton button = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
     {
         var dlg = new MessageDialog();
         dlg.Build(messageBoxText, caption, button, icon);

@@ -174,7 +174,7 @@ public sealed class ZidAdapter : IStoreAdapter
         try
         {
             var uri = new Uri(url);
-            return uri.Scheme + "://" + uri.Host;
+            return uri.GetLeftPart(UriPartial.Authority);
         }
         catch { return url.TrimEnd('/'); }
     }

@@ -341,7 +341,7 @@ namespace MelveRo.Core.Views
                 CustomerPhoneHint.Visibility = Visibility.Visible;
                 return;
             }
-            var matches = _pos.FilterCustomers(q, limit: 12);
+            var matches = _pos.FilterCustomers(q, max: 12);
             CustomerResults.ItemsSource = matches;
             CustomerResults.Visibility = matches.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (matches.Count == 0)

@@ -328,7 +328,7 @@ public partial class ProductEditPage : Page
         {
             await ServiceHost.Api.UpdateProductAsync(_productId, write);
             ServiceHost.Trial.Add("productEdits");
-            _main.ShowToast("تم حفظ التعديلات بنجاح", success: true);
+            _main.ShowToast("تم حفظ التعديلات بنجاح", ok: true);
             GoBack();
         }
         catch (Exception ex)
@@ -383,7 +383,7 @@ public partial class ProductEditPage : Page
             }
             ServiceHost.Trial.Add("translateProducts");
             LangTabs.SelectedIndex = 1;
-            _main.ShowToast("تمت الترجمة، راجِعها قبل الحفظ", success: true);
+            _main.ShowToast("تمت الترجمة، راجِعها قبل الحفظ", ok: true);
         }
         catch (Exception ex)
         {
@@ -446,7 +446,7 @@ public partial class ProductEditPage : Page
             UpdateDescNote();
             if (!string.IsNullOrWhiteSpace(generated.MetaTitle)) MetaTitleBox.Text = generated.MetaTitle;
             if (!string.IsNullOrWhiteSpace(generated.MetaDescription)) MetaDescBox.Text = generated.MetaDescription;
-            _main.ShowToast("تم توليد المحتوى، راجِعه قبل الحفظ", success: true);
+            _main.ShowToast("تم توليد المحتوى، راجِعه قبل الحفظ", ok: true);
         }
         catch (Exception ex)
         {
@@ -469,7 +469,7 @@ public partial class ProductEditPage : Page
         try
         {
             await ServiceHost.Api.DeleteProductAsync(_productId);
-            _main.ShowToast("تم حذف المنتج", success: true);
+            _main.ShowToast("تم حذف المنتج", ok: true);
             GoBack();
         }
         catch (Exception ex)
