@@ -60,6 +60,19 @@ public static class ServiceHost
     }
 
     /// <summary>
+    /// بعد التفعيل وكل تغيّر في الترخيص: هوية الموظف وحدود الخطة من التوكن الموثّق، ونفس الهوية
+    /// لخادم المحادثات.
+    /// </summary>
+    public static void RefreshFromLicense()
+    {
+        Employee.RefreshFromLicense();
+        Plan.RefreshFromLicense();
+        var me = Employee.Current;
+        LiveChat.SetLicenseToken(License.CurrentToken ?? "");
+        LiveChat.SetAgentIdentity(License.CachedKey ?? "", me.Name, me.IsMaster);
+    }
+
+    /// <summary>
     /// يربط الخدمات بالمتجر المفعّل: الكاشير بملفاته، والتقارير من جديد، وعدّاد التجربة.
     /// </summary>
     public static void BindStore(string storeId)

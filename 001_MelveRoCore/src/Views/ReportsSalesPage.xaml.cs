@@ -49,15 +49,15 @@ public partial class ReportsSalesPage : Page
 
         WeekdayCard.Title = "الأداء حسب يوم الأسبوع";
         WeekdayCard.Hint  = "يوضّح أقوى أيامك";
-        WeekdayCard.Show(r.ByWeekday(), r.Currency, withProfit: true, withDots: true, rankMax: 7);
+        WeekdayCard.Show(r.ByWeekday(), r.Currency, true, true, 7);
 
         DailyCard.Title = "أعلى الأيام إيرادًا";
         var hot = r.Daily().Where(p => p.Orders > 0)
             .Select(p => new Dim(p.Day.ToString("yyyy-MM-dd"), p.Revenue, p.Orders)).ToList();
-        DailyCard.Show(hot, r.Currency, withProfit: true, withDots: true, rankMax: 10);
+        DailyCard.Show(hot, r.Currency, true, true, 10);
 
         StatusCard.Title = "الطلبات حسب الحالة";
-        StatusCard.Show(r.ByStatus(), r.Currency, withProfit: true, withDots: true, rankMax: 8);
+        StatusCard.Show(r.ByStatus(), r.Currency, true, true, 8);
     }
 
     private void SetDelta(TextBlock t, double? delta)

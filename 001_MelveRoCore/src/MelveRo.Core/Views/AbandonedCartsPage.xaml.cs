@@ -75,8 +75,8 @@ public partial class AbandonedCartsPage : Page
             return page.Items;
         },
         () => { ApplyFilter(); UpdateStats(); UpdatePager(); },
-        emptyText: "المتجر غير مربوط.\nاربط المتجر أولًا لعرض السلات المتروكة.",
-        failPrefix: "تعذّر جلب السلات المتروكة");
+        "المتجر غير مربوط.\nاربط المتجر أولًا لعرض السلات المتروكة.",
+        "تعذّر جلب السلات المتروكة");
 
     private void UpdateStats()
     {
@@ -103,8 +103,8 @@ public partial class AbandonedCartsPage : Page
         var filtered = _all.Where(Matches).OrderBy(c => c.AgeMinutes);
         _host.Show(
             filtered,
-            emptyText: "مفيش سلات متروكة حاليًا 🎉",
-            emptyFilteredText: "مفيش سلات مطابقة للمرشّح الحالي.");
+            "مفيش سلات متروكة حاليًا 🎉",
+            "مفيش سلات مطابقة للمرشّح الحالي.");
     }
 
     private bool Matches(AbandonedCart c)

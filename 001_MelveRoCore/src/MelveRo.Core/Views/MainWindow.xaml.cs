@@ -19,8 +19,23 @@ public partial class MainWindow : Window
     private Dictionary<string, Func<Page>> Pages => new()
     {
         [AppModule.Dashboard] = () => new DashboardPage(this),
-        [AppModule.Alerts] = () => new AlertsPage(this),
+        [AppModule.Products] = () => new ProductsPage(this),
+        [AppModule.Categories] = () => new CategoriesPage(this),
+        [AppModule.Orders] = () => new OrdersPage(this),
+        [AppModule.Reports] = () => new ReportsPage(this),
+        [AppModule.Health] = () => new StoreHealthPage(this),
+        [AppModule.Import] = () => new ImportPage(this),
+        [AppModule.Pos] = () => new PosPage(this),
+        [AppModule.Returns] = () => new ReturnsPage(this),
+        [AppModule.Chat] = () => new LiveChatPage(this),
         [AppModule.Settings] = () => new SettingsPage(this),
+        [AppModule.Employees] = () => new EmployeesPage(this),
+        [AppModule.Carts] = () => new AbandonedCartsPage(this),
+        [AppModule.Reviews] = () => new ReviewsPage(this),
+        [AppModule.Shipments] = () => new ShipmentsPage(this),
+        [AppModule.Finance] = () => new ReportsFinancePage(this),
+        [AppModule.Seo] = () => new SeoPage(this),
+        [AppModule.Alerts] = () => new AlertsPage(this),
     };
 
     /// <summary>فكّ المتجر والمفتاح معًا؛ البرنامج يرجع لشاشة الربط.</summary>
@@ -107,14 +122,44 @@ public partial class MainWindow : Window
     public void GoToReviews() => GoTo(AppModule.Reviews);
     public void GoToShipments() => GoTo(AppModule.Shipments);
 
+    /// <summary>يفتح صفحة الطلبات على تفاصيل طلب.</summary>
+    public async Task OpenOrderAsync(long orderId)
+    {
+        if (!ServiceHost.Employee.CanView(AppModule.Orders)) return;
+        var page = new OrdersPage(this);
+        Show(page);
+        await page.OpenOrderAsync(orderId);
+    }
+
+    public void OpenProduct(long productId)
+    {
+        if (ServiceHost.Employee.CanView(AppModule.Products)) Show(new ProductEditPage(this, productId));
+    }
+
+    /// <summary>إعدادات قنوات المحادثة (الويدجت).</summary>
+    public void ShowChannelsSettings()
+    {
+        if (ServiceHost.Employee.CanView(AppModule.Chat)) Show(new ChatSettingsPage(this));
+    }
+
+    public void ShowCashierSettings()
+    {
+        if (ServiceHost.Employee.CanView(AppModule.Pos)) Show(new CashierSettingsPage(this));
+    }
+
+    /// <summary>إعدادات الذكاء الاصطناعي (المزوّد والمفتاح).</summary>
+    public void ShowAiSettings()
+    {
+        if (ServiceHost.Employee.CanView(AppModule.Settings)) Show(new AiSettingsPage(this));
+    }
+
+    public void ShowAbout() => Show(new AboutPage());
+
     /// <summary>فكّ المتجر والمفتاح معًا (بلا رجوع لواحد منهما لوحده)، ثم شاشة الربط كأول مرة.</summary>
     public Task DetachLicenseAsync()
     {
-        ServiceHost.StoreEvents.Stop();
         ServiceHost.Session.Disconnect();
         ServiceHost.License.Deactivate();
-        ServiceHost.Employee.Reset();
-        ServiceHost.Plan.Reset();
         ServiceHost.Trial.Clear();
         Detached?.Invoke();
         return Task.CompletedTask;

@@ -36,11 +36,11 @@ public partial class ReportsCustomersPage : Page
 
         TopCustomersCard.Title = "أفضل العملاء";
         TopCustomersCard.Hint = "حسب إجمالي الإنفاق";
-        TopCustomersCard.Show(cust, r.Currency, horizontal: true, showPercent: true, top: 8);
+        TopCustomersCard.Show(cust, r.Currency, true, true, 8);
         CitiesCard.Title = "المبيعات حسب المدينة";
-        CitiesCard.Show(r.ByCity(), r.Currency, horizontal: true, showPercent: true, top: 8);
+        CitiesCard.Show(r.ByCity(), r.Currency, true, true, 8);
         PaymentCard.Title = "طرق الدفع";
-        PaymentCard.Show(r.ByPayment(), r.Currency, horizontal: true, showPercent: true, top: 8);
+        PaymentCard.Show(r.ByPayment(), r.Currency, true, true, 8);
     }
 
     private ReportDoc Doc()

@@ -115,10 +115,10 @@ public partial class ReportsPosPage : Page
 
         ReportCol[] cols(string first) => new[]
         {
-            new ReportCol(first, ColKind.Text, Strong: false),
-            new ReportCol("الإجمالي", ColKind.Money, Strong: true),
-            new ReportCol("عدد البيعات", ColKind.Number, Strong: true),
-            new ReportCol("متوسط البيعة", ColKind.Money, Strong: false),
+            new ReportCol(first, ColKind.Text, Total: false),
+            new ReportCol("الإجمالي", ColKind.Money, Total: true),
+            new ReportCol("عدد البيعات", ColKind.Number, Total: true),
+            new ReportCol("متوسط البيعة", ColKind.Money, Total: false),
         };
         static List<ReportRow> rows(IEnumerable<Dim> src) =>
             src.Select(x => new ReportRow(x.Name, x.Value, (double)x.Count,

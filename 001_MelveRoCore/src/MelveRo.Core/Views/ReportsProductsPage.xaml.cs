@@ -57,9 +57,9 @@ public partial class ReportsProductsPage : Page
 
         var cols = new[]
         {
-            new ReportCol("المنتج", ColKind.Text, Strong: false),
-            new ReportCol("الكمية", ColKind.Number, Strong: true),
-            new ReportCol("نسبة من الإجمالي", ColKind.Percent, Strong: false),
+            new ReportCol("المنتج", ColKind.Text, Total: false),
+            new ReportCol("الكمية", ColKind.Number, Total: true),
+            new ReportCol("نسبة من الإجمالي", ColKind.Percent, Total: false),
         };
         static List<ReportRow> rows(IEnumerable<Dim> src, double totalQty) =>
             src.Select(p => new ReportRow(p.Name, p.Value, totalQty > 0 ? p.Value / totalQty : 0.0)).ToList();

@@ -53,7 +53,7 @@ public partial class ShipmentsPage : Page
         _page = page.CurrentPage;
         PagerBar.Update(page.CurrentPage, page.TotalPages, $"{page.Total} شحنة");
         return page.Items;
-    }, () => { ApplyFilter(); UpdateStats(); }, missingMessage: "المتجر غير مربوط.\nاربط المتجر أولًا لعرض الشحنات.", failTitle: "تعذّر جلب الشحنات");
+    }, () => { ApplyFilter(); UpdateStats(); }, "المتجر غير مربوط.\nاربط المتجر أولًا لعرض الشحنات.", "تعذّر جلب الشحنات");
 
     private void UpdateStats()
     {
@@ -66,8 +66,8 @@ public partial class ShipmentsPage : Page
 
     private void ApplyFilter() => _host.Show(
         _all.Where(Matches).OrderBy(s => s.IsClosed),
-        empty: "مفيش شحنات بعد.",
-        filteredEmpty: "مفيش شحنات مطابقة للمرشّح.");
+        "مفيش شحنات بعد.",
+        "مفيش شحنات مطابقة للمرشّح.");
 
     private bool Matches(Shipment s)
     {

@@ -79,6 +79,9 @@ namespace MelveRo.Core.Views
         }
 
         // ===== الثيم =====
+        private void AiSettings_Click(object sender, RoutedEventArgs e) => _main.ShowAiSettings();
+        private void About_Click(object sender, RoutedEventArgs e) => _main.ShowAbout();
+
         private void ThemeDark_Click(object sender, RoutedEventArgs e)
         {
             ThemeManager.Apply(true);

@@ -148,7 +148,7 @@ public partial class OrdersPage : Page
         try
         {
             var page = await ServiceHost.Api.ListOrdersAsync(
-                page: _currentPage, pageSize: 25, statusId: _statusId, keyword: _keyword);
+                page: _currentPage, perPage: 25, statusId: _statusId, keyword: _keyword);
 
             var paymentAllow = ServiceHost.Employee.Current.OrderPayments;
             bool canEditOrders = ServiceHost.Employee.CanEdit("orders");

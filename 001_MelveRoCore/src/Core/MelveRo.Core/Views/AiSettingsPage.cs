@@ -80,7 +80,7 @@ namespace MelveRo.Core.Views
             AiStatus.Text = "جارٍ الاختبار...";
             try
             {
-                var (en, _) = await ServiceHost.AiTranslator.TranslateToEnglishAsync("قميص قطني أزرق", "");
+                var (en, _) = await ServiceHost.AiTranslator.TranslateToEnglishAsync("قميص قطني أزرق", "", CancellationToken.None);
                 AiStatus.Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush");
                 AiStatus.Text = $"✅ يعمل، مثال: {en}";
             }

@@ -8,7 +8,6 @@ using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Xps;
 using System.Windows.Xps.Packaging;
-using MelveRo.Core.Styles;
 
 namespace MelveRo.Core.Views
 {

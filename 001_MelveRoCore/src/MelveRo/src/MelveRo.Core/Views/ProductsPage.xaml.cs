@@ -234,7 +234,7 @@ public partial class ProductsPage : Page
 
     private void OpenEditor(EntityId productId)
     {
-        NavigationService?.Navigate(new ProductEditPage(_main, productId, returnPage: this));
+        NavigationService?.Navigate(new ProductEditPage(_main, productId, returnTo: this));
     }
 
     private void Row_Click(object sender, MouseButtonEventArgs e)

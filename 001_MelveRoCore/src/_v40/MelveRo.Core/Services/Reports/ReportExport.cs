@@ -4,7 +4,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ClosedXML.Excel;
-using MelveRo.Core.ViewModels;
 
 namespace MelveRo.Core.Services.Reports;
 

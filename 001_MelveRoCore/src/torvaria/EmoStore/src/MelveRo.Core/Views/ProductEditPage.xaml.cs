@@ -1,7 +1,6 @@
 using MelveRo.Core.Abstractions;
 using MelveRo.Core.Models;
 using MelveRo.Core.Models.Write;
-using MelveRo.Core.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -120,7 +119,7 @@ public partial class ProductEditPage : Page
         SetLoading(true);
         try
         {
-            var productTask = ServiceHost.Api.GetProductAsync(_productId);
+            var productTask = ServiceHost.Api.GetProductAsync(_productId, "ar");
             var enTask = SafeGetProductAsync("en");
             var catsTask = SafeListAsync(() => ServiceHost.Api.ListCategoriesDetailedAsync());
             var brandsTask = SafeListAsync(() => ServiceHost.Api.ListBrandsAsync());
@@ -327,7 +326,7 @@ public partial class ProductEditPage : Page
         try
         {
             await ServiceHost.Api.UpdateProductAsync(_productId, write);
-            ServiceHost.Trial.Add("productEdits");
+            ServiceHost.Trial.Add("productEdits", 1);
             _main.ShowToast("تم حفظ التعديلات بنجاح", ok: true);
             GoBack();
         }
@@ -373,7 +372,7 @@ public partial class ProductEditPage : Page
         try
         {
             var (enName, enHtml) = await ServiceHost.AiTranslator.TranslateToEnglishAsync(
-                NameAr.Text.Trim(), _descArHtml ?? "");
+                NameAr.Text.Trim(), _descArHtml ?? "", CancellationToken.None);
             if (!string.IsNullOrWhiteSpace(enName)) NameEn.Text = enName;
             if (!string.IsNullOrWhiteSpace(enHtml))
             {
@@ -381,7 +380,7 @@ public partial class ProductEditPage : Page
                 if (_descIsEn) await DescEditor.SetHtmlAsync(_descEnHtml);
                 UpdateDescNote();
             }
-            ServiceHost.Trial.Add("translateProducts");
+            ServiceHost.Trial.Add("translateProducts", 1);
             LangTabs.SelectedIndex = 1;
             _main.ShowToast("تمت الترجمة، راجِعها قبل الحفظ", ok: true);
         }
@@ -431,7 +430,7 @@ public partial class ProductEditPage : Page
         try
         {
             var generated = await ServiceHost.AiTranslator.GenerateProductContentAsync(
-                name, SubtitleAr.Text.Trim());
+                name, SubtitleAr.Text.Trim(), CancellationToken.None);
 
             if (!string.IsNullOrWhiteSpace(generated.DescriptionAr))
             {
@@ -515,7 +514,7 @@ public partial class ProductEditPage : Page
 
     private async void DeleteImage_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.Tag is not long imgId) return;
+        if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         if (MessageDialog.Show("هل تريد حذف هذه الصورة؟", "تأكيد",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
@@ -527,9 +526,9 @@ public partial class ProductEditPage : Page
 
     private async void SetMain_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.Tag is not long imgId) return;
+        if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         SetLoading(true);
-        try { await ServiceHost.Api.UpdateImageAsync(imgId, setMain: true); await ReloadImagesAsync(); }
+        try { await ServiceHost.Api.UpdateImageAsync(imgId, main: true); await ReloadImagesAsync(); }
         catch (Exception ex) { MessageDialog.Show($"تعذّر تعيين الصورة كرئيسية:\n{ex.Message}", "خطأ", MessageBoxButton.OK, MessageBoxImage.Warning); }
         finally { SetLoading(false); }
     }
@@ -539,7 +538,7 @@ public partial class ProductEditPage : Page
 
     private async System.Threading.Tasks.Task MoveAsync(object sender, int delta)
     {
-        if ((sender as FrameworkElement)?.Tag is not long imgId) return;
+        if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         int idx = -1;
         for (int i = 0; i < _images.Count; i++) if (_images[i].Id == imgId) { idx = i; break; }
         int target = idx + delta;
@@ -563,7 +562,7 @@ public partial class ProductEditPage : Page
 
     private async System.Threading.Tasks.Task ReloadImagesAsync()
     {
-        var p = await ServiceHost.Api.GetProductAsync(_productId);
+        var p = await ServiceHost.Api.GetProductAsync(_productId, "ar");
         LoadImages(p.Images);
     }
 
