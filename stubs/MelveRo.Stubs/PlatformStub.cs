@@ -22,7 +22,17 @@ public sealed class PlatformStub(ZidStub zid)
     private readonly Dictionary<string, string> _devices = new();   // device token → current authorization
 
     /// <summary>The merchant approves every pairing waiting for approval (as from Zid's dashboard).</summary>
-    public void ApprovePending() { lock (_gate) foreach (var p in _pairings.Values) p.Approved = true; }
+    public bool ApprovePending()
+    {
+        lock (_gate)
+        {
+            foreach (var p in _pairings.Values) p.Approved = true;
+            return _pairings.Count > 0;
+        }
+    }
+
+    /// <summary>How many times a client opened the event stream.</summary>
+    public int EventConnections;
 
     public const string RefusalMessage = "مفتاح الترخيص غير صالح أو غير مفعّل لهذا المتجر.";
 
@@ -30,6 +40,7 @@ public sealed class PlatformStub(ZidStub zid)
     {
         app.MapGet("/api/v1/mt-store-manager/events", async (HttpContext ctx) =>
         {
+            Interlocked.Increment(ref EventConnections);
             ctx.Response.ContentType = "text/event-stream";
             await ctx.Response.WriteAsync(": connected\n\nevent: revoked\ndata: " +
                 new JsonObject { ["code"] = "invalid_key", ["reason"] = RefusalMessage }.ToJsonString() + "\n\n");

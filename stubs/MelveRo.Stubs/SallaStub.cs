@@ -23,6 +23,81 @@ public sealed class SallaStub
         ["currency"] = "SAR", ["licenses"] = new JsonObject { ["tax_number"] = "300000000000003" },
     };
 
+    private readonly Dictionary<long, JsonObject> _orders = new();
+    private readonly List<JsonObject> _transactions = new();
+    private readonly List<JsonObject> _feedbacks = new();
+    private readonly List<JsonObject> _carts = new();
+    private readonly List<JsonObject> _shipments = new();
+    private readonly Dictionary<long, JsonObject> _replies = new();
+    private JsonObject _seo = new() { ["title"] = "", ["description"] = "", ["keywords"] = "" };
+
+    private static readonly (long Id, string Slug, string Name)[] Statuses =
+    {
+        (1, "under_review", "بإنتظار المراجعة"), (2, "in_progress", "قيد التنفيذ"), (3, "completed", "تم التنفيذ"),
+        (4, "delivering", "جاري التوصيل"), (5, "delivered", "تم التوصيل"), (6, "canceled", "ملغي"), (7, "restored", "مسترجع"),
+    };
+
+    public List<JsonObject> Branches { get; } = new()
+    {
+        new() { ["id"] = 11L, ["name"] = "الفرع الرئيسي", ["is_default"] = true },
+        new() { ["id"] = 12L, ["name"] = "فرع جدة", ["is_default"] = false },
+    };
+
+    public List<JsonObject> Customers { get; } = new()
+    {
+        new() { ["id"] = 501L, ["first_name"] = "عميل", ["last_name"] = "الكاشير", ["mobile"] = "500000001", ["mobile_code"] = "+966", ["city"] = "الرياض" },
+        new() { ["id"] = 502L, ["first_name"] = "نورة", ["last_name"] = "العتيبي", ["mobile"] = "555123456", ["mobile_code"] = "+966", ["city"] = "جدة" },
+    };
+
+    public List<JsonObject> Coupons { get; } = new()
+    {
+        new() { ["id"] = 71L, ["code"] = "WELCOME10", ["name"] = "خصم الترحيب", ["status"] = "active", ["type"] = "percentage", ["amount"] = new JsonObject { ["amount"] = 10, ["currency"] = "SAR" } },
+    };
+
+    public SallaStub()
+    {
+        var now = DateTime.UtcNow;
+        string D(int minutesAgo) => now.AddMinutes(-minutesAgo).ToString("yyyy-MM-dd HH:mm:ss.000000");
+        _feedbacks.Add(new JsonObject
+        {
+            ["id"] = 801L, ["type"] = "rating", ["rating"] = 2, ["content"] = "المقاس أصغر من المتوقع", ["is_published"] = true,
+            ["customer"] = new JsonObject { ["name"] = "ريم الدوسري" }, ["product"] = new JsonObject { ["id"] = 0L, ["name"] = "عباية كريب" },
+            ["reply"] = null, ["created_at"] = new JsonObject { ["date"] = D(140) },
+        });
+        _feedbacks.Add(new JsonObject
+        {
+            ["id"] = 802L, ["type"] = "ask", ["rating"] = 0, ["content"] = "هل يوجد توصيل لأبها؟", ["is_published"] = false,
+            ["customer"] = new JsonObject { ["first_name"] = "فهد", ["last_name"] = "القحطاني" }, ["product"] = null,
+            ["reply"] = null, ["created_at"] = new JsonObject { ["date"] = D(300) },
+        });
+        _carts.Add(new JsonObject
+        {
+            ["id"] = 901L, ["customer"] = new JsonObject { ["id"] = 502L, ["name"] = "نورة العتيبي", ["mobile"] = "+966555123456", ["email"] = "noura@example.com", ["city"] = "جدة" },
+            ["total"] = new JsonObject { ["amount"] = 487.5, ["currency"] = "SAR" }, ["total_discount"] = new JsonObject { ["amount"] = 0 },
+            ["items"] = new JsonArray(new JsonObject { ["quantity"] = 2 }, new JsonObject { ["quantity"] = 1 }),
+            ["age_in_minutes"] = 47, ["checkout_url"] = "https://demo-store.salla.example/checkout/901",
+            ["coupon"] = null, ["created_at"] = new JsonObject { ["date"] = D(47) },
+        });
+        _carts.Add(new JsonObject
+        {
+            ["id"] = 902L, ["customer"] = new JsonObject { ["id"] = 0L, ["name"] = "", ["mobile"] = "", ["email"] = "", ["city"] = "" },
+            ["total"] = new JsonObject { ["amount"] = 120, ["currency"] = "SAR" }, ["total_discount"] = new JsonObject { ["amount"] = 0 },
+            ["items"] = new JsonArray(new JsonObject { ["quantity"] = 1 }), ["age_in_minutes"] = 3000, ["checkout_url"] = "",
+            ["coupon"] = null, ["created_at"] = new JsonObject { ["date"] = D(3000) },
+        });
+        JsonObject Ship(long id, string status, string type, string tracking, string link) => new()
+        {
+            ["id"] = id, ["shipping_number"] = "SH" + id, ["tracking_number"] = tracking, ["tracking_link"] = link,
+            ["status"] = status, ["translated_status"] = status, ["courier_name"] = "سمسا", ["type"] = type, ["payment_method"] = "cod",
+            ["is_international"] = false, ["total"] = new JsonObject { ["amount"] = 25, ["currency"] = "SAR" },
+            ["ship_from"] = new JsonObject { ["city"] = "الرياض", ["country"] = "السعودية" }, ["ship_to"] = new JsonObject { ["city"] = "جدة", ["country"] = "السعودية" },
+            ["packages"] = new JsonArray(new JsonObject()),
+        };
+        _shipments.Add(Ship(1101, "in_transit", "shipment", "SMSA7719840321", "https://track.smsa.example/SMSA7719840321"));
+        _shipments.Add(Ship(1102, "delivered", "shipment", "SMSA7719840322", "https://track.smsa.example/SMSA7719840322"));
+        _shipments.Add(Ship(1103, "created", "return", "SMSA7719840323", ""));
+    }
+
     /// <summary>Ends every issued access token, as Salla does when a token expires early.</summary>
     public void RevokeAccessTokens() { lock (_gate) _accessTokens.Clear(); }
 
@@ -64,6 +139,117 @@ public sealed class SallaStub
             return Data(list);
         }));
         api.MapPut("/products/variants/{id:long}", async (long id, HttpRequest r) => UpdateVariant(id, await BodyAsync(r)));
+
+        // ---- orders ----
+        api.MapGet("/orders", (HttpRequest r) =>
+        {
+            var status = long.TryParse(r.Query["status"], out var st) ? st : (long?)null;
+            var keyword = r.Query["keyword"].ToString().Trim();
+            lock (_gate)
+                return Page(r, _orders.Values.OrderByDescending(o => (long)o["id"]!)
+                    .Where(o => status == null || (long)o["status"]!["id"]! == status)
+                    .Where(o => keyword.Length == 0 || o["reference_id"]!.ToString() == keyword || o["id"]!.ToString() == keyword
+                                || Flat(o["customer"]!).Contains(keyword))
+                    .Select(o => (JsonNode)o).ToList());
+        });
+        api.MapGet("/orders/statuses", () => Data(new JsonArray(Statuses.Select(x => (JsonNode)Status(x.Id)).ToArray())));
+        api.MapGet("/orders/{id:long}", (long id) => { lock (_gate) return _orders.TryGetValue(id, out var o) ? Data(o.DeepClone()) : Error(404, "not_found", "الطلب غير موجود."); });
+        api.MapGet("/orders/items", (long order_id) => { lock (_gate) return _orders.TryGetValue(order_id, out var o) ? Data(o["items"]!.DeepClone()) : Error(404, "not_found", "الطلب غير موجود."); });
+        api.MapPost("/orders/{id:long}/status", async (long id, HttpRequest r) =>
+        {
+            var statusId = (await BodyAsync(r))["status_id"]?.GetValue<long>() ?? 0;
+            lock (_gate)
+            {
+                if (!_orders.TryGetValue(id, out var o)) return Error(404, "not_found", "الطلب غير موجود.");
+                if (Statuses.All(x => x.Id != statusId)) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["status_id"] = new JsonArray("حالة غير معروفة.") });
+                o["status"] = Status(statusId);
+                return Data(o.DeepClone());
+            }
+        });
+        api.MapPost("/orders", async (HttpRequest r) => CreateOrder(await BodyAsync(r)));
+        api.MapGet("/branches", () => { lock (_gate) return Data(new JsonArray(Branches.Select(b => (JsonNode)b.DeepClone()).ToArray())); });
+        api.MapGet("/coupons", () => { lock (_gate) return Data(new JsonArray(Coupons.Select(c => (JsonNode)c.DeepClone()).ToArray())); });
+        api.MapGet("/customers", (HttpRequest r) =>
+        {
+            var keyword = r.Query["keyword"].ToString().Trim();
+            lock (_gate) return Page(r, Customers.Where(c => keyword.Length == 0 || Flat(c).Contains(keyword)).Select(c => (JsonNode)c).ToList());
+        });
+        api.MapGet("/transactions", (HttpRequest r) =>
+        {
+            var status = r.Query["status"].ToString();
+            lock (_gate) return Page(r, _transactions.Where(t => status.Length == 0 || t["status"]!["slug"]!.ToString() == status).Reverse().Select(t => (JsonNode)t).ToList());
+        });
+        api.MapGet("/shipments", (HttpRequest r) =>
+        {
+            var status = r.Query["status"].ToString();
+            var type = r.Query["shipment_type"].ToString();
+            lock (_gate) return Page(r, _shipments.Where(x => (status.Length == 0 || x["status"]!.ToString() == status)
+                                                          && (type.Length == 0 || x["type"]!.ToString() == type)).Select(x => (JsonNode)x).ToList());
+        });
+        api.MapGet("/carts/abandoned", (HttpRequest r) =>
+        {
+            var keyword = r.Query["keyword"].ToString().Trim();
+            lock (_gate) return Page(r, _carts.Where(c => keyword.Length == 0 || Flat(c["customer"]!).Contains(keyword)).Select(c => (JsonNode)c).ToList());
+        });
+
+        // ---- feedbacks ----
+        api.MapGet("/feedbacks", (HttpRequest r) =>
+        {
+            var type = r.Query["type"].ToString();
+            var keyword = r.Query["keyword"].ToString();
+            var reply = r.Query["reply"].ToString();
+            var publish = r.Query["publish"].ToString();
+            var stars = r.Query["stars[]"].Select(x => int.Parse(x!)).ToList();
+            lock (_gate)
+                return Page(r, _feedbacks
+                    .Where(f => type.Length == 0 || f["type"]!.ToString() == type)
+                    .Where(f => keyword.Length == 0 || f["content"]!.ToString().Contains(keyword))
+                    .Where(f => reply.Length == 0 || (f["reply"] != null) == (reply == "true"))
+                    .Where(f => publish.Length == 0 || f["is_published"]!.GetValue<bool>() == (publish == "true"))
+                    .Where(f => stars.Count == 0 || stars.Contains(f["rating"]!.GetValue<int>()))
+                    .Select(f => (JsonNode)f).ToList());
+        });
+        api.MapPut("/feedbacks/{id:long}", async (long id, HttpRequest r) =>
+        {
+            var b = await BodyAsync(r);
+            lock (_gate)
+            {
+                if (_feedbacks.FirstOrDefault(f => (long)f["id"]! == id) is not { } f) return Error(404, "not_found", "التقييم غير موجود.");
+                if (b["is_published"] is JsonValue pub) f["is_published"] = pub.GetValue<bool>();
+                return Data(f.DeepClone());
+            }
+        });
+        api.MapPost("/feedbacks/{id:long}/reply", async (long id, HttpRequest r) => AddReply(id, await BodyAsync(r)));
+        api.MapPut("/feedbacks/reply/{replyId:long}", async (long replyId, HttpRequest r) =>
+        {
+            var content = (await BodyAsync(r))["content"]?.ToString() ?? "";
+            lock (_gate)
+            {
+                if (!_replies.TryGetValue(replyId, out var reply)) return Error(404, "not_found", "الرد غير موجود.");
+                if (content.Trim().Length == 0) return Error(422, "error", "الرد فاضي.");
+                reply["content"] = content;
+                return Data(reply.DeepClone());
+            }
+        });
+
+        // ---- brands, tags, SEO, exports ----
+        api.MapGet("/brands", () => Data(new JsonArray(new JsonObject { ["id"] = 31L, ["name"] = "رَونق" }, new JsonObject { ["id"] = 32L, ["name"] = "عود الشرق" })));
+        api.MapGet("/products/tags", () => Data(new JsonArray(new JsonObject { ["id"] = 41L, ["name"] = "جديد" }, new JsonObject { ["id"] = 42L, ["name"] = "الأكثر مبيعًا" })));
+        api.MapGet("/seo", () => { lock (_gate) return Data(_seo.DeepClone()); });
+        api.MapPut("/seo", async (HttpRequest r) =>
+        {
+            var b = await BodyAsync(r);
+            var m = b["metadata"] as JsonObject ?? b;
+            if (m["title"] is null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["title"] = new JsonArray("العنوان مطلوب.") });
+            lock (_gate) _seo = new JsonObject { ["title"] = m["title"]!.ToString(), ["description"] = m["description"]?.ToString() ?? "", ["keywords"] = m["keywords"]?.ToString() ?? "" };
+            return Data(_seo.DeepClone());
+        });
+        api.MapPost("/exports/products", async (HttpRequest r) =>
+        {
+            var type = (await BodyAsync(r))["type"]?.ToString() ?? "";
+            return type.Length == 0 ? Error(422, "error", "نوع التصدير مطلوب.")
+                : Data(new JsonObject { ["message"] = $"جاري تجهيز ملف «{type}» وسيصل إلى بريد صاحب المتجر." });
+        });
 
         // ---- categories ----
         api.MapGet("/categories", (HttpRequest r) => Page(r, Categories(null).Select(c => Render(c, deep: true))));
@@ -358,6 +544,116 @@ public sealed class SallaStub
             if (body["quantity"] != null) v["stock_quantity"] = body["quantity"]!.DeepClone();
             if (body["sku"] != null) v["sku"] = Text(body["sku"]);
             return Data(v.DeepClone());
+        }
+    }
+
+    // ---------- orders ----------
+
+    private static JsonObject Status(long id)
+    {
+        var s = Statuses.First(x => x.Id == id);
+        return new JsonObject { ["id"] = s.Id, ["name"] = s.Name, ["slug"] = s.Slug };
+    }
+
+    /// <summary>POS order: the customer and products must exist, options must name a variant, stock must cover the
+    /// quantities; a product that needs shipping is refused (fields.products) unless it is picked up at a branch.</summary>
+    private IResult CreateOrder(JsonObject b)
+    {
+        lock (_gate)
+        {
+            var customerId = b["customer"]?["id"]?.GetValue<long>() ?? 0;
+            var customer = Customers.FirstOrDefault(c => (long)c["id"]! == customerId);
+            if (customer == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["customer"] = new JsonArray("العميل غير موجود.") });
+            var pickup = b["delivery_method"]?.ToString() == "pickup";
+            var branchId = b["branch_id"]?.GetValue<long>() ?? 0;
+            var branch = Branches.FirstOrDefault(x => (long)x["id"]! == branchId);
+            if (pickup && branch == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["branch_id"] = new JsonArray("الفرع غير موجود.") });
+
+            var lines = new List<(JsonObject Product, JsonObject? Variant, double Qty)>();
+            foreach (var line in (b["products"] as JsonArray) ?? new JsonArray())
+            {
+                var pid = line!["identifier"]!.GetValue<long>();
+                var qty = line["quantity"]!.GetValue<double>();
+                if (!_products.TryGetValue(pid, out var p) || qty <= 0)
+                    return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray($"المنتج {pid} غير متاح.") });
+                var values = ((line["options"] as JsonArray) ?? new JsonArray()).SelectMany(o => (JsonArray)o!["value"]!).Select(v => v!.GetValue<long>()).ToHashSet();
+                JsonObject? variant = null;
+                if (((JsonArray)p["options"]!).Count > 0)
+                {
+                    variant = _variants.Values.FirstOrDefault(v => (long)v["product_id"]! == pid
+                        && ((JsonArray)v["related_option_values"]!).Select(x => x!.GetValue<long>()).ToHashSet().SetEquals(values));
+                    if (variant == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray($"اختر خيارات المنتج «{p["name"]}».") });
+                }
+                var unlimited = (variant ?? p)["unlimited_quantity"]?.GetValue<bool>() == true;
+                var stock = variant?["stock_quantity"]!.GetValue<double>() ?? p["quantity"]!.GetValue<double>();
+                if (!unlimited && stock < qty) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray($"الكمية المتوفرة من «{p["name"]}» {stock}.") });
+                lines.Add((p, variant, qty));
+            }
+            if (lines.Count == 0) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray("الطلب بلا منتجات.") });
+            if (!pickup && lines.Any(l => l.Product["require_shipping"]?.GetValue<bool>() != false))
+                return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray("المنتجات تحتاج شحن؛ حدّد طريقة الشحن أو الاستلام من فرع.") });
+
+            double sub = 0;
+            var items = new JsonArray();
+            foreach (var (p, v, qty) in lines)
+            {
+                var sale = p["sale_price"]!["amount"]!.GetValue<double>();
+                var price = v != null ? v["price"]!["amount"]!.GetValue<double>() : sale > 0 ? sale : p["price"]!["amount"]!.GetValue<double>();
+                sub += price * qty;
+                if (v != null) v["stock_quantity"] = v["stock_quantity"]!.GetValue<double>() - qty;
+                else if (p["unlimited_quantity"]?.GetValue<bool>() != true) p["quantity"] = p["quantity"]!.GetValue<double>() - qty;
+                items.Add(new JsonObject
+                {
+                    ["name"] = p["name"]!.ToString(), ["quantity"] = qty, ["sku"] = (v ?? p)["sku"]!.ToString(),
+                    ["amounts"] = new JsonObject { ["price_without_tax"] = new JsonObject { ["amount"] = price } },
+                });
+            }
+            var coupon = Coupons.FirstOrDefault(c => c["code"]!.ToString() == b["coupon_code"]?.ToString());
+            if (b["coupon_code"] != null && coupon == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["coupon_code"] = new JsonArray("الكوبون غير صالح.") });
+            var amount = coupon?["amount"]!["amount"]!.GetValue<double>() ?? 0;
+            var discount = coupon == null ? 0 : coupon["type"]!.ToString() == "percentage" ? Math.Round(sub * amount / 100, 2) : Math.Min(sub, amount);
+            var tax = Math.Round((sub - discount) * 0.15, 2);
+            var total = sub - discount + tax;
+            var id = NextId();
+            var order = new JsonObject
+            {
+                ["id"] = id, ["reference_id"] = 20000 + id, ["status"] = Status(1),
+                ["total"] = Money(total), ["payment_method"] = b["payment"]?["method"]?.ToString() ?? "cod",
+                ["date"] = new JsonObject { ["date"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.000000") },
+                ["customer"] = customer.DeepClone(), ["items"] = items,
+                ["amounts"] = new JsonObject
+                {
+                    ["sub_total"] = Money(sub), ["shipping_cost"] = Money(0), ["discounts"] = Money(discount), ["cash_on_delivery"] = Money(0),
+                    ["tax"] = new JsonObject { ["amount"] = Money(tax), ["percent"] = 15 }, ["total"] = Money(total),
+                },
+                ["branch"] = pickup ? new JsonObject { ["id"] = branchId, ["name"] = branch!["name"]!.ToString() } : null,
+                ["receipt_image"] = "",
+            };
+            _orders[id] = order;
+            _transactions.Add(new JsonObject
+            {
+                ["id"] = NextId(), ["references"] = new JsonObject { ["order_id"] = id, ["reference_id"] = 20000 + id },
+                ["total"] = Money(total), ["status"] = new JsonObject { ["slug"] = "paid", ["name"] = "مدفوع" },
+                ["payment_method"] = new JsonObject { ["name"] = "الدفع عند الاستلام", ["slug"] = "cod" }, ["card"] = new JsonObject { ["brand"] = "" },
+                ["customer"] = new JsonObject { ["first_name"] = customer["first_name"]!.ToString(), ["last_name"] = customer["last_name"]!.ToString() },
+                ["created_at"] = new JsonObject { ["date"] = order["date"]!["date"]!.ToString() },
+            });
+            return Data(order.DeepClone());
+        }
+    }
+
+    private IResult AddReply(long feedbackId, JsonObject b)
+    {
+        var content = b["content"]?.ToString() ?? "";
+        lock (_gate)
+        {
+            if (_feedbacks.FirstOrDefault(f => (long)f["id"]! == feedbackId) is not { } f) return Error(404, "not_found", "التقييم غير موجود.");
+            if (content.Trim().Length == 0) return Error(422, "error", "الرد فاضي.");
+            if (f["reply"] is JsonObject existing) return Error(422, "error", "التقييم عليه رد بالفعل؛ عدّل الرد الموجود.");
+            var reply = new JsonObject { ["id"] = NextId(), ["content"] = content };
+            _replies[(long)reply["id"]!] = reply;
+            f["reply"] = reply;
+            return Data(reply.DeepClone());
         }
     }
 

@@ -34,6 +34,12 @@ public static class StubServer
         catch { return new JsonObject(); }
     }
 
+    private static readonly System.Text.Json.JsonSerializerOptions Relaxed =
+        new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    /// <summary>A node's JSON with its text unescaped, for keyword search.</summary>
+    internal static string Flat(JsonNode node) => node.ToJsonString(Relaxed);
+
     internal static IResult Json(JsonNode node, int status = 200)
         => Results.Content(node.ToJsonString(), "application/json; charset=utf-8", null, status);
 }

@@ -73,7 +73,7 @@ public sealed class ZidStub
             var q = r.Query["search"].ToString();
             lock (_gate)
             {
-                var all = _customers.Where(c => q.Length == 0 || c.ToJsonString().Contains(q)).ToList();
+                var all = _customers.Where(c => q.Length == 0 || Flat(c).Contains(q)).ToList();
                 return Json(new JsonObject { ["customers"] = Arr(Paged(r, all, "page_size")), ["total_customers_count"] = all.Count });
             }
         });
@@ -91,7 +91,7 @@ public sealed class ZidStub
             {
                 var all = _orders.Values.OrderByDescending(o => (long)o["id"]!)
                     .Where(o => status.Length == 0 || (string)o["order_status"]!["code"]! == status)
-                    .Where(o => q.Length == 0 || o.ToJsonString().Contains(q)).ToList();
+                    .Where(o => q.Length == 0 || Flat(o).Contains(q)).ToList();
                 return Json(new JsonObject { ["orders"] = Arr(Paged(r, all, "per_page")), ["total_order_count"] = all.Count });
             }
         });
@@ -136,7 +136,7 @@ public sealed class ZidStub
             var q = r.Query["search"].ToString();
             lock (_gate)
             {
-                var all = _carts.Where(c => q.Length == 0 || c.ToJsonString().Contains(q)).ToList();
+                var all = _carts.Where(c => q.Length == 0 || Flat(c).Contains(q)).ToList();
                 return Json(new JsonObject { ["carts"] = Arr(Paged(r, all, "page_size")), ["count"] = all.Count });
             }
         });

@@ -49,8 +49,7 @@ public sealed class Harness : IAsyncDisposable
         ServiceHost.Session.Connected += () => connected.TrySetResult();
         ServiceHost.Session.ConnectFailed += m => connected.TrySetException(new InvalidOperationException(m));
         ServiceHost.Session.BeginConnect();
-        await Task.Delay(300);
-        Stub<PlatformStub>().ApprovePending();
+        while (!Stub<PlatformStub>().ApprovePending()) await Task.Delay(50);
         await connected.Task.WaitAsync(TimeSpan.FromSeconds(15));
     }
 
