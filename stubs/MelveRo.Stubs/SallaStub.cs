@@ -98,6 +98,9 @@ public sealed class SallaStub
         _shipments.Add(Ship(1103, "created", "return", "SMSA7719840323", ""));
     }
 
+    /// <summary>The orders created so far (a copy).</summary>
+    public List<JsonObject> Orders { get { lock (_gate) return _orders.Values.Select(o => (JsonObject)o.DeepClone()).ToList(); } }
+
     /// <summary>Ends every issued access token, as Salla does when a token expires early.</summary>
     public void RevokeAccessTokens() { lock (_gate) _accessTokens.Clear(); }
 
@@ -358,7 +361,7 @@ public sealed class SallaStub
             var p = new JsonObject
             {
                 ["id"] = id, ["name"] = "", ["description"] = "", ["subtitle"] = "", ["sku"] = "", ["mpn"] = "", ["gtin"] = "",
-                ["type"] = Text(body["product_type"]), ["status"] = "sale", ["quantity"] = 0, ["unlimited_quantity"] = false,
+                ["type"] = Text(body["product_type"]), ["status"] = "sale", ["quantity"] = 0d, ["unlimited_quantity"] = false,
                 ["price"] = Money(0), ["sale_price"] = Money(0), ["cost_price"] = 0, ["weight"] = 0, ["weight_type"] = "kg",
                 ["require_shipping"] = true, ["metadata_title"] = "", ["metadata_description"] = "", ["metadata_url"] = "",
                 ["categories"] = new JsonArray(), ["tags"] = new JsonArray(), ["images"] = new JsonArray(),
@@ -526,7 +529,7 @@ public sealed class SallaStub
                 var vid = NextId();
                 _variants[vid] = new JsonObject
                 {
-                    ["id"] = vid, ["product_id"] = productId, ["sku"] = "", ["barcode"] = "", ["stock_quantity"] = 0,
+                    ["id"] = vid, ["product_id"] = productId, ["sku"] = "", ["barcode"] = "", ["stock_quantity"] = 0d,
                     ["unlimited_quantity"] = false, ["price"] = p["price"]!.DeepClone(),
                     ["related_option_values"] = new JsonArray(combo.Select(x => (JsonNode)x).ToArray()),
                 };

@@ -15,9 +15,12 @@ public sealed class Harness : IAsyncDisposable
 {
     public WebApplication App { get; private init; } = null!;
     public string BaseUrl { get; private init; } = "";
-    public HttpClient Http { get; private init; } = null!;
+    public HttpClient Http { get; private set; } = null!;
 
     public T Stub<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>While set, every request fails as with no network.</summary>
+    public bool Offline { get; set; }
 
     public static async Task<Harness> StartAsync(PlatformProfile profile)
     {
@@ -26,9 +29,10 @@ public sealed class Harness : IAsyncDisposable
         Environment.SetEnvironmentVariable("HOME", data);
         var (app, url) = await StubServer.StartAsync();
         Environment.SetEnvironmentVariable("MELVERO_PLATFORM_URL", url);
-        var http = new HttpClient(new ToStandIn(new Uri(url)));
-        ServiceHost.Init(profile, http);
-        return new Harness { App = app, BaseUrl = url, Http = http };
+        var harness = new Harness { App = app, BaseUrl = url };
+        harness.Http = new HttpClient(new ToStandIn(new Uri(url), () => harness.Offline));
+        ServiceHost.Init(profile, harness.Http);
+        return harness;
     }
 
     /// <summary>Connects the Salla store the way the browser ends the OAuth flow: a code on the redirect URI.</summary>
@@ -61,10 +65,11 @@ public sealed class Harness : IAsyncDisposable
     }
 
     /// <summary>Sends every https request for an outside host to the stand-in, keeping the path.</summary>
-    private sealed class ToStandIn(Uri target) : DelegatingHandler(new HttpClientHandler())
+    private sealed class ToStandIn(Uri target, Func<bool> offline) : DelegatingHandler(new HttpClientHandler())
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
+            if (offline()) throw new HttpRequestException("No route to host (offline).");
             var u = request.RequestUri!;
             if (u.Scheme == "https")
                 request.RequestUri = new UriBuilder(u) { Scheme = "http", Host = target.Host, Port = target.Port }.Uri;

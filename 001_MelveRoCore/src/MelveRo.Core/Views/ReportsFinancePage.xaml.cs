@@ -5,6 +5,7 @@ using MelveRo.Core.Controls;
 using MelveRo.Core.Models;
 using MelveRo.Core.Services;
 using MelveRo.Core.Services.Demo;
+using MelveRo.Core.Services.Reports;
 
 namespace MelveRo.Core.Views;
 
@@ -26,6 +27,7 @@ public partial class ReportsFinancePage : Page
         InitializeComponent();
         RangeBar.Title = "التقرير المالي";
         RangeBar.RangeLoaded += OnRangeChanged;
+        RangeBar.BuildDoc = Doc;
         TxPager.PageChanged += OnTxPage;
         Loaded += async (_, _) =>
         {
@@ -127,6 +129,36 @@ public partial class ReportsFinancePage : Page
         TxList.ItemsSource = TxPager.Slice(_tx, $"{_tx.Count} عملية").ToList();
         TxEmpty.Text = _tx.Count == 0 ? "لا توجد عمليات في هذه الفترة." : "";
         TxEmpty.Visibility = _tx.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    /// <summary>التقرير للتصدير والطباعة: أرقام التحصيل، حسب طريقة الدفع، والعمليات نفسها.</summary>
+    private ReportDoc? Doc()
+    {
+        if (_tx.Count == 0) return null;
+        var r = ServiceHost.Reports;
+        string currency = _tx.FirstOrDefault(t => t.Currency.Length > 0)?.Currency ?? r.Currency;
+        var paid = _tx.Where(t => t.IsPaid).ToList();
+        var refunded = _tx.Where(t => t.IsRefund).Sum(t => t.Amount);
+        var money = ColKind.Money;
+        return new ReportDoc("التقرير المالي", r.IsLoaded ? $"من {r.From:yyyy-MM-dd} حتى {r.To:yyyy-MM-dd}" : "",
+            new[]
+            {
+                new ReportKpi("المحصَّل", $"{paid.Sum(t => t.Amount):#,##0.00} {currency}", $"{paid.Count} عملية"),
+                new ReportKpi("المرتجع", $"{refunded:#,##0.00} {currency}"),
+                new ReportKpi("الصافي", $"{paid.Sum(t => t.Amount) - refunded:#,##0.00} {currency}"),
+                new ReportKpi("المعلّق", $"{_tx.Where(t => t.IsPending).Sum(t => t.Amount):#,##0.00} {currency}"),
+            },
+            new[]
+            {
+                new ReportSection("حسب طريقة الدفع",
+                    new[] { new ReportCol("الطريقة"), new ReportCol("المبلغ", money, true), new ReportCol("العمليات", ColKind.Number, true) },
+                    paid.GroupBy(t => t.MethodText.Length > 0 ? t.MethodText : "غير محدّد")
+                        .Select(g => new ReportRow(g.Key, g.Sum(t => t.Amount), (double)g.Count())).ToList()),
+                new ReportSection("العمليات",
+                    new[] { new ReportCol("الطلب"), new ReportCol("العميل"), new ReportCol("الطريقة"), new ReportCol("الحالة"), new ReportCol("المبلغ", money, true) },
+                    _tx.Select(t => new ReportRow($"#{t.ReferenceId}", t.CustomerName, t.MethodText, t.StatusName, t.Amount)).ToList()),
+            })
+        { Currency = currency };
     }
 
     private void ShowNoData(string msg)
