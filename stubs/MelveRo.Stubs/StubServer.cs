@@ -12,10 +12,12 @@ public static class StubServer
         builder.Services.AddSingleton<SallaStub>();
         builder.Services.AddSingleton<ZidStub>();
         builder.Services.AddSingleton<PlatformStub>();
+        builder.Services.AddSingleton<StorefrontStub>();
         var app = builder.Build();
         app.Services.GetRequiredService<SallaStub>().Map(app);
         app.Services.GetRequiredService<ZidStub>().Map(app);
         app.Services.GetRequiredService<PlatformStub>().Map(app);
+        app.Services.GetRequiredService<StorefrontStub>().Map(app);
         return app;
     }
 
