@@ -13,11 +13,14 @@ public static class StubServer
         builder.Services.AddSingleton<ZidStub>();
         builder.Services.AddSingleton<PlatformStub>();
         builder.Services.AddSingleton<StorefrontStub>();
+        builder.Services.AddSingleton<ChatStub>();
         var app = builder.Build();
+        app.UseWebSockets();
         app.Services.GetRequiredService<SallaStub>().Map(app);
         app.Services.GetRequiredService<ZidStub>().Map(app);
         app.Services.GetRequiredService<PlatformStub>().Map(app);
         app.Services.GetRequiredService<StorefrontStub>().Map(app);
+        app.Services.GetRequiredService<ChatStub>().Map(app);
         return app;
     }
 
