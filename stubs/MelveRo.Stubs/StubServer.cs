@@ -14,6 +14,7 @@ public static class StubServer
         builder.Services.AddSingleton<PlatformStub>();
         builder.Services.AddSingleton<StorefrontStub>();
         builder.Services.AddSingleton<ChatStub>();
+        builder.Services.AddSingleton<AiStub>();
         var app = builder.Build();
         app.UseWebSockets();
         app.Services.GetRequiredService<SallaStub>().Map(app);
@@ -21,6 +22,7 @@ public static class StubServer
         app.Services.GetRequiredService<PlatformStub>().Map(app);
         app.Services.GetRequiredService<StorefrontStub>().Map(app);
         app.Services.GetRequiredService<ChatStub>().Map(app);
+        app.Services.GetRequiredService<AiStub>().Map(app);
         return app;
     }
 
