@@ -719,21 +719,14 @@ public sealed class SallaStub
         }
     }
 
+    /// <summary>Salla has no hard delete for categories: "deleting" hides the category from the storefront.</summary>
     private IResult DeleteCategory(long id)
     {
         lock (_gate)
         {
-            if (!_categories.ContainsKey(id)) return Error(404, "not_found", "التصنيف غير موجود.");
-            var doomed = new List<long> { id };
-            for (int i = 0; i < doomed.Count; i++)
-                doomed.AddRange(_categories.Values.Where(c => c["parent_id"]?.GetValue<long>() == doomed[i]).Select(c => (long)c["id"]!));
-            foreach (var d in doomed) _categories.Remove(d);
-            foreach (var p in _products.Values)
-            {
-                var cats = (JsonArray)p["categories"]!;
-                foreach (var gone in cats.Where(x => doomed.Contains((long)x!["id"]!)).ToList()) cats.Remove(gone);
-            }
-            return Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = new JsonObject { ["message"] = "تم الحذف" } });
+            if (!_categories.TryGetValue(id, out var c)) return Error(404, "not_found", "التصنيف غير موجود.");
+            c["status"] = "hidden";
+            return Json(new JsonObject { ["status"] = 200, ["success"] = true, ["data"] = new JsonObject { ["message"] = "تم إخفاء التصنيف" } });
         }
     }
 }

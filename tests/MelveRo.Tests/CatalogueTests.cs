@@ -45,27 +45,29 @@ public sealed class CatalogueTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Backup_restore_recreates_categories_and_products_and_skips_a_held_sku()
+    public async Task Backup_restored_into_another_store_recreates_categories_and_products_and_skips_a_held_sku()
     {
         var api = ServiceHost.Api;
         var perfumes = await api.CreateCategoryAsync(new CategoryWrite { Name = "عطور" });
         var gifts = await api.CreateCategoryAsync(new CategoryWrite { Name = "هدايا" });
         await api.CreateProductAsync(new ProductWrite { Name = "عطر عود", Price = 300, Sku = "OUD", CategoryIds = Opt.List(new() { perfumes }) });
-        var box = await api.CreateProductAsync(new ProductWrite { Name = "علبة هدية", Price = 45, Sku = "BOX", CategoryIds = Opt.List(new() { gifts }) });
+        await api.CreateProductAsync(new ProductWrite { Name = "علبة هدية", Price = 45, Sku = "BOX", CategoryIds = Opt.List(new() { gifts }) });
         var path = Path.Combine(_dir, "backup.json");
         Assert.Equal(2, (await ServiceHost.Backup.ExportAsync(path, null, CancellationToken.None)).Exported);
 
-        await api.DeleteProductAsync(box);
-        await api.DeleteCategoryAsync(perfumes);
-        await api.DeleteCategoryAsync(gifts);
+        await _h.DisposeAsync();
+        _h = await Harness.StartAsync(PlatformProfile.Salla);
+        await _h.ConnectSallaAsync();
+        api = ServiceHost.Api;
+        await api.CreateProductAsync(new ProductWrite { Name = "عطر عود قديم", Price = 250, Sku = "OUD" });
         var restored = await ServiceHost.Backup.RestoreAsync(path, null, CancellationToken.None);
 
         Assert.Equal((1, 1, 0), (restored.Created, restored.Skipped, restored.Failed));
         var cats = await api.ListCategoriesDetailedAsync();
         Assert.Equal(new[] { "عطور", "هدايا" }, cats.Select(c => c.Name).OrderBy(n => n));
-        var newBox = (await api.ListProductsAsync(keyword: "BOX")).Items.Single();
-        Assert.Equal(new[] { cats.Single(c => c.Name == "هدايا").Id }, (await api.GetProductAsync(newBox.Id, "ar")).CategoryIds);
-        Assert.Single((await api.ListProductsAsync(keyword: "OUD")).Items);
+        var box = (await api.ListProductsAsync(keyword: "BOX")).Items.Single();
+        Assert.Equal(new[] { cats.Single(c => c.Name == "هدايا").Id }, (await api.GetProductAsync(box.Id, "ar")).CategoryIds);
+        Assert.Equal("عطر عود قديم", (await api.ListProductsAsync(keyword: "OUD")).Items.Single().Name);
     }
 
     [Fact]

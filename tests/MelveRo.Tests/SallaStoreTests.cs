@@ -45,7 +45,7 @@ public sealed class SallaStoreTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Category_job_creates_renames_lists_and_deletes()
+    public async Task Category_job_creates_renames_lists_and_hides_on_delete()
     {
         var api = ServiceHost.Api;
         var parent = await api.CreateCategoryAsync(new CategoryWrite { Name = "عطور" });
@@ -58,8 +58,8 @@ public sealed class SallaStoreTests : IAsyncLifetime
         var tree = await api.ListCategoriesDetailedAsync();
         Assert.Equal(new[] { (parent, 0), (child, 1) }, tree.Select(c => (c.Id, c.Level)));
 
-        await api.DeleteCategoryAsync(parent);
-        Assert.Empty(await api.ListCategoriesAsync());
+        await api.DeleteCategoryAsync(child);
+        Assert.Equal(new[] { "active", "hidden" }, (await api.ListCategoriesDetailedAsync()).Select(c => c.Status));
     }
 
     [Fact]
