@@ -29,7 +29,7 @@ public sealed class PlatformProfile
     public required byte[] AiEntropy { get; init; }
     public required byte[] TokenEntropy { get; init; }
 
-    public IReadOnlyList<(string Key, string DarkHex, string LightHex)> ThemePalette { get; init; } = DefaultPalette("#22C3A6", "#0F9C84");
+    public required IReadOnlyList<(string Key, string DarkHex, string LightHex)> ThemePalette { get; init; }
     public (string Head, string Zebra, string Line) ReportColors { get; init; }
 
     public bool FeedbackWriteSupported { get; init; } = true;

@@ -56,7 +56,7 @@ public static class ServiceHost
         AiTranslator = new AiTranslator(http, AiSettings);
         ImportRegistry = new ImportRegistry();
         ImportEngine = new ImportEngine(Api, ImportRegistry, AiTranslator);
-        LiveChat ??= new LiveChatClient();
+        LiveChat ??= new LiveChatClient();   // one client for the run: its realtime channel outlives a re-init
     }
 
     /// <summary>

@@ -13,30 +13,9 @@ namespace MelveRo.Core.Views;
 public partial class MainWindow : Window
 {
     private readonly DispatcherTimer _toastTimer = new() { Interval = TimeSpan.FromSeconds(4) };
-    private readonly Dictionary<string, Button> _menu = new();
 
     /// <summary>صفحة كل قسم.</summary>
-    private Dictionary<string, Func<Page>> Pages => new()
-    {
-        [AppModule.Dashboard] = () => new DashboardPage(this),
-        [AppModule.Products] = () => new ProductsPage(this),
-        [AppModule.Categories] = () => new CategoriesPage(this),
-        [AppModule.Orders] = () => new OrdersPage(this),
-        [AppModule.Reports] = () => new ReportsPage(this),
-        [AppModule.Health] = () => new StoreHealthPage(this),
-        [AppModule.Import] = () => new ImportPage(this),
-        [AppModule.Pos] = () => new PosPage(this),
-        [AppModule.Returns] = () => new ReturnsPage(this),
-        [AppModule.Chat] = () => new LiveChatPage(this),
-        [AppModule.Settings] = () => new SettingsPage(this),
-        [AppModule.Employees] = () => new EmployeesPage(this),
-        [AppModule.Carts] = () => new AbandonedCartsPage(this),
-        [AppModule.Reviews] = () => new ReviewsPage(this),
-        [AppModule.Shipments] = () => new ShipmentsPage(this),
-        [AppModule.Finance] = () => new ReportsFinancePage(this),
-        [AppModule.Seo] = () => new SeoPage(this),
-        [AppModule.Alerts] = () => new AlertsPage(this),
-    };
+    private readonly Dictionary<string, Func<Page>> _pages;
 
     /// <summary>فكّ المتجر والمفتاح معًا؛ البرنامج يرجع لشاشة الربط.</summary>
     public event Action? Detached;
@@ -44,6 +23,27 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        _pages = new()
+        {
+            [AppModule.Dashboard] = () => new DashboardPage(this),
+            [AppModule.Products] = () => new ProductsPage(this),
+            [AppModule.Categories] = () => new CategoriesPage(this),
+            [AppModule.Orders] = () => new OrdersPage(this),
+            [AppModule.Reports] = () => new ReportsPage(this),
+            [AppModule.Health] = () => new StoreHealthPage(this),
+            [AppModule.Import] = () => new ImportPage(this),
+            [AppModule.Pos] = () => new PosPage(this),
+            [AppModule.Returns] = () => new ReturnsPage(this),
+            [AppModule.Chat] = () => new LiveChatPage(this),
+            [AppModule.Settings] = () => new SettingsPage(this),
+            [AppModule.Employees] = () => new EmployeesPage(this),
+            [AppModule.Carts] = () => new AbandonedCartsPage(this),
+            [AppModule.Reviews] = () => new ReviewsPage(this),
+            [AppModule.Shipments] = () => new ShipmentsPage(this),
+            [AppModule.Finance] = () => new ReportsFinancePage(this),
+            [AppModule.Seo] = () => new SeoPage(this),
+            [AppModule.Alerts] = () => new AlertsPage(this),
+        };
         _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); ToastBar.Visibility = Visibility.Collapsed; };
         BuildMenu();
         ServiceHost.Employee.Changed += OnEmployeeChanged;
@@ -64,11 +64,9 @@ public partial class MainWindow : Window
     private void BuildMenu()
     {
         MenuPanel.Children.Clear();
-        _menu.Clear();
-        var pages = Pages;
         foreach (var m in AppModule.All)
         {
-            if (!pages.ContainsKey(m.Key) || !ServiceHost.Employee.CanView(m.Key)) continue;
+            if (!_pages.ContainsKey(m.Key) || !ServiceHost.Employee.CanView(m.Key)) continue;
             var unseen = m.Key == AppModule.Alerts ? ServiceHost.StoreEvents.Unseen : 0;
             var b = new Button
             {
@@ -79,14 +77,13 @@ public partial class MainWindow : Window
             };
             b.SetResourceReference(StyleProperty, "GhostButton");
             b.Click += (_, _) => GoTo(m.Key);
-            _menu[m.Key] = b;
             MenuPanel.Children.Add(b);
         }
     }
 
     private void GoTo(string module)
     {
-        if (!ServiceHost.Employee.CanView(module) || !Pages.TryGetValue(module, out var make)) return;
+        if (!ServiceHost.Employee.CanView(module) || !_pages.TryGetValue(module, out var make)) return;
         Show(make());
     }
 

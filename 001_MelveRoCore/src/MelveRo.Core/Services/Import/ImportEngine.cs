@@ -146,7 +146,7 @@ public sealed class ImportEngine
     }
 
     /// <summary>
-    /// قسم المتجر لكل قسم مصدر: المربوط قبل كده لو لسه موجود، أو الوجهة اللي اختارها المستخدم، أو قسم جديد
+    /// قسم المتجر لكل قسم مصدر: الوجهة اللي اختارها المستخدم، أو المربوط قبل كده لو لسه موجود، أو قسم جديد
     /// باسمه تحت القسم الرئيسي (القائم، أو المحفوظ للموقع، أو جديد باسم الموقع، أو بلا رئيسي).
     /// </summary>
     private async Task<Dictionary<long, long>> MapCategoriesAsync(ImportedSite site, List<long> sourceIds, string rootName,
@@ -169,10 +169,10 @@ public sealed class ImportEngine
         foreach (var sourceId in sourceIds)
         {
             var sc = _store!.Categories.FirstOrDefault(c => c.Id == sourceId);
-            if (site.CategoryMap.TryGetValue(sourceId.ToString(), out var mapped) && present.Contains(mapped))
-                map[sourceId] = mapped;
-            else if (sc?.TargetExistingId is long chosen)
+            if (sc?.TargetExistingId is long chosen)
                 map[sourceId] = chosen;
+            else if (site.CategoryMap.TryGetValue(sourceId.ToString(), out var mapped) && present.Contains(mapped))
+                map[sourceId] = mapped;
             else if (!options.DryRun)
             {
                 var name = sc?.TargetName ?? sourceId.ToString();
