@@ -13,8 +13,8 @@ public sealed class CallbackServer : IDisposable
 
     public CallbackServer(int port = DefaultPort)
     {
-        RedirectUri = $"http://127.0.0.1:{port}/callback";
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        RedirectUri = $"http://localhost:{port}/callback";
+        _listener.Prefixes.Add($"http://localhost:{port}/");
     }
 
     public string RedirectUri { get; }
