@@ -36,10 +36,12 @@ public sealed class PosTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _h.DisposeAsync();
 
+    private CartItem Line(string code, int quantity) => Line(_pos, code, quantity);
+
     /// <summary>A cart line as PosPage adds a scanned item.</summary>
-    private CartItem Line(string code, int quantity)
+    internal static CartItem Line(PosService pos, string code, int quantity)
     {
-        var p = _pos.Lookup(code)!;
+        var p = pos.Lookup(code)!;
         return new CartItem
         {
             ProductId = p.Id, Name = p.Name, Sku = p.Sku, UnitPrice = p.Price, Currency = p.Currency,
@@ -106,5 +108,65 @@ public sealed class PosTests : IAsyncLifetime
         var item = Line("MUG-1", 2);
         item.Quantity -= 5;
         Assert.Equal((1, 40.0), (item.Quantity, item.LineTotal));
+    }
+}
+
+/// <summary>The cashier and returns through PosService as ServiceHost joins it for the Zid profile, on the Zid stand-in.</summary>
+public sealed class ZidPosTests : IAsyncLifetime
+{
+    private Harness _h = null!;
+    private PosService _pos = null!;
+
+    public async Task InitializeAsync()
+    {
+        _h = await Harness.StartAsync(PlatformProfile.Zid);
+        await _h.ConnectZidAsync();
+        var api = ServiceHost.Api;
+        await api.CreateProductAsync(new ProductWrite { Name = "بخور", Price = 100, Sku = "BKH-1", Quantity = 10 });
+        var oud = await api.CreateProductAsync(new ProductWrite { Name = "دهن عود", Price = 300 });
+        await api.CreateProductOptionAsync(oud, "الحجم", new() { "تولة" });
+        var (variant, _) = Assert.Single(await api.GetProductVariantsAsync(oud));
+        await api.UpdateVariantAsync(variant, 300, "OUD-T", 2);
+        ServiceHost.BindStore("88123");
+        _pos = ServiceHost.Pos;
+        _pos.SetWalkinCustomer(9001, "عميل الكاشير");
+        Assert.True(await _pos.EnsureSetupAsync());
+        await _pos.RefreshCatalogAsync();
+    }
+
+    public async Task DisposeAsync() => await _h.DisposeAsync();
+
+    [Fact]
+    public async Task Restocked_variant_keeps_its_sku_and_gains_the_quantity()
+    {
+        var line = PosTests.Line(_pos, "OUD-T", 3);
+
+        Assert.Equal(new PosService.RestockResult(1, 0), await _pos.RestockAsync(new[] { line }));
+
+        var variant = (await ServiceHost.Api.GetProductVariantsFullAsync(line.ProductId)).Single(v => v.Id == line.VariantId);
+        Assert.Equal(("OUD-T", 5.0), (variant.Sku, variant.Stock));
+    }
+
+    [Fact]
+    public async Task Sale_while_the_network_fails_is_queued_and_a_later_flush_sends_it_once()
+    {
+        _h.Offline = true;
+        var queued = await _pos.CheckoutAsync(new[] { PosTests.Line(_pos, "BKH-1", 2) });
+        _h.Offline = false;
+
+        Assert.Equal(CheckoutState.Queued, queued.State);
+        Assert.Equal(new PosService.FlushResult(1, 0, 0), await _pos.FlushPendingAsync());
+        Assert.Equal(new PosService.FlushResult(0, 0, 0), await _pos.FlushPendingAsync());
+        var order = Assert.Single((await ServiceHost.Api.ListOrdersAsync()).Items);
+        Assert.Equal(2, Assert.Single((await ServiceHost.Api.GetOrderDetailAsync(order.Id)).Items).Quantity);
+    }
+
+    [Fact]
+    public async Task Returned_order_reads_back_with_Zids_reversed_status()
+    {
+        var sale = await _pos.CheckoutAsync(new[] { PosTests.Line(_pos, "BKH-1", 1) });
+
+        Assert.True(await _pos.MarkOrderRestoredAsync(sale.OrderId));
+        Assert.Equal("مسترجع", (await ServiceHost.Api.GetOrderDetailAsync(sale.OrderId)).StatusName);
     }
 }

@@ -51,6 +51,19 @@ public sealed class ZidStoreTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Saving_a_product_with_no_English_text_updates_its_Arabic_fields()
+    {
+        var api = ServiceHost.Api;
+        var id = await api.CreateProductAsync(new ProductWrite { Name = "عطر", Price = 120, Sku = "ATR-1" });
+
+        // ProductEditPage sends the English tab as set-but-null when it is empty.
+        await api.UpdateProductAsync(id, new ProductWrite { Name = "عطر ورد", Description = "<p>ورد طائفي</p>", English = Opt.Some<ProductTranslation?>(null) });
+
+        var detail = await api.GetProductAsync(id, "ar");
+        Assert.Equal(("عطر ورد", "<p>ورد طائفي</p>"), (detail.Name, detail.Description));
+    }
+
+    [Fact]
     public async Task Category_job_creates_lists_and_deletes()
     {
         var api = ServiceHost.Api;

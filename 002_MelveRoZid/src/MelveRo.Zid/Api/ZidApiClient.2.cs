@@ -140,7 +140,7 @@ public sealed partial class ZidApiClient : IStoreApi
                 Amounts = AmountsOf(order),
             };
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not (HttpRequestException or TaskCanceledException or TimeoutException))
         {
             return new PosOrderResult(false, 0L, 0L, ex.Message);
         }

@@ -156,7 +156,7 @@ public sealed partial class ZidApiClient : IStoreApi
             if (!currentRead) { current = await GetProductNodeAsync(id, ct); currentRead = true; }
             return current;
         }
-        if (p.Name.TryGet(out var name)) body["name"] = Loc(name, p.English.TryGet(out var eng) && eng.Name.TryGet(out var t) ? t : null);
+        if (p.Name.TryGet(out var name)) body["name"] = Loc(name, p.English.TryGet(out var eng) && eng != null && eng.Name.TryGet(out var t) ? t : null);
         if (p.Description.TryGet(out var desc)) body["short_description"] = Loc(desc, EnglishDescription(p));
         if (p.Sku.TryGet(out var sku)) body["sku"] = sku;
         if (p.Gtin.TryGet(out var gtin)) body["barcode"] = gtin;
@@ -287,12 +287,12 @@ public sealed partial class ZidApiClient : IStoreApi
         => UpdateProductAsync(variantId, new ProductWrite
         {
             Price = price,
-            Sku = sku ?? "",
+            Sku = Opt.Text(sku),
             Quantity = quantity,
         }, ct);
 
     static string? EnglishDescription(ProductWrite p)
-        => p.English.TryGet(out var en) && en.Description.TryGet(out var d) ? d : null;
+        => p.English.TryGet(out var en) && en != null && en.Description.TryGet(out var d) ? d : null;
 
     /// <summary>الإنجليزي من حقل مزدوج {ar,en} — null لو غائب/فاضي.</summary>
     static string? EnglishOf(JsonNode? node)

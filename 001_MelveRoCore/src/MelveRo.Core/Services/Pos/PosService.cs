@@ -595,7 +595,7 @@ public sealed class PosService
         try
         {
             var statuses = await _api.ListOrderStatusesAsync(ct);
-            var st = statuses.FirstOrDefault(s => s.Slug == "restored");
+            var st = statuses.FirstOrDefault(s => s.Slug is "restored" or "reversed");
             if (st is null) return false;
             await _api.UpdateOrderStatusAsync(orderId, st.Id, "استرجاع من الكاشير", ct);
             return true;

@@ -232,7 +232,7 @@ public sealed partial class ZidApiClient : IStoreApi
                 }
             }
         }
-        catch
+        catch (Exception ex) when (ex is not (HttpRequestException or TaskCanceledException or TimeoutException))
         {
             return null;
         }
