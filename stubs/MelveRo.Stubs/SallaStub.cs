@@ -121,7 +121,13 @@ public sealed class SallaStub
 
         // ---- products ----
         api.MapGet("/products", (HttpRequest r) => ListProducts(r));
-        api.MapGet("/products/{id:long}", (long id) => WithProduct(id, p => Data(p.DeepClone())));
+        api.MapGet("/products/{id:long}", (long id, HttpRequest r) => WithProduct(id, p =>
+        {
+            var o = (JsonObject)p.DeepClone();
+            if (r.Headers.AcceptLanguage.ToString().StartsWith("en") && p["translations"]?["en"] is JsonObject en)
+                foreach (var (k, v) in en) o[k] = v?.DeepClone();
+            return Data(o);
+        }));
         api.MapPost("/products", async (HttpRequest r) => CreateProduct(await BodyAsync(r)));
         api.MapPut("/products/{id:long}", async (long id, HttpRequest r) => UpdateProduct(id, await BodyAsync(r)));
         api.MapDelete("/products/{id:long}", (long id) => Delete(_products, id, "المنتج غير موجود."));
@@ -180,7 +186,10 @@ public sealed class SallaStub
         api.MapGet("/transactions", (HttpRequest r) =>
         {
             var status = r.Query["status"].ToString();
-            lock (_gate) return Page(r, _transactions.Where(t => status.Length == 0 || t["status"]!["slug"]!.ToString() == status).Reverse().Select(t => (JsonNode)t).ToList());
+            string from = r.Query["from_date"].ToString(), to = r.Query["to_date"].ToString();
+            bool InRange(JsonObject t) => t["created_at"]!["date"]!.ToString()[..10] is var day
+                                          && (from.Length == 0 || string.CompareOrdinal(day, from) >= 0) && (to.Length == 0 || string.CompareOrdinal(day, to) <= 0);
+            lock (_gate) return Page(r, _transactions.Where(t => (status.Length == 0 || t["status"]!["slug"]!.ToString() == status) && InRange(t)).Reverse().Select(t => (JsonNode)t).ToList());
         });
         api.MapGet("/shipments", (HttpRequest r) =>
         {
@@ -459,7 +468,7 @@ public sealed class SallaStub
             var images = (JsonArray)p["images"]!;
             if (main || images.Count == 0)
                 foreach (var i in images) i!["main"] = false;
-            var img = new JsonObject { ["id"] = id, ["url"] = url, ["main"] = main || images.Count == 0, ["sort"] = images.Count + 1 };
+            var img = new JsonObject { ["id"] = id, ["url"] = url, ["main"] = main || images.Count == 0, ["sort"] = images.Count };
             images.Add(img);
             return Data(img.DeepClone());
         }
@@ -484,8 +493,8 @@ public sealed class SallaStub
             if (body["sort"] is JsonValue sort)
             {
                 images.Remove(img);
-                images.Insert(Math.Clamp(sort.GetValue<int>() - 1, 0, images.Count), img);
-                for (int k = 0; k < images.Count; k++) images[k]!["sort"] = k + 1;
+                images.Insert(Math.Clamp(sort.GetValue<int>(), 0, images.Count), img);
+                for (int k = 0; k < images.Count; k++) images[k]!["sort"] = k;
             }
             return Data(img.DeepClone());
         }
@@ -596,6 +605,9 @@ public sealed class SallaStub
             if (!pickup && lines.Any(l => l.Product["require_shipping"]?.GetValue<bool>() != false))
                 return Error(422, "error", "alert.invalid_fields", new JsonObject { ["products"] = new JsonArray("المنتجات تحتاج شحن؛ حدّد طريقة الشحن أو الاستلام من فرع.") });
 
+            var coupon = Coupons.FirstOrDefault(c => c["code"]!.ToString() == b["coupon_code"]?.ToString());
+            if (b["coupon_code"] != null && coupon == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["coupon_code"] = new JsonArray("الكوبون غير صالح.") });
+
             double sub = 0;
             var items = new JsonArray();
             foreach (var (p, v, qty) in lines)
@@ -611,9 +623,7 @@ public sealed class SallaStub
                     ["amounts"] = new JsonObject { ["price_without_tax"] = new JsonObject { ["amount"] = price } },
                 });
             }
-            var coupon = Coupons.FirstOrDefault(c => c["code"]!.ToString() == b["coupon_code"]?.ToString());
-            if (b["coupon_code"] != null && coupon == null) return Error(422, "error", "alert.invalid_fields", new JsonObject { ["coupon_code"] = new JsonArray("الكوبون غير صالح.") });
-            var amount = coupon?["amount"]!["amount"]!.GetValue<double>() ?? 0;
+            var amount = coupon == null ? 0 : double.Parse(coupon["amount"]!["amount"]!.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture);
             var discount = coupon == null ? 0 : coupon["type"]!.ToString() == "percentage" ? Math.Round(sub * amount / 100, 2) : Math.Min(sub, amount);
             var tax = Math.Round((sub - discount) * 0.15, 2);
             var total = sub - discount + tax;

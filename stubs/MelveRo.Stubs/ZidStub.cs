@@ -20,6 +20,7 @@ public sealed class ZidStub
     private readonly List<JsonObject> _customers = new();
     private readonly List<JsonObject> _carts = new();
     private readonly List<JsonObject> _reviews = new();
+    private readonly Dictionary<string, byte[]> _imageBytes = new();
     private long _nextId = 7000;
 
     public JsonObject Store { get; } = new()
@@ -39,6 +40,14 @@ public sealed class ZidStub
             ["mobile"] = new JsonObject { ["country_code"] = "966", ["mobile"] = "500000001" },
             ["address"] = new JsonObject { ["city"] = new JsonObject { ["name"] = "الرياض" }, ["street"] = "العليا", ["district"] = "العليا" },
         });
+        JsonObject Review(long id, int rating, string comment, string status, string customer, string product) => new()
+        {
+            ["id"] = id, ["rating"] = rating, ["comment"] = comment, ["status"] = status, ["customer"] = new JsonObject { ["name"] = customer },
+            ["product"] = new JsonObject { ["id"] = "", ["name"] = new JsonObject { ["ar"] = product } }, ["reply"] = null,
+            ["created_at"] = DateTime.UtcNow.AddHours(-id % 10).ToString("yyyy-MM-dd HH:mm:ss"),
+        };
+        _reviews.Add(Review(8801, 5, "ريحة ثابتة وتغليف فخم", "published", "سارة الشهري", "دهن عود"));
+        _reviews.Add(Review(8802, 2, "التوصيل تأخر أسبوع", "pending", "ماجد الحربي", "بخور"));
     }
 
     /// <summary>Registers a token pair issued by the platform's Zid pairing.</summary>
@@ -143,9 +152,10 @@ public sealed class ZidStub
         v1.MapGet("/managers/store/reviews", (HttpRequest r) =>
         {
             var status = r.Query["status"].ToString();
+            var q = r.Query["search"].ToString();
             lock (_gate)
             {
-                var all = _reviews.Where(x => status.Length == 0 || (string)x["status"]! == status).ToList();
+                var all = _reviews.Where(x => status.Length == 0 || (string)x["status"]! == status).Where(x => q.Length == 0 || Flat(x).Contains(q)).ToList();
                 return Json(new JsonObject { ["reviews"] = Arr(Paged(r, all, "page_size")), ["total"] = all.Count });
             }
         });
@@ -193,16 +203,23 @@ public sealed class ZidStub
             var file = form.Files["image"];
             if (file == null || file.Length == 0) return Error(422, "الصورة مطلوبة.");
             var main = form["display_order"] == "0";
+            using var bytes = new MemoryStream();
+            await file.CopyToAsync(bytes);
             return WithProduct(id, p =>
             {
                 var images = (JsonArray)p["images"]!;
                 var imgId = Guid.NewGuid().ToString("N");
-                var url = $"https://media.zid.example/{imgId}/{file.FileName}";
+                _imageBytes[imgId] = bytes.ToArray();
+                var url = $"{r.Scheme}://{r.Host}/zid-images/{imgId}/{Uri.EscapeDataString(file.FileName)}";
                 var img = new JsonObject { ["id"] = imgId, ["image"] = new JsonObject { ["full_size"] = url, ["large"] = url }, ["display_order"] = images.Count };
                 images.Add(img);
                 if (main) Reorder(images, img, 0);
                 return Json(img.DeepClone(), 201);
             });
+        });
+        app.MapGet("/zid-images/{imageId}/{name}", (string imageId, string name) =>
+        {
+            lock (_gate) return _imageBytes.TryGetValue(imageId, out var b) ? Results.Bytes(b, "image/jpeg") : Results.NotFound();
         });
         v1.MapMethods("/products/{id}/images/{imageId}/", new[] { "PATCH" }, async (string id, string imageId, HttpRequest r) =>
         {
