@@ -48,16 +48,17 @@ public sealed class LicenceGateTests : IAsyncLifetime
     }
 
     [Fact]
-    public void Store_event_lands_in_items_once_and_raises_sync_hint()
+    public void Store_event_delivered_twice_is_kept_and_notified_once_and_raises_sync_hint()
     {
         var hints = new List<StoreEventDto>();
         ServiceHost.StoreEvents.SyncHint += hints.Add;
         const string json = """{"id":"ev-1","event":"order.created","kind":"order","severity":"info","entityId":"4471","title":"طلب جديد","body":"487.50 SAR","silent":false,"occurredAt":"2026-12-10T10:00:00Z"}""";
 
-        ServiceHost.StoreEvents.Add(StoreEventDto.Parse(json)!);
-        ServiceHost.StoreEvents.Add(StoreEventDto.Parse(json)!);
-        ServiceHost.StoreEvents.Add(StoreEventDto.Parse(json.Replace("ev-1", "ev-2").Replace("false", "true"))!);
+        // App shows the desktop notice only for an event that Add kept.
+        var notified = new[] { json, json, json.Replace("ev-1", "ev-2").Replace("false", "true") }
+            .Select(j => ServiceHost.StoreEvents.Add(StoreEventDto.Parse(j)!)).ToList();
 
+        Assert.Equal(new[] { true, false, true }, notified);
         Assert.Equal(new[] { "ev-2", "ev-1" }, ServiceHost.StoreEvents.Items.Select(e => e.Id));
         Assert.Equal(new[] { "ev-1", "ev-2" }, hints.Select(e => e.Id));
         Assert.Equal(1, ServiceHost.StoreEvents.Unseen);

@@ -32,10 +32,10 @@ public sealed class StoreEvents
 
     public void Stop() => _stream.Stop();
 
-    /// <summary>حدث من البثّ: يُضاف أولاً (مرة واحدة لكل معرّف) ويُبلغ به.</summary>
-    public void Add(StoreEventDto e)
+    /// <summary>حدث من البثّ: يُضاف أولاً (مرة واحدة لكل معرّف) ويُبلغ به؛ false لو كان عنده.</summary>
+    public bool Add(StoreEventDto e)
     {
-        if (Items.Any(i => i.Id == e.Id)) return;
+        if (Items.Any(i => i.Id == e.Id)) return false;
         Items.Insert(0, e);
         if (!e.Silent)
         {
@@ -43,6 +43,7 @@ public sealed class StoreEvents
             UnseenChanged?.Invoke();
         }
         SyncHint?.Invoke(e);
+        return true;
     }
 
     public Task MarkAllSeenAsync()

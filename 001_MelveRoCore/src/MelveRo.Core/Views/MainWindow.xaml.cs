@@ -45,6 +45,8 @@ public partial class MainWindow : Window
             [AppModule.Alerts] = () => new AlertsPage(this),
         };
         _toastTimer.Tick += (_, _) => { _toastTimer.Stop(); ToastBar.Visibility = Visibility.Collapsed; };
+        // الـ Frame ما بيورّثش لون النص للصفحة: كل صفحة تتعرض فيه تاخد لون الثيم.
+        PageFrame.Navigated += (_, e) => (e.Content as Page)?.SetResourceReference(Page.ForegroundProperty, "TextBrush");
         BuildMenu();
         ServiceHost.Employee.Changed += OnEmployeeChanged;
         ServiceHost.StoreEvents.UnseenChanged += OnUnseenChanged;
@@ -157,7 +159,6 @@ public partial class MainWindow : Window
     {
         ServiceHost.Session.Disconnect();
         ServiceHost.License.Deactivate();
-        ServiceHost.Trial.Clear();
         Detached?.Invoke();
         return Task.CompletedTask;
     }

@@ -270,6 +270,7 @@ public partial class OrdersPage : Page
             await ServiceHost.Api.UpdateOrderStatusAsync(order.Id, st.Id, null);
             order.StatusId = st.Id;
             order.StatusName = st.Name;
+            order.StatusSlug = st.Slug;
             _main.ShowToast($"تم تحديث حالة #{order.ReferenceId}", ok: true);
         }
         catch (Exception ex)
