@@ -66,6 +66,33 @@ public sealed class ImportTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Auto_sync_brings_a_due_sites_new_product_in_hidden_and_leaves_other_sites_alone()
+    {
+        var woo = _h.BaseUrl + "/woo";
+        var store = await ServiceHost.ImportEngine.AnalyzeAsync(woo, CancellationToken.None);
+        var cats = store.Categories.Select(c => c.Id).ToList();
+        var preview = await ServiceHost.ImportEngine.PreviewProductsAsync(cats, _log.Add, CancellationToken.None);
+        var picked = preview.Where(p => p.Sku != "ABY-2").Select(p => p.SourceKey).ToHashSet();
+        await ImportAsync(store, new ImportOptions { IncludeSourceKeys = picked });
+        var registry = ServiceHost.ImportRegistry;
+        var zid = registry.GetOrAdd(_h.BaseUrl, "زد", "Zid");
+        (zid.AutoSyncEnabled, zid.AutoSyncIntervalHours, zid.LastSyncedAt) = (true, 24, DateTime.Now.AddHours(-2));
+
+        await ServiceHost.ImportAutoSync.RunDueAsync(CancellationToken.None);
+        Assert.Equal(2, (await ServiceHost.Api.ListProductsAsync()).Total);
+
+        var site = registry.Find(woo)!;
+        (site.AutoSyncEnabled, site.AutoSyncIntervalHours, site.LastSyncedAt) = (true, 24, DateTime.Now.AddHours(-25));
+        await ServiceHost.ImportAutoSync.RunDueAsync(CancellationToken.None);
+
+        var products = (await ServiceHost.Api.ListProductsAsync()).Items;
+        Assert.Equal(new[] { "ABY-1", "ABY-2", "OUD-1" }, products.Select(p => p.Sku).OrderBy(k => k));
+        Assert.Equal("hidden", products.Single(p => p.Sku == "ABY-2").Status);
+        Assert.True(new ImportRegistry().Find(woo)!.LastSyncedAt > DateTime.Now.AddMinutes(-1));
+        Assert.Empty(zid.ProductMap);
+    }
+
+    [Fact]
     public async Task A_zid_storefront_is_recognised_and_imported()
     {
         var store = await ServiceHost.ImportEngine.AnalyzeAsync(_h.BaseUrl, CancellationToken.None);

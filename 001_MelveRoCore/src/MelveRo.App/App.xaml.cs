@@ -43,8 +43,7 @@ public partial class App : Application
         ServiceHost.EventStream.Refreshed += () => Dispatcher.BeginInvoke(async () => await BeatAsync());
         ServiceHost.EventStream.StoreEvent += ev => Dispatcher.BeginInvoke(() =>
         {
-            ServiceHost.StoreEvents.Add(ev);
-            (MainWindow as MainWindow)?.Notify(ev);
+            if (ServiceHost.StoreEvents.Add(ev)) (MainWindow as MainWindow)?.Notify(ev);
         });
         ServiceHost.License.Changed += () => Dispatcher.BeginInvoke(ServiceHost.RefreshFromLicense);
         _heartbeat.Tick += async (_, _) => await BeatAsync();
@@ -85,6 +84,7 @@ public partial class App : Application
 
         ServiceHost.StoreEvents.Start(ServiceHost.License.CachedKey ?? "", _storeId);
         _heartbeat.Start();
+        ServiceHost.ImportAutoSync.Start();
     }
 
     /// <summary>نبضة دورية؛ رفض الخادم (المفتاح اتلغى/انتهى) بيمسح الترخيص ويرجع للتفعيل.</summary>
@@ -107,6 +107,7 @@ public partial class App : Application
     private async Task LeaveAsync(MainWindow main)
     {
         _heartbeat.Stop();
+        ServiceHost.ImportAutoSync.Stop();
         ServiceHost.StoreEvents.Stop();
         ServiceHost.Employee.Reset();
         ServiceHost.Plan.Reset();

@@ -34,6 +34,7 @@ public static class ServiceHost
     public static AiTranslator AiTranslator { get; private set; } = null!;
     public static ImportRegistry ImportRegistry { get; private set; } = null!;
     public static ImportEngine ImportEngine { get; private set; } = null!;
+    public static ImportAutoSync ImportAutoSync { get; private set; } = null!;
     public static LiveChatClient LiveChat { get; private set; } = null!;
 
     public static void Init(PlatformProfile profile, HttpClient http)
@@ -56,6 +57,7 @@ public static class ServiceHost
         AiTranslator = new AiTranslator(http, AiSettings);
         ImportRegistry = new ImportRegistry();
         ImportEngine = new ImportEngine(Api, ImportRegistry, AiTranslator);
+        ImportAutoSync = new ImportAutoSync(Api, ImportRegistry, AiTranslator);
         LiveChat ??= new LiveChatClient();   // one client for the run: its realtime channel outlives a re-init
     }
 

@@ -26,6 +26,8 @@ public sealed class ImportedSite
     public ImportOptions? SyncOptions { get; set; }
     public bool AutoSyncEnabled { get; set; }
     public int AutoSyncIntervalHours { get; set; }
+    /// <summary>آخر مزامنة تلقائية ناجحة.</summary>
+    public DateTime? LastSyncedAt { get; set; }
 }
 
 /// <summary>سجل المواقع اللي اتنقل منها، محفوظ JSON في مجلد البرنامج.</summary>
