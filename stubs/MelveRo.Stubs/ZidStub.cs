@@ -236,6 +236,7 @@ public sealed class ZidStub
         {
             var images = (JsonArray)p["images"]!;
             if (!Remove(images, i => i["id"]!.ToString() == imageId)) return Error(404, "الصورة غير موجودة.");
+            _imageBytes.Remove(imageId);
             for (int k = 0; k < images.Count; k++) images[k]!["display_order"] = k;
             return Results.NoContent();
         }));
