@@ -62,7 +62,7 @@ public sealed class SallaStub
         {
             ["id"] = 801L, ["type"] = "rating", ["rating"] = 2, ["content"] = "المقاس أصغر من المتوقع", ["is_published"] = true,
             ["customer"] = new JsonObject { ["name"] = "ريم الدوسري" }, ["product"] = new JsonObject { ["id"] = 0L, ["name"] = "عباية كريب" },
-            ["reply"] = null, ["created_at"] = new JsonObject { ["date"] = D(140) },
+            ["reply"] = null, ["created_at"] = D(140),   // Salla sends dates as {date:…} or as plain text
         });
         _feedbacks.Add(new JsonObject
         {
@@ -83,7 +83,7 @@ public sealed class SallaStub
             ["id"] = 902L, ["customer"] = new JsonObject { ["id"] = 0L, ["name"] = "", ["mobile"] = "", ["email"] = "", ["city"] = "" },
             ["total"] = new JsonObject { ["amount"] = 120, ["currency"] = "SAR" }, ["total_discount"] = new JsonObject { ["amount"] = 0 },
             ["items"] = new JsonArray(new JsonObject { ["quantity"] = 1 }), ["age_in_minutes"] = 3000, ["checkout_url"] = "",
-            ["coupon"] = null, ["created_at"] = new JsonObject { ["date"] = D(3000) },
+            ["coupon"] = null, ["created_at"] = D(3000),
         });
         JsonObject Ship(long id, string status, string type, string tracking, string link) => new()
         {
@@ -96,6 +96,7 @@ public sealed class SallaStub
         _shipments.Add(Ship(1101, "in_transit", "shipment", "SMSA7719840321", "https://track.smsa.example/SMSA7719840321"));
         _shipments.Add(Ship(1102, "delivered", "shipment", "SMSA7719840322", "https://track.smsa.example/SMSA7719840322"));
         _shipments.Add(Ship(1103, "created", "return", "SMSA7719840323", ""));
+        _shipments[^1]["ship_to"] = new JsonObject { ["city"] = new JsonObject { ["name"] = "أبها" }, ["country"] = new JsonObject { ["name"] = "السعودية" } };
     }
 
     /// <summary>The orders created so far (a copy).</summary>
@@ -187,7 +188,7 @@ public sealed class SallaStub
         {
             var status = r.Query["status"].ToString();
             string from = r.Query["from_date"].ToString(), to = r.Query["to_date"].ToString();
-            bool InRange(JsonObject t) => t["created_at"]!["date"]!.ToString()[..10] is var day
+            bool InRange(JsonObject t) => t["created_at"]!.ToString()[..10] is var day
                                           && (from.Length == 0 || string.CompareOrdinal(day, from) >= 0) && (to.Length == 0 || string.CompareOrdinal(day, to) <= 0);
             lock (_gate) return Page(r, _transactions.Where(t => (status.Length == 0 || t["status"]!["slug"]!.ToString() == status) && InRange(t)).Reverse().Select(t => (JsonNode)t).ToList());
         });
@@ -649,7 +650,7 @@ public sealed class SallaStub
                 ["total"] = Money(total), ["status"] = new JsonObject { ["slug"] = "paid", ["name"] = "مدفوع" },
                 ["payment_method"] = new JsonObject { ["name"] = "الدفع عند الاستلام", ["slug"] = "cod" }, ["card"] = new JsonObject { ["brand"] = "" },
                 ["customer"] = new JsonObject { ["first_name"] = customer["first_name"]!.ToString(), ["last_name"] = customer["last_name"]!.ToString() },
-                ["created_at"] = new JsonObject { ["date"] = order["date"]!["date"]!.ToString() },
+                ["created_at"] = order["date"]!["date"]!.ToString(),
             });
             return Data(order.DeepClone());
         }

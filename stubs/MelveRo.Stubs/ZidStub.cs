@@ -17,7 +17,7 @@ public sealed class ZidStub
     private readonly Dictionary<string, JsonObject> _products = new();
     private readonly Dictionary<long, JsonObject> _categories = new();
     private readonly Dictionary<long, JsonObject> _orders = new();
-    private readonly List<JsonObject> _customers = new();
+    public List<JsonObject> Customers { get; } = new();
     private readonly List<JsonObject> _carts = new();
     private readonly List<JsonObject> _reviews = new();
     private readonly Dictionary<string, byte[]> _imageBytes = new();
@@ -34,7 +34,7 @@ public sealed class ZidStub
 
     public ZidStub()
     {
-        _customers.Add(new JsonObject
+        Customers.Add(new JsonObject
         {
             ["id"] = 9001, ["name"] = "عميل الكاشير", ["email"] = "walkin@zid-demo.example",
             ["mobile"] = new JsonObject { ["country_code"] = "966", ["mobile"] = "500000001" },
@@ -82,7 +82,7 @@ public sealed class ZidStub
             var q = r.Query["search"].ToString();
             lock (_gate)
             {
-                var all = _customers.Where(c => q.Length == 0 || Flat(c).Contains(q)).ToList();
+                var all = Customers.Where(c => q.Length == 0 || Flat(c).Contains(q)).ToList();
                 return Json(new JsonObject { ["customers"] = Arr(Paged(r, all, "page_size")), ["total_customers_count"] = all.Count });
             }
         });

@@ -1,6 +1,8 @@
+using System.Globalization;
 using ClosedXML.Excel;
 using MelveRo.Core;
 using MelveRo.Core.Models.Write;
+using MelveRo.Core.Services;
 using MelveRo.Core.Services.Seo;
 using Xunit;
 
@@ -36,7 +38,11 @@ public sealed class CatalogueTests : IAsyncLifetime
             row.Cell(4).Value = 275.5;
             wb.Save();
         }
-        var result = await ServiceHost.ProductExcel.ImportAsync(path, null, CancellationToken.None);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");   // a machine whose decimal separator is a comma
+        ProductExcel.ImportResult result;
+        try { result = await ServiceHost.ProductExcel.ImportAsync(path, null, CancellationToken.None); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         Assert.Equal((1, 1, 0, 0), (result.Updated, result.Unchanged, result.Skipped, result.Failed));
         Assert.Equal(275.5, (await api.GetProductAsync(oud, "ar")).Price);

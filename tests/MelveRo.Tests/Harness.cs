@@ -22,6 +22,9 @@ public sealed class Harness : IAsyncDisposable
     /// <summary>While set, every request fails as with no network.</summary>
     public bool Offline { get; set; }
 
+    /// <summary>While set, each request the stand-in carries out has its answer lost with this exception.</summary>
+    public Exception? LostAnswer { get; set; }
+
     public static async Task<Harness> StartAsync(PlatformProfile profile)
     {
         var data = Directory.CreateTempSubdirectory("melvero-tests-").FullName;
@@ -30,7 +33,7 @@ public sealed class Harness : IAsyncDisposable
         var (app, url) = await StubServer.StartAsync();
         Environment.SetEnvironmentVariable("MELVERO_PLATFORM_URL", url);
         var harness = new Harness { App = app, BaseUrl = url };
-        harness.Http = new HttpClient(new ToStandIn(new Uri(url), () => harness.Offline));
+        harness.Http = new HttpClient(new ToStandIn(new Uri(url), harness));
         ServiceHost.Init(profile, harness.Http);
         return harness;
     }
@@ -65,15 +68,17 @@ public sealed class Harness : IAsyncDisposable
     }
 
     /// <summary>Sends every https request for an outside host to the stand-in, keeping the path.</summary>
-    private sealed class ToStandIn(Uri target, Func<bool> offline) : DelegatingHandler(new HttpClientHandler())
+    private sealed class ToStandIn(Uri target, Harness harness) : DelegatingHandler(new HttpClientHandler())
     {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            if (offline()) throw new HttpRequestException("No route to host (offline).");
+            if (harness.Offline) throw new HttpRequestException("No route to host (offline).");
             var u = request.RequestUri!;
             if (u.Scheme == "https")
                 request.RequestUri = new UriBuilder(u) { Scheme = "http", Host = target.Host, Port = target.Port }.Uri;
-            return base.SendAsync(request, ct);
+            var answer = await base.SendAsync(request, ct);
+            if (answer.IsSuccessStatusCode && harness.LostAnswer is { } lost) { answer.Dispose(); throw lost; }
+            return answer;
         }
     }
 }

@@ -83,13 +83,29 @@ public sealed class ImportTests : IAsyncLifetime
 
         var site = registry.Find(woo)!;
         (site.AutoSyncEnabled, site.AutoSyncIntervalHours, site.LastSyncedAt) = (true, 24, DateTime.Now.AddHours(-25));
+        site.SyncOptions!.UpdateExisting = true;
         await ServiceHost.ImportAutoSync.RunDueAsync(CancellationToken.None);
 
         var products = (await ServiceHost.Api.ListProductsAsync()).Items;
         Assert.Equal(new[] { "ABY-1", "ABY-2", "OUD-1" }, products.Select(p => p.Sku).OrderBy(k => k));
         Assert.Equal("hidden", products.Single(p => p.Sku == "ABY-2").Status);
+        var updated = products.Single(p => p.Sku == "ABY-1");   // already imported and live: updated, not hidden or emptied
+        Assert.Equal(("sale", 100.0), (updated.Status, updated.Quantity));
         Assert.True(new ImportRegistry().Find(woo)!.LastSyncedAt > DateTime.Now.AddMinutes(-1));
         Assert.Empty(zid.ProductMap);
+    }
+
+    [Fact]
+    public void An_unreadable_registry_file_is_kept_aside_before_it_is_saved_over()
+    {
+        var path = AppPaths.File("import-registry.json");
+        File.WriteAllText(path, "[{ broken");
+
+        var registry = new ImportRegistry();
+        registry.GetOrAdd("https://shop.example", "متجر", "WooCommerce");
+        registry.Save();
+
+        Assert.Equal("[{ broken", File.ReadAllText(path + ".bad"));
     }
 
     [Fact]

@@ -50,6 +50,7 @@ public sealed class OrderJobsTests : IAsyncLifetime
         var api = ServiceHost.Api;
         var rating = (await api.ListFeedbacksAsync(type: "rating")).Items.Single();
         Assert.True(rating.NeedsAttention);
+        Assert.Matches(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}$", rating.CreatedAtText);   // a plain-text date
 
         Assert.True((await api.ReplyToFeedbackAsync(rating.Id, "نعتذر، نبدّل لك المقاس مجانًا")).Ok);
         var replied = (await api.ListFeedbacksAsync(hasReply: true)).Items.Single();
@@ -76,6 +77,7 @@ public sealed class OrderJobsTests : IAsyncLifetime
 
         var visitor = all.Items.Single(c => c.Id == 902);
         Assert.Equal(("زائر", "", false), (visitor.CustomerName, visitor.WhatsAppUrl, visitor.CanContact));
+        Assert.Matches(@"^\d{4}-\d{2}-\d{2} \d{2}:\d{2}$", visitor.CreatedAtText);   // a plain-text date
         var local = new AbandonedCart { CustomerName = "سارة", Mobile = "050 123 4567", CheckoutUrl = "https://s.example/c" };
         Assert.StartsWith("https://wa.me/0501234567?text=", local.WhatsAppUrl);
     }
@@ -88,5 +90,6 @@ public sealed class OrderJobsTests : IAsyncLifetime
         Assert.Equal(new[] { ("1101", false, false, true), ("1102", true, false, true), ("1103", false, true, false) },
             list.Select(s => (s.Id, s.IsClosed, s.IsReturn, s.HasTrackingUrl)));
         Assert.Equal(("SMSA7719840321", "الرياض، السعودية", "جدة، السعودية"), (list[0].TrackingNumber, list[0].ShipFrom, list[0].ShipTo));
+        Assert.Equal("أبها، السعودية", list[2].ShipTo);   // city and country as objects with a name
     }
 }

@@ -3,6 +3,7 @@ using MelveRo.Core.Models;
 using MelveRo.Core.Models.Write;
 using MelveRo.Core.Services.Pos;
 using MelveRo.Stubs;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace MelveRo.Tests;
@@ -78,6 +79,55 @@ public sealed class PosTests : IAsyncLifetime
         Assert.Equal(new PosService.FlushResult(1, 0, 0), await _pos.FlushPendingAsync());
         Assert.Equal(new PosService.FlushResult(0, 0, 0), await _pos.FlushPendingAsync());
         Assert.Equal("كوب", Assert.Single(_h.Stub<SallaStub>().Orders)["items"]![0]!["name"]!.ToString());
+    }
+
+    [Fact]
+    public async Task Checkout_whose_answer_times_out_is_not_queued_to_be_sent_again()
+    {
+        _h.LostAnswer = new TaskCanceledException("The request was canceled due to the configured HttpClient.Timeout.");
+        var result = await _pos.CheckoutAsync(new[] { Line("MUG-1", 1) });
+        _h.LostAnswer = null;
+
+        Assert.Equal(CheckoutState.Failed, result.State);
+        Assert.Empty(new PosStore(StoreId).LoadPending());
+        Assert.Single(_h.Stub<SallaStub>().Orders);
+    }
+
+    [Fact]
+    public async Task An_unreadable_pending_file_is_kept_aside_before_a_sale_is_queued()
+    {
+        var pending = AppPaths.File("pos-" + StoreId + "-pending.json");
+        File.WriteAllText(pending, "{ not json");
+        _h.Offline = true;
+        await _pos.CheckoutAsync(new[] { Line("MUG-1", 1) });
+        _h.Offline = false;
+
+        Assert.Equal("{ not json", File.ReadAllText(pending + ".bad"));
+    }
+
+    [Fact]
+    public async Task Catalogue_refresh_stopped_after_a_page_keeps_the_last_full_catalogue()
+    {
+        for (var i = 0; i < 65; i++) await ServiceHost.Api.CreateProductAsync(new ProductWrite { Name = "صنف " + i, Price = 5 });
+        using var stop = new CancellationTokenSource();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _pos.RefreshCatalogAsync(new StopOnReport(stop), stop.Token));
+
+        Assert.Equal(new[] { "MUG-1", "SCARF-BLUE", "SCARF-RED" }, new PosStore(StoreId).LoadCatalog().Select(c => c.Sku).Order());
+    }
+
+    [Fact]
+    public async Task Order_lookup_by_number_finds_that_order_and_no_other()
+    {
+        var sale = await _pos.CheckoutAsync(new[] { Line("MUG-1", 1) });
+
+        Assert.Equal(sale.OrderId, (await _pos.FindOrderAsync(sale.ReferenceId.ToString()))!.Id);
+        Assert.Null(await _pos.FindOrderAsync("500000001"));   // the walk-in customer's mobile: the search matches, no order number does
+    }
+
+    private sealed class StopOnReport(CancellationTokenSource stop) : IProgress<(int Loaded, int Total)>
+    {
+        public void Report((int Loaded, int Total) value) => stop.Cancel();
     }
 
     [Fact]
@@ -159,6 +209,17 @@ public sealed class ZidPosTests : IAsyncLifetime
         Assert.Equal(new PosService.FlushResult(0, 0, 0), await _pos.FlushPendingAsync());
         var order = Assert.Single((await ServiceHost.Api.ListOrdersAsync()).Items);
         Assert.Equal(2, Assert.Single((await ServiceHost.Api.GetOrderDetailAsync(order.Id)).Items).Quantity);
+    }
+
+    [Fact]
+    public async Task Sale_for_a_customer_past_the_first_page_of_customers_goes_through()
+    {
+        for (var i = 0; i < 50; i++)
+            _h.Stub<ZidStub>().Customers.Add(new JsonObject { ["id"] = 9100 + i, ["name"] = "عميل " + i, ["mobile"] = "5000002" + i.ToString("00") });
+
+        var sale = await _pos.CheckoutAsync(new[] { PosTests.Line(_pos, "BKH-1", 1) }, customerId: 9149);
+
+        Assert.Equal(CheckoutState.Success, sale.State);
     }
 
     [Fact]

@@ -68,4 +68,28 @@ public sealed class ReportsTests : IAsyncLifetime
         Assert.Equal(299.0, totalRow.Cell(header.ColumnNumber + 1).GetDouble(), 2);
         Assert.Equal(2.0, totalRow.Cell(header.ColumnNumber + 2).GetDouble());
     }
+
+    [Fact]
+    public void Excel_export_gives_two_sections_of_one_title_a_sheet_each()
+    {
+        ReportSection Section(string city) => new("حسب المدينة", new[] { new ReportCol("المدينة") }, new[] { new ReportRow(city) });
+        var doc = new ReportDoc("تقرير المبيعات", "", Array.Empty<ReportKpi>(), new[] { Section("جدة"), Section("الرياض") });
+        var path = Path.Combine(Directory.CreateTempSubdirectory("melvero-report-").FullName, "report.xlsx");
+
+        ReportExport.ToExcel(doc, path, "متجر التجربة");
+
+        using var wb = new XLWorkbook(path);
+        Assert.Equal(3, wb.Worksheets.Count);
+    }
+
+    [Fact]
+    public async Task Financial_report_reads_the_ranges_transactions()
+    {
+        var today = DateTime.Now.ToString("yyyy-MM-dd");
+
+        var page = await ServiceHost.Api.ListTransactionsAsync(1, 100, null, today, today);
+
+        Assert.Equal(3, page.Items.Count);
+        Assert.All(page.Items, t => Assert.StartsWith(today, t.CreatedAtText));
+    }
 }

@@ -2,6 +2,7 @@ using MelveRo.Core;
 using MelveRo.Core.Models;
 using MelveRo.Core.Models.Write;
 using MelveRo.Salla.Api;
+using MelveRo.Salla.Auth;
 using MelveRo.Stubs;
 using Xunit;
 
@@ -72,6 +73,33 @@ public sealed class SallaStoreTests : IAsyncLifetime
 
         Assert.Equal("مبخرة", Assert.Single(page.Items).Name);
         Assert.True(ServiceHost.Session.IsConnected);
+    }
+
+    [Fact]
+    public async Task A_create_whose_answer_is_lost_is_not_sent_again()
+    {
+        _h.LostAnswer = new HttpRequestException("Connection reset by peer.");
+        await Assert.ThrowsAsync<HttpRequestException>(() =>
+            ServiceHost.Api.CreateProductAsync(new ProductWrite { Name = "مبخرة", Price = 120 }));
+        _h.LostAnswer = null;
+
+        Assert.Single((await ServiceHost.Api.ListProductsAsync()).Items);
+    }
+
+    [Fact]
+    public async Task A_callback_carrying_another_state_than_the_one_sent_is_refused()
+    {
+        var session = (SessionManager)ServiceHost.Session;
+        var before = session.TokensForPublish();
+        var failed = new TaskCompletionSource<string>();
+        session.ConnectFailed += m => failed.TrySetResult(m);
+        session.BeginConnect();
+
+        using var plain = new HttpClient();
+        await plain.GetAsync(ServiceHost.Callback!.RedirectUri + "?code=foreign-code&state=foreign");
+
+        Assert.Contains("مش من طلب الربط الحالي", await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal(before, session.TokensForPublish());
     }
 
     [Fact]

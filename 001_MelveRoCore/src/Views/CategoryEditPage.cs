@@ -42,6 +42,7 @@ public partial class CategoryEditPage : Page
 {
     private readonly MainWindow _main;
     private readonly long _categoryId;
+    private bool _parentsUnknown;   // قائمة الآباء ما اتحمّلتش
 
     public CategoryEditPage(MainWindow main, long categoryId)
     {
@@ -80,7 +81,7 @@ public partial class CategoryEditPage : Page
                     options.Add(new NamedItem(c.Id, indent + c.Name));
                 }
             }
-            catch { }
+            catch { _parentsUnknown = true; }
             ParentBox.ItemsSource = options;
             ParentBox.SelectedIndex = 0;
 
@@ -124,7 +125,8 @@ public partial class CategoryEditPage : Page
 
             // Parent / image only write what the platform's form has — a field that's
             // hidden isn't edited, and must NOT be sent (it would reset / null the value).
-            ParentId = CategoryParentField.Visibility == Visibility.Visible
+            // لو قائمة التصنيفات ما اتحمّلتش، الأب الحالي مش معروض فمايتبعتش (مايتفصلش عن أبوه).
+            ParentId = CategoryParentField.Visibility == Visibility.Visible && !_parentsUnknown
                 ? Optional<long?>.Set((ParentBox.SelectedItem as NamedItem)?.Id is not 0 and var p ? p : null)
                 : default,
 

@@ -357,7 +357,7 @@ public sealed class SallaApiClient : IStoreApi
         var cust = n["customer"];
         var custName = cust?["name"]?.GetValue<string>() ?? "";
         if (string.IsNullOrWhiteSpace(custName)) custName = JoinName(cust);
-        var createdRaw = n["created_at"]?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
+        var createdRaw = (n["created_at"] as JsonObject)?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
         return new Feedback
         {
             Id = (EntityId)JLong(n["id"]),
@@ -403,7 +403,7 @@ public sealed class SallaApiClient : IStoreApi
         if (n["items"] is JsonArray items)
             foreach (var item in items)
                 itemsCount += (int)Math.Max(1, JNum(item?["quantity"]));
-        var createdRaw = n["created_at"]?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
+        var createdRaw = (n["created_at"] as JsonObject)?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
         return new AbandonedCart
         {
             Id = JLong(n["id"]),
@@ -468,7 +468,7 @@ public sealed class SallaApiClient : IStoreApi
 
     private static PaymentTransaction MapTransaction(JsonNode n)
     {
-        var createdRaw = n["created_at"]?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
+        var createdRaw = (n["created_at"] as JsonObject)?["date"]?.GetValue<string>() ?? n["created_at"]?.GetValue<string>() ?? "";
         var cust = n["customer"];
         var custName = string.Join(" ", new[] { cust?["first_name"]?.GetValue<string>(), cust?["last_name"]?.GetValue<string>() }
             .Where(s => !string.IsNullOrWhiteSpace(s))).Trim();
@@ -541,7 +541,7 @@ public sealed class SallaApiClient : IStoreApi
         var parts = new List<string>();
         foreach (var key in new[] { "city", "country" })
         {
-            var value = place[key]?.GetValue<string>() ?? place[key]?["name"]?.GetValue<string>();
+            var value = place[key] is JsonObject named ? named["name"]?.GetValue<string>() : place[key]?.GetValue<string>();
             if (!string.IsNullOrWhiteSpace(value)) parts.Add(value);
         }
         return string.Join("، ", parts);
@@ -1635,8 +1635,8 @@ public sealed class SallaApiClient : IStoreApi
     internal static readonly TimeSpan MaxRetryWait = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// يرسل الطلب بالتوكن الحالي. 401 يجدّد التوكن مرة ويعيد؛ أخطاء الشبكة و429 وأخطاء الخادم (لغير POST/PATCH)
-    /// تُعاد حتى 4 محاولات بانتظار متزايد أو بحسب Retry-After.
+    /// يرسل الطلب بالتوكن الحالي. 401 يجدّد التوكن مرة ويعيد؛ 429، وأخطاء الشبكة والخادم (لغير POST/PATCH
+    /// حتى لا يتكرر الإنشاء) تُعاد حتى 4 محاولات بانتظار متزايد أو بحسب Retry-After.
     /// </summary>
     private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string relativeUrl, JsonObject? body, string? language, CancellationToken ct)
     {
@@ -1664,7 +1664,8 @@ public sealed class SallaApiClient : IStoreApi
             {
                 resp = await _http.SendAsync(req, ct);
             }
-            catch (HttpRequestException ex) when (attempt < 4 && !ct.IsCancellationRequested)
+            catch (HttpRequestException ex) when (attempt < 4 && !ct.IsCancellationRequested
+                                                  && method != HttpMethod.Post && method != HttpMethod.Patch)
             {
                 Core.Services.Logger.Log($"شبكة فشلت ({relativeUrl}) محاولة {attempt}: {ex.Message}، إعادة المحاولة");
                 await Task.Delay(BackoffDelay(null, attempt), ct);

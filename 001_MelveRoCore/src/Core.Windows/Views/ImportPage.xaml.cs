@@ -572,6 +572,7 @@ namespace MelveRo.Core.Views
 
         private async void Sync_Click(object sender, RoutedEventArgs e)
         {
+            if (!ServiceHost.Employee.CanEdit("import")) { _main.ShowToast("لا صلاحية لتنفيذ الاستيراد", false); return; }
             if (!(sender is FrameworkElement fe && fe.Tag is string siteSource)) return;
             var site = ServiceHost.ImportRegistry.Find(siteSource);
             if (site == null) return;

@@ -182,7 +182,8 @@ public sealed class ProductExcel(IStoreApi api)
         {
             return null;
         }
-        if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out var v))
+        // الثابتة بلا فاصل آلاف: «12,5» على جهاز فاصلته العشرية فاصلة تتقري بثقافته، مش 125.
+        if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
         {
             return v;
         }

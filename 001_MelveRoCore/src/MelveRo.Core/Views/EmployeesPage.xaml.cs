@@ -266,6 +266,7 @@ namespace MelveRo.Core.Views
                 _main.ShowToast("تم فصل الجهاز", true);
                 if (data["employee"] is JsonObject emp && emp["devices"] is JsonArray devices)
                     LoadEmpDevices(devices);
+                await LoadEmployeesInBackgroundAsync();   // صف الموظف في القائمة ياخد أجهزته الجديدة
             }
             catch (Exception ex) { _main.ShowToast("خطأ: " + ex.Message, false); }
         }

@@ -19,6 +19,7 @@ public partial class ReportsFinancePage : Page
 {
     private readonly MainWindow _main;
     private bool _loading;
+    private bool _reloadPending;   // النطاق اتغيّر أثناء تحميل شغّال
     private List<PaymentTransaction> _tx = new();
 
     public ReportsFinancePage(MainWindow main)
@@ -55,7 +56,7 @@ public partial class ReportsFinancePage : Page
 
     private async Task LoadAsync()
     {
-        if (_loading) return;
+        if (_loading) { _reloadPending = true; return; }
         if (!ServiceHost.Session.IsConnected && !DemoData.Enabled)
         {
             ShowNoData("المتجر غير مربوط.");
@@ -72,13 +73,20 @@ public partial class ReportsFinancePage : Page
                 ? DemoData.Transactions()
                 : await ServiceHost.Api.ListTransactionsAsync(1, 100, null, from, to);
             _tx = page.Items;
+            for (int p = 2; !DemoData.Enabled && p <= page.TotalPages; p++)
+                _tx.AddRange((await ServiceHost.Api.ListTransactionsAsync(p, 100, null, from, to)).Items);
             Render();
         }
         catch (Exception ex)
         {
+            _tx = new();
             ShowNoData("تعذّر جلب العمليات المالية: " + ex.Message);
         }
-        finally { _loading = false; }
+        finally
+        {
+            _loading = false;
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
+        }
     }
 
     private void Render()

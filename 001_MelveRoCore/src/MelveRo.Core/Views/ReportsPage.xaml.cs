@@ -282,7 +282,7 @@ public partial class ReportsPage : Page
             var storeId = ServiceHost.License.GetLocalInfo()?.StoreId ?? "";
             var (ok, json) = await ServiceHost.License.GetPosReportAsync(
                 storeId, from.ToUniversalTime().ToString("o"),
-                to.ToUniversalTime().AddDays(1).AddSeconds(-1).ToString("o"));
+                to.ToUniversalTime().ToString("o"));
 
             if (!ok || json?["ok"]?.GetValue<bool?>() != true)
             {
@@ -324,14 +324,14 @@ public partial class ReportsPage : Page
     private void Export_Click(object sender, RoutedEventArgs _)
     {
         if (_orders == 0) { MessageDialog.Show("لا توجد بيانات للتصدير.", "تنبيه", MessageBoxButton.OK, MessageBoxImage.Information); return; }
-        var dlg = new Microsoft.Win32.SaveFileDialog { Title = "تصدير التقرير", Filter = "Excel (*.xlsx)|*.xlsx", FileName = $"report-{_days}d-{DateTime.Now:yyyy-MM-dd}.xlsx" };
+        var dlg = new Microsoft.Win32.SaveFileDialog { Title = "تصدير التقرير", Filter = "Excel (*.xlsx)|*.xlsx", FileName = $"report-{(_days > 0 ? _days + "d" : $"{ServiceHost.Reports.From:yyyy-MM-dd}_{ServiceHost.Reports.To:yyyy-MM-dd}")}-{DateTime.Now:yyyy-MM-dd}.xlsx" };
         if (dlg.ShowDialog() != true) return;
         try
         {
             using var wb = new ClosedXML.Excel.XLWorkbook();
             var ws = wb.AddWorksheet("التقرير");
             ws.RightToLeft = true;
-            ws.Cell(1, 1).Value = "ملخص آخر " + _days.ToString() + " يوم"; ws.Cell(1, 1).Style.Font.Bold = true; ws.Cell(1, 1).Style.Font.FontSize = 14;
+            ws.Cell(1, 1).Value = _days > 0 ? "ملخص آخر " + _days.ToString() + " يوم" : $"ملخص من {ServiceHost.Reports.From:yyyy-MM-dd} حتى {ServiceHost.Reports.To:yyyy-MM-dd}"; ws.Cell(1, 1).Style.Font.Bold = true; ws.Cell(1, 1).Style.Font.FontSize = 14;
             ws.Cell(3, 1).Value = "عدد الطلبات"; ws.Cell(3, 2).Value = _orders;
             ws.Cell(4, 1).Value = "إجمالي المبيعات"; ws.Cell(4, 2).Value = _revenue;
             ws.Cell(5, 1).Value = "متوسط قيمة الطلب"; ws.Cell(5, 2).Value = _orders > 0 ? _revenue / _orders : 0;

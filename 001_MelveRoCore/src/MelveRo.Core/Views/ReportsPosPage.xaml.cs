@@ -40,7 +40,7 @@ public partial class ReportsPosPage : Page
         if (string.IsNullOrEmpty(storeId)) return;
 
         var from = (r.IsLoaded ? r.From : DateTime.Now.AddDays(-30)).ToUniversalTime().ToString("o");
-        var to = (r.IsLoaded ? r.To : DateTime.Now).ToUniversalTime().AddDays(1).AddSeconds(-1).ToString("o");
+        var to = (r.IsLoaded ? r.To : DateTime.Now).ToUniversalTime().ToString("o");
 
         try
         {
@@ -78,6 +78,8 @@ public partial class ReportsPosPage : Page
         catch (Exception ex)
         {
             BranchCard.ShowEmpty("تعذّر الجلب: " + ex.Message);
+            EmployeeCard.ShowEmpty("تعذّر الجلب: " + ex.Message);
+            KpiTotal.Text = KpiCount.Text = KpiAvg.Text = "—";
         }
     }
 

@@ -105,6 +105,7 @@ public partial class SeoPage : Page
         StoreTitleBox.Text = seo.Title;
         StoreDescBox.Text = seo.Description;
         StoreKeywordsBox.Text = seo.Keywords;
+        _storeSeoDirty = false;   // التعبئة دي مش تعديل من المستخدم
 
         // الفاضي ده مهم: «فشل الجلب» و«مفيش SEO محفوظ» مختلفين.
         bool empty = (seo.Title + seo.Description + seo.Keywords).Trim().Length == 0;
@@ -195,10 +196,11 @@ public partial class SeoPage : Page
         SetBusy(true);
         _cts = new CancellationTokenSource();
         ScanStatus.Text = "جارٍ الفحص…";
+        int scanned = 0;
         try
         {
             string store = ServiceHost.Session.StoreName ?? "";
-            var progress = new Progress<int>(n => ScanStatus.Text = $"جارٍ الفحص… {n} منتج");
+            var progress = new Progress<int>(n => ScanStatus.Text = $"جارٍ الفحص… {scanned = n} منتج");
             var rows = DemoData.Enabled
                 ? DemoData.SeoRows()
                 : await _bulk.ScanAsync(store, progress, _cts.Token);
@@ -215,7 +217,7 @@ public partial class SeoPage : Page
         }
         catch (OperationCanceledException)
         {
-            ScanStatus.Text = $"اتوقف الفحص عند {_all.Count} منتج.";
+            ScanStatus.Text = $"اتوقف الفحص عند {scanned} منتج.";
             ApplyFilter();
         }
         catch (Exception ex)

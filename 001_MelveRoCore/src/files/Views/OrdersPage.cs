@@ -68,6 +68,10 @@ public partial class OrdersPage : Page
 
             var fresh = await ServiceHost.Api.TryGetOrderListItemAsync(orderId);
             if (fresh is null) return;
+            // نفس قواعد التحميل: طرق الدفع المسموحة للموظف وإتاحة تغيير الحالة
+            var paymentAllow = ServiceHost.Employee.Current.OrderPayments;
+            if (paymentAllow.Count > 0 && !PaymentAllowed(fresh.PaymentMethod, paymentAllow)) return;
+            fresh.CanChangeStatus = ServiceHost.Employee.CanEdit("orders");
 
             index = IndexOfOrder(orderId);
             if (index >= 0)

@@ -263,7 +263,7 @@ public sealed partial class ZidApiClient : IStoreApi
         {
             using var del = await SendAsync(HttpMethod.Delete, $"products/{productId.Value}/categories/{catId}/",
                 Scope.CatalogCounts, ct: ct);
-            del.Dispose();
+            await ReadJsonAsync(del, ct);
         }
     }
 
@@ -456,7 +456,7 @@ public sealed partial class ZidApiClient : IStoreApi
                 var id = new EntityId(Str(n?["id"]));
                 if (!id.IsNumeric) continue;
                 list.Add(new CustomerBrief(id.AsLong,
-                    NameOf(n) is { Length: > 0 } nm ? nm : Str(n?["mobile"]),
+                    NameOf(n) is { Length: > 0 } nm ? nm : MobileOf(n),
                     MobileOf(n)));
             }
         }

@@ -92,8 +92,13 @@ namespace MelveRo.Salla.Auth
         {
             try
             {
+                // ربط بدأ من التطبيق يقبل كوده هو بس: كود بـ state تاني مايتبدّلش.
                 if (_expectedState != null && !string.Equals(state, _expectedState, StringComparison.Ordinal))
-                    Logger.Log("ملاحظة: state غير مطابق (الربط قد يكون بدأ من خارج التطبيق).");
+                {
+                    Logger.Log("تم رفض كود ربط بـ state غير مطابق.");
+                    ConnectFailed?.Invoke("رابط الموافقة ده مش من طلب الربط الحالي. اضغط «ربط» من جديد.");
+                    return;
+                }
 
                 var set = await _oauth.ExchangeCodeAsync(code);
                 _tokens = set;
@@ -199,7 +204,7 @@ namespace MelveRo.Salla.Auth
             try
             {
                 // Re-check after acquiring the lock (another caller may have refreshed).
-                current = _tokens!;
+                current = _tokens ?? throw new InvalidOperationException("المتجر غير مربوط. الرجاء الربط من صفحة الإعدادات.");
                 if (!current.IsAccessExpired)
                     return current.AccessToken;
 

@@ -58,6 +58,7 @@ namespace MelveRo.Core.Views
             ConnectButton.IsEnabled = false;
             ConnectStatus.Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush");
             ConnectStatus.Text = "في انتظار الموافقة في المتصفح...";
+            if (_connectedHandler != null) ServiceHost.Session.Connected -= _connectedHandler;   // محاولة سابقة ما كملتش
             _connectedHandler = () => Dispatcher.Invoke(async () =>
             {
                 if (_connectedHandler != null) { ServiceHost.Session.Connected -= _connectedHandler; _connectedHandler = null; }

@@ -67,6 +67,7 @@ namespace MelveRo.Core.Views
 
         private async void TestAi_Click(object sender, RoutedEventArgs e)
         {
+            if (ServiceHost.Employee.DenyAndWarn("settings", PermLevel.Full)) return;
             if (string.IsNullOrWhiteSpace(AiKeyBox.Password))
             {
                 AiStatus.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");

@@ -39,7 +39,11 @@ public static class Perm
         {
             ServiceHost.Employee.Changed += Refresh;
             if (el is FrameworkElement fe)
+            {
                 fe.Unloaded += (_, _) => ServiceHost.Employee.Changed -= Refresh;
+                // رجوع العنصر (تبديل التبويبات مثلًا) يرجّع الاشتراك ويحسب الظهور من جديد.
+                fe.Loaded += (_, _) => { ServiceHost.Employee.Changed -= Refresh; ServiceHost.Employee.Changed += Refresh; Refresh(); };
+            }
         }
         Refresh();
 

@@ -21,9 +21,10 @@ public static class HtmlCleaner
         string s = html;
         s = Regex.Replace(s, @"<(script|style)[^>]*>.*?</\1>", "", Opt);
         s = Regex.Replace(s, @"<img[^>]*>", "", Opt);
-        // فقرات <p> بصنف عنوان (h1..h6) تُعامل كعناوين
-        s = Regex.Replace(s, @"<p[^>]*class=""[^""]*h[1-6][^""]*""[^>]*>(.*?)</p>", $"\n{HStart}$1{HEnd}\n", Opt);
-        s = Regex.Replace(s, @"<h[1-6][^>]*>(.*?)</h[1-6]>", $"\n{HStart}$1{HEnd}\n", Opt);
+        // فقرات <p> بصنف عنوان (h1..h6) تُعامل كعناوين؛ سطر جديد داخل العنوان يبقى مسافة فيه
+        static string Heading(Match m) => $"\n{HStart}{Regex.Replace(m.Groups[1].Value, @"<br\s*/?>", " ", Opt)}{HEnd}\n";
+        s = Regex.Replace(s, @"<p[^>]*class=""[^""]*h[1-6][^""]*""[^>]*>(.*?)</p>", Heading, Opt);
+        s = Regex.Replace(s, @"<h[1-6][^>]*>(.*?)</h[1-6]>", Heading, Opt);
         s = Regex.Replace(s, @"</(td|th)>", " ", Opt);
         s = Regex.Replace(s, @"<br\s*/?>", "\n", Opt);
         s = Regex.Replace(s, @"</(p|div|li|tr|h[1-6]|ul|ol|table)>", "\n", Opt);

@@ -233,9 +233,10 @@ public sealed class ImportEngine
             Price = Price(p.Price, o),
             SalePrice = o.ImportSalePrice && p.SalePrice is double sale ? Price(sale, o) : default,
             Sku = o.ImportSku ? Opt.Text(p.Sku) : default,
-            Quantity = isNew ? o.DefaultQuantity : default,
-            Status = ProductStatusText.FromToken(status) ?? ProductStatus.Available,
-            ProductType = isNew ? "product" : default,
+            // المخزون والحالة والنوع للجديد بس: تحديث منتج موجود مايصفّرش مخزونه ولا يخفيه.
+            Quantity = isNew ? Opt.Some<double>(o.DefaultQuantity) : default,
+            Status = isNew ? Opt.Some(ProductStatusText.FromToken(status) ?? ProductStatus.Available) : default,
+            ProductType = isNew ? Opt.Some("product") : default,
             CategoryIds = categories.Count > 0 ? Opt.List(categories) : default,
             English = english is null ? default : Opt.Some<ProductTranslation?>(english),
         };

@@ -43,7 +43,12 @@ public sealed class ImportRegistry
             if (File.Exists(_path))
                 Sites = JsonSerializer.Deserialize<List<ImportedSite>>(File.ReadAllText(_path)) ?? new();
         }
-        catch (Exception ex) { Logger.Log("تعذّر قراءة سجل الاستيراد: " + ex.Message); }
+        catch (Exception ex)
+        {
+            Logger.Log("تعذّر قراءة سجل الاستيراد: " + ex.Message);
+            // نسخة من الملف قبل ما أي حفظ يكتب فوقه (تترجع من «استيراد السجل»).
+            try { File.Copy(_path, _path + ".bad", overwrite: true); } catch { }
+        }
     }
 
     public List<ImportedSite> Sites { get; } = new();

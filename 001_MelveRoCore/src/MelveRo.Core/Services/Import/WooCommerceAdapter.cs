@@ -195,7 +195,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
                 ImageUrl = img,
             };
         }
-        catch { return null; }
+        catch when (!ct.IsCancellationRequested) { return null; }
         finally { gate.Release(); }
     }
 
@@ -224,7 +224,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
         {
             throw;
         }
-        catch { }  // other network issue — this product simply imports in one language.
+        catch when (!ct.IsCancellationRequested) { return null; }  // other network issue — this product simply imports in one language (not cached).
         _bySku[cacheKey] = result;
         return result;
     }
@@ -265,7 +265,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
             {
                 throw;
             }
-            catch when (all.Count > 0) { return all; }  // keep what we have so far
+            catch when (all.Count > 0 && !ct.IsCancellationRequested) { return all; }  // keep what we have so far (a cancel stays a cancel)
             if (arr is null) return all.Count > 0 ? all : null;
             if (arr.Count == 0) break;
 

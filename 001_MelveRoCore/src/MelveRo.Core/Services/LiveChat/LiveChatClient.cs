@@ -220,6 +220,8 @@ public sealed class LiveChatClient
                 attempt = 0;
                 RealtimeState?.Invoke(true);
                 var buf = new byte[8192];
+                var utf8 = Encoding.UTF8.GetDecoder();   // حرف مقسوم بين قطعتين يتفكّ صح
+                var chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
                 while (ws.State == WebSocketState.Open && !ct.IsCancellationRequested)
                 {
                     var sb = new StringBuilder();
@@ -228,7 +230,7 @@ public sealed class LiveChatClient
                     {
                         r = await ws.ReceiveAsync(new ArraySegment<byte>(buf), ct);
                         if (r.MessageType == WebSocketMessageType.Close) break;
-                        sb.Append(Encoding.UTF8.GetString(buf, 0, r.Count));
+                        sb.Append(chars, 0, utf8.GetChars(buf, 0, r.Count, chars, 0, r.EndOfMessage));
                     } while (!r.EndOfMessage);
                     if (r.MessageType == WebSocketMessageType.Close) break;
                     if (sb.Length == 0) continue;
@@ -250,7 +252,7 @@ public sealed class LiveChatClient
             {
                 if (attempt == 0) Logger.Log($"محادثات: انقطع الاتصال اللحظي، {ex.Message}");
             }
-            finally { _ws = null; }
+            finally { if (!ct.IsCancellationRequested) _ws = null; }   // الملغية: الـ socket بقى ملك الحلقة الجديدة
             // انقطاع طبيعي أو بخطأ — أخبر الطبقة الأعلى بالإغلاق.
             RealtimeState?.Invoke(false);
             attempt++;

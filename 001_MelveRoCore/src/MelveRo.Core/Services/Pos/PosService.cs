@@ -340,6 +340,7 @@ public sealed class PosService
             progress?.Report((list.Count, total > 0 ? total : list.Count));
             page++;
         } while (page <= totalPages && !ct.IsCancellationRequested);
+        ct.ThrowIfCancellationRequested();   // صفحات ناقصة مش تحميل كامل
 
         // منتجات المتغيّرات: تفاصيل قسم المتغيّرات لكل منتج (بالتزامن المحدود) ثم صف لكل متغيّر
         if (variable.Count > 0)
@@ -422,10 +423,11 @@ public sealed class PosService
             }
             return new CheckoutResult(CheckoutState.Failed, 0, 0, DescribeFailure(cart, r.Error));
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or TimeoutException)
+        catch (HttpRequestException)
         {
             // انقطاع أثناء الإرسال ⇒ الفاتورة تتحفظ في قائمة الانتظار وتترفع لاحقًا، والمخزون
-            // وحصيلة اليوم يتحدّثوا محليًا من دلوقتي.
+            // وحصيلة اليوم يتحدّثوا محليًا من دلوقتي. (انتهاء المهلة أو الإلغاء مش هنا: الطلب يمكن
+            // يكون اتسجّل، فحالته غير مؤكّدة.)
             var emp = ServiceHost.Employee.Current;
             var pending = new PendingSale
             {
@@ -567,15 +569,14 @@ public sealed class PosService
         try
         {
             var page = await _api.ListOrdersAsync(1, 10, null, keyword: n, ct);
-            var row = page.Items.FirstOrDefault(o => o.ReferenceId.ToString() == n || o.Id.ToString() == n)
-                      ?? page.Items.FirstOrDefault();
+            var row = page.Items.FirstOrDefault(o => o.ReferenceId.ToString() == n || o.Id.ToString() == n);
             if (row is not null)
             {
                 var id = row.Id;
                 var detail = await _api.GetOrderDetailAsync(row.Id, ct);
                 return new FoundOrder(id, detail);
             }
-            // مفيش نتيجة بالبحث ⇒ نجرّب الرقم كمعرّف داخلي للسجل.
+            // مفيش نتيجة مطابقة بالبحث ⇒ نجرّب الرقم كمعرّف داخلي للسجل.
             if (long.TryParse(n, out var localId))
             {
                 var detail = await _api.GetOrderDetailAsync(localId, ct);

@@ -126,14 +126,16 @@ public sealed class PosStore
 
     private T? Read<T>(string name) where T : class
     {
+        var path = AppPaths.File(_prefix + name);
         try
         {
-            var path = AppPaths.File(_prefix + name);
             return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null;
         }
         catch (Exception ex)
         {
             Logger.Log($"كاشير: تعذّر قراءة {name}، {ex.Message}");
+            // نسخة من الملف قبل ما أي حفظ يكتب فوقه (الفواتير المعلّقة مثلًا).
+            try { File.Copy(path, path + ".bad", overwrite: true); } catch { }
             return null;
         }
     }

@@ -92,13 +92,21 @@ public partial class ReportRangeBar : UserControl
     }
 
     /// <summary>
-    /// يحمّل نطاق تقرير "الشهر" (30 يومًا) إن لم يُحمَّل بعد، ويعلم الصفحة عند الانتهاء.
+    /// يحمّل نطاق تقرير "الشهر" (30 يومًا) إن لم يُحمَّل بعد، ويعلم الصفحة عند الانتهاء
+    /// (ولو فيه تحميل شغّال، عند انتهائه).
     /// كل صفحة تقرير تناديها عند فتحها ضمن الكاش — الشريط نفسه لا يغير نطاقه مع التنقل.
     /// </summary>
     public async System.Threading.Tasks.Task EnsureLoadedAsync()
     {
         var data = ServiceHost.Reports;
-        if (data.IsLoaded || data.IsLoading)
+        if (data.IsLoading)
+        {
+            // تحميل شغّال من صفحة تانية: الصفحة تتبلّغ لما يخلص، مش قبله.
+            void OnLoaded() { data.Changed -= OnLoaded; RangeLoaded?.Invoke(); }
+            data.Changed += OnLoaded;
+            return;
+        }
+        if (data.IsLoaded)
         {
             RangeLoaded?.Invoke();
             return;

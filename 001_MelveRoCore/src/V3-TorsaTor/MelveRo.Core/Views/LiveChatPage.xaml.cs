@@ -664,6 +664,7 @@ public partial class LiveChatPage : Page
         if (_currentId == c.Id) { SallaBusy.Visibility = Visibility.Visible; SallaNone.Visibility = Visibility.Collapsed; SallaResult.Visibility = Visibility.Collapsed; }
 
         SallaProfile? profile = null;
+        var failed = false;
         try
         {
             var page = await ServiceHost.Api.ListOrdersAsync(1, 50, null, phone);
@@ -697,9 +698,9 @@ public partial class LiveChatPage : Page
                 catch { }
             }
         }
-        catch { profile = null; }
+        catch { profile = null; failed = true; }
 
-        _sallaCache[c.Id] = profile;
+        if (!failed) _sallaCache[c.Id] = profile;   // الفشل مايتحفظش كـ«مفيش عميل»
         if (_currentId != c.Id) return;          // تغيّرت المحادثة المفتوحة
         SallaBusy.Visibility = Visibility.Collapsed;
         SallaLookupBtn.Content = "🔄 تحديث بيانات " + AppText.Platform;
@@ -825,7 +826,7 @@ public partial class LiveChatPage : Page
         {
             var bytes = await _client.GetMediaBytesAsync(vm.MediaUrl);
             if (bytes == null) { _main.ShowToast("تعذّر تحميل الوسائط", false); return; }
-            var tmp = Path.Combine(Path.GetTempPath(), "mtchat_" + vm.MediaUrl);
+            var tmp = Path.Combine(Path.GetTempPath(), "mtchat_" + Path.GetFileName(vm.MediaUrl));
             await File.WriteAllBytesAsync(tmp, bytes);
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(tmp) { UseShellExecute = true });
         }
@@ -899,7 +900,7 @@ public partial class LiveChatPage : Page
             {
                 var bytes = await _client.GetMediaBytesAsync(vm.MediaUrl);
                 if (bytes == null) { _main.ShowToast("تعذّر تحميل الرسالة الصوتية", false); return; }
-                path = Path.Combine(Path.GetTempPath(), "mtvoice_" + vm.MediaUrl);
+                path = Path.Combine(Path.GetTempPath(), "mtvoice_" + Path.GetFileName(vm.MediaUrl));
                 await File.WriteAllBytesAsync(path, bytes);
                 _audioCache[vm.MediaUrl] = path;
             }

@@ -79,7 +79,12 @@ namespace MelveRo.Core.Views
         {
             PrintQueue queue;
             try { queue = FindPdfQueue(); }
-            catch { queue = null; }
+            catch (Exception ex)
+            {
+                MessageDialog.Show("تعذّر الوصول للطابعات:\n" + ex.Message, "خطأ",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             if (queue == null)
             {
                 MessageDialog.Show(
@@ -101,6 +106,7 @@ namespace MelveRo.Core.Views
                 MessageDialog.Show("تعذّر حفظ PDF:\n" + ex.Message, "خطأ",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
             }
+            finally { queue.Dispose(); }
         }
 
         private static PrintQueue FindPdfQueue()

@@ -217,11 +217,13 @@ public sealed partial class ZidApiClient : IStoreApi
         JsonObject? found = null;
         try
         {
-            using var resp = await SendAsync(HttpMethod.Get,
-                $"managers/store/customers?page=1&page_size={MaxPageSize}", Scope.Managers, ct: ct);
-            var node = await ReadJsonAsync(resp, ct);
-            if (node?["customers"] is JsonArray list)
+            // صفحة صفحة لحد ما العميل يلاقي أو الصفحات تخلص.
+            for (var page = 1; found is null; page++)
             {
+                using var resp = await SendAsync(HttpMethod.Get,
+                    $"managers/store/customers?page={page}&page_size={MaxPageSize}", Scope.Managers, ct: ct);
+                var node = await ReadJsonAsync(resp, ct);
+                if (node?["customers"] is not JsonArray list || list.Count == 0) break;
                 foreach (var child in list)
                 {
                     if (child is JsonObject candidate && new EntityId(Str(candidate["id"])).AsLong == customerId)
@@ -230,6 +232,7 @@ public sealed partial class ZidApiClient : IStoreApi
                         break;
                     }
                 }
+                if (page * MaxPageSize >= (Num(node["total_customers_count"]) ?? 0)) break;
             }
         }
         catch (Exception ex) when (ex is not (HttpRequestException or TaskCanceledException or TimeoutException))
@@ -315,7 +318,7 @@ public sealed partial class ZidApiClient : IStoreApi
     /// <summary>
     /// المعرّفات الحقيقية في حساب زد: شحن (GET managers/store/delivery-options) ودفع
     /// (GET managers/store/payment-methods — التحصيل عند الاستلام أو الاستلام من الفرع مفضّلان).
-    /// تُجلب مرة لكل جلسة زد.
+    /// تُجلب مرة لكل جلسة زد (الجلب اللي فشل مايتحفظش).
     /// </summary>
     private (long Ship, long Pay)? _checkoutIds;
 
@@ -328,6 +331,7 @@ public sealed partial class ZidApiClient : IStoreApi
 
         var ship = 0L;
         var pay = 0L;
+        var failed = false;
         try
         {
             using var r = await SendAsync(HttpMethod.Get, "managers/store/delivery-options", Scope.Managers, ct: ct);
@@ -351,7 +355,8 @@ public sealed partial class ZidApiClient : IStoreApi
         }
         catch
         {
-            // الشحن يبقى 0
+            // الشحن يبقى 0 (ومايتحفظش: المحاولة الجاية تسأل تاني)
+            failed = true;
         }
         try
         {
@@ -383,10 +388,11 @@ public sealed partial class ZidApiClient : IStoreApi
         }
         catch
         {
-            // الدفع يبقى 0
+            // الدفع يبقى 0 (ومايتحفظش)
+            failed = true;
         }
-        _checkoutIds = (ship, pay);
-        return _checkoutIds.Value;
+        if (!failed) _checkoutIds = (ship, pay);
+        return (ship, pay);
     }
 
     /// <summary>

@@ -21,6 +21,7 @@ public partial class ProductsPage : Page
     private string _status = "";
     private long? _categoryId;
     private bool _loading;
+    private bool _reloadPending;   // طلب تحميل جه أثناء تحميل شغّال
     private bool _categoriesLoaded;
     private CancellationTokenSource? _bulkCts;
 
@@ -137,7 +138,7 @@ public partial class ProductsPage : Page
 
     private async Task LoadAsync()
     {
-        if (_loading) return;
+        if (_loading) { _reloadPending = true; return; }
         _loading = true;
         SetLoading(true);
         HideEmpty();
@@ -145,6 +146,7 @@ public partial class ProductsPage : Page
         try
         {
             var page = await ServiceHost.Api.ListProductsAsync(_currentPage, 25, _keyword, _status, _categoryId);
+            if (_reloadPending) return;   // الفلتر/الصفحة اتغيّروا أثناء التحميل: النتيجة دي قديمة
 
             // ربط المنتج بملف الاستيراد اللي جابه (لو متاح في الذاكرة)
             var importSources = ServiceHost.ImportRegistry.BuildSourceUrlMap();
@@ -174,6 +176,7 @@ public partial class ProductsPage : Page
         {
             _loading = false;
             SetLoading(false);
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
         }
     }
 
@@ -285,6 +288,7 @@ public partial class ProductsPage : Page
 
     private async void BulkDelete_Click(object sender, RoutedEventArgs e)
     {
+        if (ServiceHost.Employee.DenyAndWarn("products", PermLevel.Full)) return;
         var sel = Selected;
         if (sel.Count == 0) return;
         if (MessageDialog.Show($"هل تريد حذف {sel.Count} منتج نهائيًا؟ لا يمكن التراجع.",
@@ -434,6 +438,7 @@ public partial class ProductsPage : Page
     // يتخطّى بدون تكلفة AI — فإعادة الضغط على زرّ الترجمة الجماعيّة آمنة وسريعة.
     private async void TranslateAll_Click(object sender, RoutedEventArgs e)
     {
+        if (_bulkCts is not null) return;
         if (!ServiceHost.Session.IsConnected)
         {
             MessageDialog.Show("المتجر غير مربوط. اربط متجرك من الإعدادات أولًا.", "تنبيه",
@@ -699,18 +704,21 @@ public partial class ProductsPage : Page
     {
         using var sem = new SemaphoreSlim(concurrency);
         var tasks = new List<Task>();
-        foreach (var item in items)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            await sem.WaitAsync(ct);
-            var local = item;
-            tasks.Add(Task.Run(async () =>
+            foreach (var item in items)
             {
-                try { await action(local); }
-                finally { sem.Release(); }
-            }, ct));
+                ct.ThrowIfCancellationRequested();
+                await sem.WaitAsync(ct);
+                var local = item;
+                tasks.Add(Task.Run(async () =>
+                {
+                    try { await action(local); }
+                    finally { sem.Release(); }
+                }, ct));
+            }
         }
-        await Task.WhenAll(tasks);
+        finally { await Task.WhenAll(tasks); }   // الإيقاف ينتظر المهام الشغّالة قبل التخلّص من السيمافور
     }
 
     // =================== حالة واجهة التحميل ===================

@@ -36,12 +36,13 @@ public static class ReportExport
         wb.SaveAs(path);
     }
 
-    private static void BuildSummarySheet(XLWorkbook wb, ReportDoc doc, string storeName, out Dictionary<string, string> sheetNames)
+    private static void BuildSummarySheet(XLWorkbook wb, ReportDoc doc, string storeName, out Dictionary<ReportSection, string> sheetNames)
     {
-        sheetNames = new Dictionary<string, string>();
+        // لكل قسم ورقته حتى لو تكرّر العنوان.
+        sheetNames = new Dictionary<ReportSection, string>(ReferenceEqualityComparer.Instance);
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "الملخّص" };
         foreach (var s in doc.Sections)
-            sheetNames[s.Title] = UniqueSheetName(s.Title, used);
+            sheetNames[s] = UniqueSheetName(s.Title, used);
 
         var ws = wb.AddWorksheet("الملخّص");
         ws.RightToLeft = true;
@@ -79,7 +80,7 @@ public static class ReportExport
             {
                 var link = ws.Cell(row, 1);
                 link.Value = s.Title;
-                link.SetHyperlink(new XLHyperlink($"'{sheetNames[s.Title]}'!A1"));
+                link.SetHyperlink(new XLHyperlink($"'{sheetNames[s]}'!A1"));
                 link.Style.Font.FontColor = XLColor.FromHtml(HeadHex);
                 link.Style.Font.Underline = XLFontUnderlineValues.Single;
                 ws.Cell(row, 2).Value = s.Rows.Count;
@@ -95,10 +96,10 @@ public static class ReportExport
         PageSetup(ws, 3, 0);
     }
 
-    private static void BuildSectionSheet(XLWorkbook wb, ReportDoc doc, ReportSection sec, string storeName, Dictionary<string, string> sheetNames)
+    private static void BuildSectionSheet(XLWorkbook wb, ReportDoc doc, ReportSection sec, string storeName, Dictionary<ReportSection, string> sheetNames)
     {
         int cols = Math.Max(1, sec.Cols.Count);
-        var ws = wb.AddWorksheet(sheetNames[sec.Title]);
+        var ws = wb.AddWorksheet(sheetNames[sec]);
         ws.RightToLeft = true;              // جداول عربية من اليمين
         ws.ShowGridLines = false;
         Title(ws, 1, cols, sec.Title);

@@ -53,7 +53,7 @@ public partial class ReturnsPage : Page
                     await _pos.RefreshCatalogAsync();
                 }
             }
-            catch { }
+            catch (Exception ex) { _main.ShowToast("تعذّر تحميل المنتجات: " + ex.Message, false); }
         };
     }
 

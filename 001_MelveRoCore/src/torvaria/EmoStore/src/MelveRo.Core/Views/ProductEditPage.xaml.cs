@@ -316,8 +316,8 @@ public partial class ProductEditPage : Page
             CategoryIds = Opt.List(cats),
             Tags = Supports(ProductTagsField) ? Opt.List(tags) : default,
             BrandId = (Supports(ProductBrandField)
-                       && BrandBox.SelectedItem is NamedItem brand && brand.Id != 0)
-                ? Optional<long?>.Set(brand.Id)
+                       && BrandBox.SelectedItem is NamedItem brand)
+                ? Optional<long?>.Set(brand.Id != 0 ? brand.Id : null)
                 : default,
             English = Opt.Some(translation)
         };
@@ -491,6 +491,7 @@ public partial class ProductEditPage : Page
 
     private async void AddImage_Click(object sender, RoutedEventArgs e)
     {
+        if (ServiceHost.Employee.DenyAndWarn("products", Services.Auth.PermLevel.Edit)) return;
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
             Title = "اختر صورة",
@@ -514,6 +515,7 @@ public partial class ProductEditPage : Page
 
     private async void DeleteImage_Click(object sender, RoutedEventArgs e)
     {
+        if (ServiceHost.Employee.DenyAndWarn("products", Services.Auth.PermLevel.Edit)) return;
         if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         if (MessageDialog.Show("هل تريد حذف هذه الصورة؟", "تأكيد",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
@@ -526,6 +528,7 @@ public partial class ProductEditPage : Page
 
     private async void SetMain_Click(object sender, RoutedEventArgs e)
     {
+        if (ServiceHost.Employee.DenyAndWarn("products", Services.Auth.PermLevel.Edit)) return;
         if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         SetLoading(true);
         try { await ServiceHost.Api.UpdateImageAsync(imgId, main: true); await ReloadImagesAsync(); }
@@ -538,6 +541,7 @@ public partial class ProductEditPage : Page
 
     private async System.Threading.Tasks.Task MoveAsync(object sender, int delta)
     {
+        if (ServiceHost.Employee.DenyAndWarn("products", Services.Auth.PermLevel.Edit)) return;
         if ((sender as FrameworkElement)?.Tag is not EntityId imgId) return;
         int idx = -1;
         for (int i = 0; i < _images.Count; i++) if (_images[i].Id == imgId) { idx = i; break; }
@@ -574,7 +578,7 @@ public partial class ProductEditPage : Page
 
     private static bool TryNum(string? text, out double value)
     {
-        if (double.TryParse(text?.Trim(), System.Globalization.NumberStyles.Any,
+        if (double.TryParse(text?.Trim(), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out value)) return true;
         return double.TryParse(text?.Trim(), System.Globalization.NumberStyles.Any,
             System.Globalization.CultureInfo.CurrentCulture, out value);
@@ -625,6 +629,6 @@ public partial class ProductEditPage : Page
     private void SetSaving(bool on)
     {
         SaveButton.IsEnabled = !on;
-        if (on) SaveStatus.Text = "جارٍ الحفظ...";
+        SaveStatus.Text = on ? "جارٍ الحفظ..." : "";
     }
 }
