@@ -6,6 +6,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using MelveRo.Core.Abstractions;
 using MelveRo.Core.Models;
+using MelveRo.Core.Models.Write;
+using MelveRo.Core.Services;
 using MelveRo.Salla.Auth;
 
 namespace MelveRo.Salla.Api;
@@ -59,7 +61,7 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <summary>العملة من كائن مبلغ سلة {amount, currency} — فارغة لو غير موجودة.</summary>
-    private static string CurrencyOf(JsonNode? n) => (string?)Str(Prop(n, "currency")) ?? "";
+    private static string CurrencyOf(JsonNode? n) => Str(Prop(n, "currency"));
 
     /// <summary>رقم من Json كيفما كان النوع (نص/عدد) دون الفشل.</summary>
     private static double JNum(JsonNode? n)
@@ -176,7 +178,7 @@ public sealed class SallaApiClient : IStoreApi
         if (fetchIds.Count > 0)
         {
             using var gate = new SemaphoreSlim(10);       // حد توازٍ لطيف على سلة — لكل مستوى على حدة
-            var pages = await System.Threading.Tasks.Task.WhenAll(fetchIds.Select(async id =>
+            var pages = await Task.WhenAll(fetchIds.Select(async id =>
             {
                 await gate.WaitAsync(ct);
                 try { return await FetchCategoryPagesAsync($"categories/{id}/children", ct); }
@@ -229,7 +231,7 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <inheritdoc/>
-    public Task UpdateCategoryAsync(long id, Core.Models.Write.CategoryWrite category, CancellationToken ct = default)
+    public Task UpdateCategoryAsync(long id, CategoryWrite category, CancellationToken ct = default)
         => UpdateCategoryAsync(id, ToJson(category), ct);
 
     private async Task UpdateCategoryAsync(long id, JsonObject body, CancellationToken ct = default)
@@ -239,22 +241,22 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <summary>ترجمة حالة المنتج لقيمة سلة.</summary>
-    private static string ToSalla(Core.Models.Write.ProductStatus s) => s switch
+    private static string ToSalla(ProductStatus s) => s switch
     {
-        Core.Models.Write.ProductStatus.Hidden => "hidden",
-        Core.Models.Write.ProductStatus.OutOfStock => "out",
+        ProductStatus.Hidden => "hidden",
+        ProductStatus.OutOfStock => "out",
         _ => "sale",
     };
 
     /// <summary>ترجمة حالة القسم لقيمة سلة.</summary>
-    private static string ToSalla(Core.Models.Write.CategoryStatus s) => s switch
+    private static string ToSalla(CategoryStatus s) => s switch
     {
-        Core.Models.Write.CategoryStatus.Hidden => "hidden",
+        CategoryStatus.Hidden => "hidden",
         _ => "active",
     };
 
     /// <inheritdoc/>
-    public Task<long> CreateCategoryAsync(Core.Models.Write.CategoryWrite category, CancellationToken ct = default)
+    public Task<long> CreateCategoryAsync(CategoryWrite category, CancellationToken ct = default)
         => CreateCategoryAsync(ToJson(category), ct);
 
     private async Task<long> CreateCategoryAsync(JsonObject body, CancellationToken ct = default)
@@ -745,10 +747,10 @@ public sealed class SallaApiClient : IStoreApi
                 catch (Exception ex) { attempts.Add(path + ": " + ex.Message); }
             }
             if (detail.Items.Count == 0 && attempts.Count > 0)
-                Core.Services.Logger.Log($"عناصر الطلب {orderId}: {string.Join(" · ", attempts)}");
+                Logger.Log($"عناصر الطلب {orderId}: {string.Join(" · ", attempts)}");
         }
         if (detail.Items.Count == 0)
-            Core.Services.Logger.Log($"تعذّر جلب عناصر الطلب {orderId}، راجِع شكل استجابة سلة (الإجمالي={detail.Total}).");
+            Logger.Log($"تعذّر جلب عناصر الطلب {orderId}، راجِع شكل استجابة سلة (الإجمالي={detail.Total}).");
         return detail;
     }
 
@@ -821,7 +823,7 @@ public sealed class SallaApiClient : IStoreApi
             }
         } while (page <= totalPages && page <= maxPages);
 
-        bool truncated = !reachedOlder && page > maxPages && !(page > totalPages);
+        bool truncated = !reachedOlder && page > maxPages && page <= totalPages;
         return new OrdersReportFetch(rows, truncated);
     }
 
@@ -937,7 +939,7 @@ public sealed class SallaApiClient : IStoreApi
                 ["payment"] = new JsonObject { ["status"] = "paid", ["method"] = "cod", ["cash_on_delivery"] = new JsonObject { ["amount"] = 0, ["currency"] = currency } },
                 ["products"] = products,
             };
-            if (!string.IsNullOrWhiteSpace(couponCode)) body["coupon_code"] = couponCode!.Trim();
+            if (!string.IsNullOrWhiteSpace(couponCode)) body["coupon_code"] = couponCode.Trim();
             if (withPickup && !branchId.IsEmpty && branchId.IsNumeric)
             {
                 body["delivery_method"] = "pickup";
@@ -975,7 +977,7 @@ public sealed class SallaApiClient : IStoreApi
         var msg = Str(Prop(err, "message"));
         if (msg.Length == 0) msg = $"فشل إنشاء الطلب ({(int)resp.StatusCode}).";
         bool missingBranch = false;
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         if (Prop(err, "fields") is JsonObject fields)
             foreach (var kv in fields)
             {
@@ -1042,14 +1044,14 @@ public sealed class SallaApiClient : IStoreApi
     /// <summary>يجلب معرّف منتج بالرقم التسلسلي عبر بحث المنتجات مع تحقّق دقيق للرقم التسلسلي.</summary>
     public async Task<EntityId> TryFindProductIdBySkuAsync(string? sku, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(sku)) return (EntityId)0L;
+        if (string.IsNullOrWhiteSpace(sku)) return EntityId.None;
         try
         {
             var page = await ListProductsAsync(keyword: sku.Trim(), ct: ct);
             var match = page.Items.FirstOrDefault(i => string.Equals(i.Sku?.Trim(), sku.Trim(), StringComparison.OrdinalIgnoreCase));
-            return match?.Id ?? (EntityId)0L;
+            return match?.Id ?? EntityId.None;
         }
-        catch { return (EntityId)0L; }
+        catch { return EntityId.None; }
     }
 
     /// <summary>يجلب عنصر قائمة منتج بالمعرّف، أو null عند التعذّر.</summary>
@@ -1235,7 +1237,7 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <inheritdoc/>
-    public Task UpdateProductAsync(EntityId id, Core.Models.Write.ProductWrite product, CancellationToken ct = default)
+    public Task UpdateProductAsync(EntityId id, ProductWrite product, CancellationToken ct = default)
         => UpdateProductAsync(id, ToJson(product), ct);
 
     private async Task UpdateProductAsync(EntityId id, JsonObject body, CancellationToken ct = default)
@@ -1293,7 +1295,7 @@ public sealed class SallaApiClient : IStoreApi
         fileContent.Headers.ContentType = new MediaTypeHeaderValue(GuessMime(filePath));
         form.Add(fileContent, "photo", Path.GetFileName(filePath));
         if (main) form.Add(new StringContent("true"), "main");
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.salla.dev/admin/v2/" + $"products/{productId}/images") { Content = form };
+        using var req = new HttpRequestMessage(HttpMethod.Post, $"https://api.salla.dev/admin/v2/products/{productId}/images") { Content = form };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var resp = await _http.SendAsync(req, ct);
@@ -1311,7 +1313,7 @@ public sealed class SallaApiClient : IStoreApi
         content.Headers.ContentType = new MediaTypeHeaderValue(GuessMime(fileName));
         form.Add(content, "photo", string.IsNullOrWhiteSpace(fileName) ? "image.jpg" : fileName);
         if (main) form.Add(new StringContent("true"), "main");
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://api.salla.dev/admin/v2/" + $"products/{productId}/images") { Content = form };
+        using var req = new HttpRequestMessage(HttpMethod.Post, $"https://api.salla.dev/admin/v2/products/{productId}/images") { Content = form };
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         req.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         using var resp = await _http.SendAsync(req, ct);
@@ -1420,7 +1422,7 @@ public sealed class SallaApiClient : IStoreApi
     }
 
     /// <inheritdoc/>
-    public Task<EntityId> CreateProductAsync(Core.Models.Write.ProductWrite product, CancellationToken ct = default)
+    public Task<EntityId> CreateProductAsync(ProductWrite product, CancellationToken ct = default)
         => CreateProductAsync(ToJson(product), ct);
 
     private async Task<EntityId> CreateProductAsync(JsonObject body, CancellationToken ct = default)
@@ -1572,7 +1574,7 @@ public sealed class SallaApiClient : IStoreApi
     // ── تحويل نماذج الكتابة إلى Json ───────────────────────────────────────────────
 
     /// <summary>جسم المنتج: الحقول المحدّدة فقط، مع ترجمة إنجليزية لا تُرسل منها حقول مطابقة للنص العربي.</summary>
-    internal static JsonObject ToJson(Core.Models.Write.ProductWrite p)
+    internal static JsonObject ToJson(ProductWrite p)
     {
         var o = new JsonObject();
         if (p.Name.TryGet(out var name)) o["name"] = name;
@@ -1610,14 +1612,14 @@ public sealed class SallaApiClient : IStoreApi
         return o;
     }
 
-    private static bool SameAsArabic(string? english, Core.Models.Write.Optional<string> arabic)
+    private static bool SameAsArabic(string? english, Optional<string> arabic)
     {
         if (!arabic.TryGet(out var ar)) return false;
         return string.Equals((english ?? "").Trim(), (ar ?? "").Trim(), StringComparison.Ordinal);
     }
 
     /// <summary>جسم القسم: الحقول المحدّدة فقط، والاسم الإنجليزي داخل translations.en.</summary>
-    internal static JsonObject ToJson(Core.Models.Write.CategoryWrite c)
+    internal static JsonObject ToJson(CategoryWrite c)
     {
         var o = new JsonObject();
         if (c.Name.TryGet(out var name)) o["name"] = name;
@@ -1667,7 +1669,7 @@ public sealed class SallaApiClient : IStoreApi
             catch (HttpRequestException ex) when (attempt < 4 && !ct.IsCancellationRequested
                                                   && method != HttpMethod.Post && method != HttpMethod.Patch)
             {
-                Core.Services.Logger.Log($"شبكة فشلت ({relativeUrl}) محاولة {attempt}: {ex.Message}، إعادة المحاولة");
+                Logger.Log($"شبكة فشلت ({relativeUrl}) محاولة {attempt}: {ex.Message}، إعادة المحاولة");
                 await Task.Delay(BackoffDelay(null, attempt), ct);
                 continue;
             }
@@ -1683,7 +1685,7 @@ public sealed class SallaApiClient : IStoreApi
             if (ShouldRetry(resp.StatusCode, method, attempt, 4))
             {
                 var wait = BackoffDelay(resp, attempt);
-                Core.Services.Logger.Log($"حد/خطأ خادم {(int)resp.StatusCode} على {relativeUrl}، انتظار {wait.TotalSeconds:0.#}ث (محاولة {attempt}/{4})");
+                Logger.Log($"حد/خطأ خادم {(int)resp.StatusCode} على {relativeUrl}، انتظار {wait.TotalSeconds:0.#}ث (محاولة {attempt}/4)");
                 resp.Dispose();
                 await Task.Delay(wait, ct);
                 continue;

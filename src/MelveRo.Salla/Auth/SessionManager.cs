@@ -66,7 +66,7 @@ namespace MelveRo.Salla.Auth
         public string? StoreName => _tokens?.StoreName;
         public DateTime? ExpiresAtUtc => _tokens?.ExpiresAtUtc;
 
-        /// <summary>True when the held token came from a backend, not run-deep OAuth.</summary>
+        /// <summary>True when the held token came from a backend, not the app's own OAuth.</summary>
         public bool TokenFromServer => _tokens?.FromServer == true;
 
         /// <summary>

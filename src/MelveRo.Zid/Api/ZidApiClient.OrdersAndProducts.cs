@@ -165,7 +165,7 @@ public sealed partial class ZidApiClient : IStoreApi
         }
         var display = Str(o["invoice_number"]);
         var reference = string.IsNullOrEmpty(display) ? Str(o["order_number"]) : display;
-        var referenceId = new EntityId(string.IsNullOrEmpty(reference) ? id.Value : reference!);
+        var referenceId = new EntityId(string.IsNullOrEmpty(reference) ? id.Value : reference);
         var statusCode = StatusOfOrder(o);
         var statusIndex = Array.FindIndex(OrderStatuses, s => s.Code == statusCode);
         var item = new OrderListItem
@@ -176,7 +176,7 @@ public sealed partial class ZidApiClient : IStoreApi
             StatusSlug = statusCode,
             StatusName = Localized(o["order_status"]?["name"]) is { Length: > 0 } sn ? sn : statusIndex >= 0 ? OrderStatuses[statusIndex].Name : statusCode,
             TotalAmount = Num(o["order_total"]) ?? Num(o["total"]) ?? Num(o["grand_total"]) ?? 0,
-            Currency = Str(o["currency_code"]) is { Length: > 0 } cur1 ? cur1 : Str(o["currency"]),
+            Currency = Str(o["currency_code"]) is { Length: > 0 } currency ? currency : Str(o["currency"]),
             CustomerName = NameOf(o["customer"]),
             Mobile = MobileOf(o["customer"]),
             DateText = Str(o["created_at"]),
@@ -265,11 +265,11 @@ public sealed partial class ZidApiClient : IStoreApi
     {
         if (c?["mobile"] is JsonObject parts)
         {
-            var cc0 = Str(parts["country_code"]).Trim().TrimStart('+');
-            var m0 = Str(parts["mobile"]).Trim();
-            if (cc0.Length > 0 && m0.Length > 0)
+            var code = Str(parts["country_code"]).Trim().TrimStart('+');
+            var number = Str(parts["mobile"]).Trim();
+            if (code.Length > 0 && number.Length > 0)
             {
-                return (cc0, m0);
+                return (code, number);
             }
         }
         var digits = new string(Str(c?["mobile"]).Where(char.IsDigit).ToArray());
@@ -292,15 +292,15 @@ public sealed partial class ZidApiClient : IStoreApi
     /// </summary>
     private async Task<JsonObject> AddressForAsync(JsonObject customer, CancellationToken ct)
     {
-        var lastOrder = customer["address"]
+        var address = customer["address"]
             ?? (customer["addresses"] as JsonArray)?.FirstOrDefault();
         var store = await TryGetStoreNodeAsync(ct);
-        var city = Localized(lastOrder?["city"]?["name"]) is { Length: > 0 } cl
-            ? cl
-            : (Localized(store?["city"]?["name"]) is { Length: > 0 } c2 ? c2 : "الرياض");
-        var street = Str(lastOrder?["street"]) is { Length: > 0 } sl
-            ? sl : (Str(store?["address"]) is { Length: > 0 } b2 ? b2 : city);
-        var area = Str(lastOrder?["district"]) is { Length: > 0 } d2 ? d2 : city;
+        var city = Localized(address?["city"]?["name"]) is { Length: > 0 } customerCity
+            ? customerCity
+            : (Localized(store?["city"]?["name"]) is { Length: > 0 } storeCity ? storeCity : "الرياض");
+        var street = Str(address?["street"]) is { Length: > 0 } customerStreet
+            ? customerStreet : (Str(store?["address"]) is { Length: > 0 } storeAddress ? storeAddress : city);
+        var area = Str(address?["district"]) is { Length: > 0 } district ? district : city;
         return new JsonObject
         {
             ["line_1"] = street,
@@ -309,7 +309,7 @@ public sealed partial class ZidApiClient : IStoreApi
             ["country_code"] = Str(store?["country"]?["code"]) is { Length: 2 } cc ? cc : "SA",
             ["meta"] = new JsonObject
             {
-                ["postcode"] = Str(lastOrder?["postal_code"]), ["building_number"] = "",
+                ["postcode"] = Str(address?["postal_code"]), ["building_number"] = "",
                 ["additional_number"] = "", ["city_name"] = city
             }
         };
@@ -379,10 +379,10 @@ public sealed partial class ZidApiClient : IStoreApi
                         break;
                     }
                 }
-                var payInt = new EntityId(Str(cashNode?["id"]));
-                if (payInt.IsNumeric)
+                var paymentId = new EntityId(Str(cashNode?["id"]));
+                if (paymentId.IsNumeric)
                 {
-                    pay = payInt.AsLong;
+                    pay = paymentId.AsLong;
                 }
             }
         }
@@ -460,7 +460,7 @@ public sealed partial class ZidApiClient : IStoreApi
         }
 
         using var resp = await SendAsync(HttpMethod.Get,
-            "products/?" + string.Join("&", query), Scope.CatalogCounts, ct: ct);
+            "products/?" + string.Join("&", query), Scope.Catalog, ct: ct);
         var node = await ReadJsonAsync(resp, ct);
 
         var items = new List<ProductListItem>();
@@ -500,7 +500,7 @@ public sealed partial class ZidApiClient : IStoreApi
         }
         try
         {
-            using var resp = await SendAsync(HttpMethod.Get, "products/" + Uri.EscapeDataString(id.Value) + "/", Scope.CatalogCounts, ct: ct);
+            using var resp = await SendAsync(HttpMethod.Get, "products/" + Uri.EscapeDataString(id.Value) + "/", Scope.Catalog, ct: ct);
             if (!resp.IsSuccessStatusCode)
             {
                 return null;
@@ -515,7 +515,7 @@ public sealed partial class ZidApiClient : IStoreApi
 
     public async Task<ProductDetail> GetProductAsync(EntityId id, string language, CancellationToken ct = default)
     {
-        using var resp = await SendAsync(HttpMethod.Get, "products/" + Uri.EscapeDataString(id.Value) + "/", Scope.CatalogCounts,
+        using var resp = await SendAsync(HttpMethod.Get, "products/" + Uri.EscapeDataString(id.Value) + "/", Scope.Catalog,
             lang: string.IsNullOrWhiteSpace(language) ? "ar" : language, ct: ct);
         var detail = MapDetail(await ReadJsonAsync(resp, ct), string.IsNullOrWhiteSpace(language) ? "ar" : language);
         foreach (var img in detail.Images)
@@ -545,7 +545,7 @@ public sealed partial class ZidApiClient : IStoreApi
         };
         if (product.Sku.TryGet(out var sku)) body["sku"] = sku;
         if (product.Quantity.TryGet(out var q)) body["quantity"] = q;
-        using var resp = await SendAsync(HttpMethod.Post, "products/", Scope.CatalogCounts, body, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Post, "products/", Scope.Catalog, body, ct: ct);
         var id = new EntityId(Str((await ReadJsonAsync(resp, ct))?["id"]));
         await UpdateProductAsync(id, product, ct);
         return id;
@@ -553,7 +553,7 @@ public sealed partial class ZidApiClient : IStoreApi
 
     public async Task DeleteProductAsync(EntityId productId, CancellationToken ct = default)
     {
-        using var resp = await SendAsync(HttpMethod.Delete, $"products/{productId.Value}/", Scope.CatalogCounts, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Delete, $"products/{productId.Value}/", Scope.Catalog, ct: ct);
         await ReadJsonAsync(resp, ct);
     }
 
@@ -570,7 +570,7 @@ public sealed partial class ZidApiClient : IStoreApi
             if (main) form.Add(new StringContent("0"), "display_order");
             return form;
         }
-        using var resp = await SendContentAsync(HttpMethod.Post, $"products/{productId.Value}/images/", Scope.CatalogCounts, Form, null, ct);
+        using var resp = await SendContentAsync(HttpMethod.Post, $"products/{productId.Value}/images/", Scope.Catalog, Form, null, ct);
         var id = new EntityId(Str((await ReadJsonAsync(resp, ct))?["id"]));
         RememberImage(id, productId);
         return id;
@@ -588,13 +588,13 @@ public sealed partial class ZidApiClient : IStoreApi
     {
         if (main != true && sort is null) return;
         var body = new JsonObject { ["display_order"] = main == true ? 0 : sort!.Value };
-        using var resp = await SendAsync(HttpMethod.Patch, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.CatalogCounts, body, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Patch, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.Catalog, body, ct: ct);
         await ReadJsonAsync(resp, ct);
     }
 
     public async Task DeleteImageAsync(EntityId imageId, CancellationToken ct = default)
     {
-        using var resp = await SendAsync(HttpMethod.Delete, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.CatalogCounts, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Delete, $"products/{ProductOfImage(imageId).Value}/images/{imageId.Value}/", Scope.Catalog, ct: ct);
         await ReadJsonAsync(resp, ct);
         _imageProducts.TryRemove(imageId, out _);
     }
@@ -611,7 +611,7 @@ public sealed partial class ZidApiClient : IStoreApi
             while (true)
             {
                 using (var resp = await SendAsync(HttpMethod.Get,
-                    $"products/?page={page}&page_size={MaxPageSize}", Scope.CatalogCounts, ct: ct))
+                    $"products/?page={page}&page_size={MaxPageSize}", Scope.Catalog, ct: ct))
                 {
                     var node = await ReadJsonAsync(resp, ct);
                     if (node?["results"] is not JsonArray results || results.Count == 0)
@@ -658,8 +658,8 @@ public sealed partial class ZidApiClient : IStoreApi
         try
         {
             using var resp = await SendAsync(HttpMethod.Get,
-                "products/?page=1&page_size=" + 25 + "&q=" + Uri.EscapeDataString(needle),
-                Scope.CatalogCounts, ct: ct);
+                "products/?page=1&page_size=25&q=" + Uri.EscapeDataString(needle),
+                Scope.Catalog, ct: ct);
             if (await ReadJsonAsync(resp, ct) is not JsonObject node
                 || node["results"] is not JsonArray results)
             {

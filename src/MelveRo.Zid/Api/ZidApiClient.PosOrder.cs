@@ -15,19 +15,19 @@ public sealed partial class ZidApiClient : IStoreApi
     /// <summary>موضع الصفحة التالية في قوائم زد (الرابط next) وهل فيه صفحات بعدها.</summary>
     internal readonly partial struct PageCursor : IEquatable<PageCursor>
     {
-        private readonly string fe;
-        private readonly bool ff;
+        private readonly string _next;
+        private readonly bool _hasMore;
 
         public PageCursor(string next, bool hasMore)
         {
-            fe = next;
-            ff = hasMore;
+            _next = next;
+            _hasMore = hasMore;
         }
 
-        public string Next => fe;
-        public bool HasMore => ff;
+        public string Next => _next;
+        public bool HasMore => _hasMore;
 
-        public override int GetHashCode() => HashCode.Combine(fe, ff);
+        public override int GetHashCode() => HashCode.Combine(_next, _hasMore);
         public static bool operator ==(PageCursor a, PageCursor b) => a.Equals(b);
         public static bool operator !=(PageCursor a, PageCursor b) => !a.Equals(b);
 
@@ -35,7 +35,7 @@ public sealed partial class ZidApiClient : IStoreApi
             obj is PageCursor other && Equals(other);
 
         public bool Equals(PageCursor other) =>
-            string.Equals(fe, other.fe) && ff == other.ff;
+            string.Equals(_next, other._next) && _hasMore == other._hasMore;
 
         public void Deconstruct(out string Next, out bool HasMore)
         {

@@ -22,7 +22,7 @@ public sealed partial class ZidApiClient : IStoreApi
     public sealed record ZidTokens(string Authorization, string ManagerToken, string StoreId);
 
     /// <summary>مسارات managers/* بتوكن المدير؛ والكتالوج (products/ و locations/) برقم المتجر ودور المدير كمان.</summary>
-    internal enum Scope { Managers, CatalogCounts }
+    internal enum Scope { Managers, Catalog }
 
     private readonly HttpClient _http;
     private readonly ZidAuthBroker _broker;
@@ -51,7 +51,7 @@ public sealed partial class ZidApiClient : IStoreApi
             req.Headers.TryAddWithoutValidation("X-Manager-Token", t.ManagerToken);
             req.Headers.TryAddWithoutValidation("Accept", "application/json");
             req.Headers.TryAddWithoutValidation("Accept-Language", lang ?? "ar");
-            if (scope == Scope.CatalogCounts)
+            if (scope == Scope.Catalog)
             {
                 req.Headers.TryAddWithoutValidation("Store-Id", t.StoreId);
                 req.Headers.TryAddWithoutValidation("Role", "Manager");
@@ -151,7 +151,7 @@ public sealed partial class ZidApiClient : IStoreApi
         // المنتج المحفوظ في زد يُقرأ مرة واحدة عند أول حاجة له.
         JsonNode? current = null;
         var currentRead = false;
-        async Task<JsonNode?> EnCurrentAsync()
+        async Task<JsonNode?> SavedProductAsync()
         {
             if (!currentRead) { current = await GetProductNodeAsync(id, ct); currentRead = true; }
             return current;
@@ -161,16 +161,16 @@ public sealed partial class ZidApiClient : IStoreApi
         if (p.Sku.TryGet(out var sku)) body["sku"] = sku;
         if (p.Gtin.TryGet(out var gtin)) body["barcode"] = gtin;
         if (p.CostPrice.TryGet(out var cost)) body["cost"] = cost;
-        if (p.RequireShipping.TryGet(out var opd)) body["requires_shipping"] = opd;
+        if (p.RequireShipping.TryGet(out var requiresShipping)) body["requires_shipping"] = requiresShipping;
         if (p.MetaUrl.TryGet(out var slug)) body["slug"] = slug;
         if (p.Weight.TryGet(out var weight)) body["weight"] = new JsonObject { ["value"] = weight, ["unit"] = p.WeightType.TryGet(out var wt) && wt.Length > 0 ? wt : "kg" };
         // SEO غنية (عنوان + وصف الصفحة) — {ar, en}؛ en كما في المحفوظ.
         if (p.MetaTitle.HasValue || p.MetaDescription.HasValue)
         {
-            var en = await EnCurrentAsync();
+            var saved = await SavedProductAsync();
             var seo = new JsonObject();
-            if (p.MetaTitle.TryGet(out var seoT)) seo["title"] = Loc(seoT, EnglishOf(en?["seo"]?["title"]));
-            if (p.MetaDescription.TryGet(out var seoD)) seo["description"] = Loc(seoD, EnglishOf(en?["seo"]?["description"]));
+            if (p.MetaTitle.TryGet(out var seoT)) seo["title"] = Loc(seoT, EnglishOf(saved?["seo"]?["title"]));
+            if (p.MetaDescription.TryGet(out var seoD)) seo["description"] = Loc(seoD, EnglishOf(saved?["seo"]?["description"]));
             body["seo"] = seo;
         }
 
@@ -185,7 +185,7 @@ public sealed partial class ZidApiClient : IStoreApi
         if (wantsPrice || wantsSale)
         {
             // السعر وحده يُبعث مع سعر التخفيض المحفوظ حتى لا يضيع.
-            var cur = (wantsPrice && !wantsSale) ? await EnCurrentAsync() : null;
+            var cur = (wantsPrice && !wantsSale) ? await SavedProductAsync() : null;
             if (wantsPrice) body["price"] = price;
             else body["sale_price"] = sale > 0 ? sale : null;
             if (wantsPrice && wantsSale) body["sale_price"] = sale > 0 ? sale : null;
@@ -195,7 +195,7 @@ public sealed partial class ZidApiClient : IStoreApi
 
         if (p.Quantity.TryGet(out var quantity))
         {
-            if ((await EnCurrentAsync())?["stocks"] is JsonArray prevStocks && prevStocks.Count > 0)
+            if ((await SavedProductAsync())?["stocks"] is JsonArray prevStocks && prevStocks.Count > 0)
             {
                 // الكمية للفرع الأول، وباقي الفروع صفر.
                 var arr = new JsonArray();
@@ -215,7 +215,7 @@ public sealed partial class ZidApiClient : IStoreApi
         {
             // قراءة ثم إلحاق: الـ PATCH يستبدل الكائن كاملاً، وما يُبعث
             // وحده يفقد حقول الحدود الباقية.
-            var prev = await EnCurrentAsync();
+            var prev = await SavedProductAsync();
             var purchase = (prev?["purchase_restrictions"] as JsonObject)?.DeepClone() as JsonObject
                 ?? new JsonObject();
             purchase["max_quantity_per_cart"] = maxQty > 0 ? maxQty : null;
@@ -224,7 +224,7 @@ public sealed partial class ZidApiClient : IStoreApi
 
         if (body.Count > 0)
         {
-            using var resp = await SendAsync(HttpMethod.Patch, $"products/{id.Value}/", Scope.CatalogCounts, body, ct: ct);
+            using var resp = await SendAsync(HttpMethod.Patch, $"products/{id.Value}/", Scope.Catalog, body, ct: ct);
             await ReadJsonAsync(resp, ct);
         }
 
@@ -243,7 +243,7 @@ public sealed partial class ZidApiClient : IStoreApi
         var have = new HashSet<string>();
         try
         {
-            using var cur = await SendAsync(HttpMethod.Get, $"products/{productId.Value}/categories/", Scope.CatalogCounts, ct: ct);
+            using var cur = await SendAsync(HttpMethod.Get, $"products/{productId.Value}/categories/", Scope.Catalog, ct: ct);
             if (await ReadJsonAsync(cur, ct) is JsonObject o && o["results"] is JsonArray arr)
                 foreach (var c in arr)
                 {
@@ -256,13 +256,13 @@ public sealed partial class ZidApiClient : IStoreApi
         foreach (var catId in want.Except(have))
         {
             using var add = await SendAsync(HttpMethod.Post, $"products/{productId.Value}/categories/",
-                Scope.CatalogCounts, new JsonObject { ["id"] = catId }, ct: ct);
+                Scope.Catalog, new JsonObject { ["id"] = catId }, ct: ct);
             await ReadJsonAsync(add, ct);
         }
         foreach (var catId in have.Except(want))
         {
             using var del = await SendAsync(HttpMethod.Delete, $"products/{productId.Value}/categories/{catId}/",
-                Scope.CatalogCounts, ct: ct);
+                Scope.Catalog, ct: ct);
             await ReadJsonAsync(del, ct);
         }
     }
@@ -278,7 +278,7 @@ public sealed partial class ZidApiClient : IStoreApi
         if (title is not null) seo["title"] = Loc(title, EnglishOf(prev?["seo"]?["title"]));
         if (description is not null) seo["description"] = Loc(description, EnglishOf(prev?["seo"]?["description"]));
         var body = new JsonObject { ["seo"] = seo };
-        using var resp = await SendAsync(HttpMethod.Patch, $"products/{productId.Value}/", Scope.CatalogCounts, body, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Patch, $"products/{productId.Value}/", Scope.Catalog, body, ct: ct);
         await ReadJsonAsync(resp, ct);
     }
 
@@ -327,7 +327,7 @@ public sealed partial class ZidApiClient : IStoreApi
             var id = JLong(s["id"]);
             var nm = Localized(s["title"]);
             var username = Str(s["username"]);
-            var name = string.IsNullOrEmpty(nm) == false ? nm : username;
+            var name = !string.IsNullOrEmpty(nm) ? nm : username;
             var url = Str(s["url"]);
             var cur = Str(s["currency"]?["code"]);
             var currency = string.IsNullOrEmpty(cur) ? "SAR" : cur;
@@ -398,7 +398,7 @@ public sealed partial class ZidApiClient : IStoreApi
         var list = new List<BranchInfo>();
         try
         {
-            using var resp = await SendAsync(HttpMethod.Get, "locations/", Scope.CatalogCounts, ct: ct);
+            using var resp = await SendAsync(HttpMethod.Get, "locations/", Scope.Catalog, ct: ct);
             if (await ReadJsonAsync(resp, ct) is JsonObject o && o["results"] is JsonArray arr)
             {
                 var first = true;
@@ -705,7 +705,7 @@ public sealed partial class ZidApiClient : IStoreApi
             ["name"] = Loc(name, null),
             ["values"] = new JsonArray(values.Select(v => (JsonNode)Loc(v, null)).ToArray()),
         };
-        using var resp = await SendAsync(HttpMethod.Post, $"products/{productId.Value}/options/", Scope.CatalogCounts, body, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Post, $"products/{productId.Value}/options/", Scope.Catalog, body, ct: ct);
         var root = await ReadJsonAsync(resp, ct);
         var map = new Dictionary<string, EntityId>(StringComparer.OrdinalIgnoreCase);
         if (root?["values"] is JsonArray arr)
@@ -736,7 +736,7 @@ public sealed partial class ZidApiClient : IStoreApi
     // المنتج بكامل بنيته.
     private async Task<JsonNode?> GetProductNodeAsync(EntityId productId, CancellationToken ct)
     {
-        using var resp = await SendAsync(HttpMethod.Get, $"products/{productId.Value}/", Scope.CatalogCounts, ct: ct);
+        using var resp = await SendAsync(HttpMethod.Get, $"products/{productId.Value}/", Scope.Catalog, ct: ct);
         return await ReadJsonAsync(resp, ct);
     }
 }
