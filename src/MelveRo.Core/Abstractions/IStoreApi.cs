@@ -31,9 +31,9 @@ public interface IStoreApi
 
     /// <summary>Best-effort: resolve an existing store product id by SKU via list search.</summary>
     Task<EntityId> TryFindProductIdBySkuAsync(string sku, CancellationToken ct = default);
-    /// <summary>Создать товар в магазине.</summary>
+    /// <summary>Create a product in the store.</summary>
     Task<EntityId> CreateProductAsync(ProductWrite product, CancellationToken ct = default);
-    /// <summary>Обновить товар в магазине.</summary>
+    /// <summary>Update a product in the store.</summary>
     Task UpdateProductAsync(EntityId id, ProductWrite product, CancellationToken ct = default);
     Task DeleteProductAsync(EntityId productId, CancellationToken ct = default);
     Task UpdateProductSeoAsync(EntityId productId, string? title, string? description,
@@ -53,10 +53,10 @@ public interface IStoreApi
     Task<List<(EntityId VariantId, List<EntityId> OptionValueIds)>> GetProductVariantsAsync(
         EntityId productId, CancellationToken ct = default);
 
-    /// <summary>Подробности вариантов товара.</summary>
+    /// <summary>Details of a product's variants.</summary>
     Task<List<VariantDetail>> GetProductVariantsFullAsync(EntityId productId, CancellationToken ct = default);
 
-    /// <summary>Обновить цену/артикул/остаток варианта.</summary>
+    /// <summary>Update a variant's price/SKU/stock.</summary>
     Task UpdateVariantAsync(EntityId variantId, double price, string? sku, double quantity,
         CancellationToken ct = default);
 
@@ -88,15 +88,15 @@ public interface IStoreApi
         CancellationToken ct = default);
     Task<List<OrderStatus>> ListOrderStatusesAsync(CancellationToken ct = default);
 
-    /// <summary>Page a broad slice of the store's orders for the "Отчёт продаж", starting from
+    /// <summary>Page a broad slice of the store's orders for the sales report, starting from
     /// <paramref name="from"/> and limited to <paramref name="maxPages"/> pages.</summary>
     Task<OrdersReportFetch> FetchOrdersForReportAsync(DateTime from, int maxPages,
         IProgress<string>? progress, CancellationToken ct);
 
-    /// <summary>Настройки магазина: id, название, описание, логотип. null, если недоступны.</summary>
+    /// <summary>Store details: id, name, domain, currency and tax number. Null when unavailable.</summary>
     Task<StoreInfo?> TryGetStoreInfoAsync(CancellationToken ct = default);
 
-    /// <summary>Имя магазина отдельно для плитки подключений (легковесно; null если нет).</summary>
+    /// <summary>The store's name alone, for the connection tile (lightweight; null when none).</summary>
     Task<string?> TryGetStoreNameAsync(CancellationToken ct = default);
 
     // ---------- Settings (SEO) ----------
@@ -140,7 +140,7 @@ public interface IStoreApi
     Task<ShipmentsPage> ListShipmentsAsync(int page = 1, int perPage = 25,
         string? status = null, string? type = null, long? orderId = null, CancellationToken ct = default);
 
-    // ---------- Brands & tags (справочники) ----------
+    // ---------- Brands & tags (lookup lists) ----------
     Task<List<NamedItem>> ListBrandsAsync(CancellationToken ct = default);
     Task<List<NamedItem>> ListTagsAsync(CancellationToken ct = default);
 }

@@ -4,14 +4,14 @@ using System.Collections.Generic;
 namespace MelveRo.Core.Models;
 
 /// <summary>
-/// Một dòng đơn hàng đã chuẩn hoá cho báo cáo.
+/// One order, normalised for the reports.
 ///
-/// Row này giữ từng đơn riêng để hỗ trợ tổng hợp theo bất kỳ
-/// chiều nào — trạng thái, thanh toán, SKU, khách, chi nhánh.
+/// Each order is kept as its own row so it can be summed along any
+/// dimension: status, payment, product, customer, branch.
 ///
 /// <para>
-/// <c>Items</c> là list (sku, qty) của đơn — để tổng hợp
-/// "Top SKU" + "Số mặt hàng bán".
+/// <c>Items</c> is the order's list of (name, qty), for the
+/// top products and the number of items sold.
 /// </para>
 /// </summary>
 public sealed record OrderReportRow(

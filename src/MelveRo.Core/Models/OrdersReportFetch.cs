@@ -3,25 +3,25 @@ using System.Collections.Generic;
 namespace MelveRo.Core.Models;
 
 /// <summary>
-/// Kết quả fetch toàn bộ đơn cho một khoảng ngày: rows tổng hợp
-/// mọi page + flag truncated khi kết quả bị cắt bớt.
+/// All orders fetched for a date range: the rows of every page, and Truncated when the
+/// fetch stopped before the range was complete.
 /// </summary>
 public sealed record OrdersReportFetch(
     List<OrderReportRow> Rows,
     bool Truncated);
 
 /// <summary>
-/// Chi nhánh của shop.
+/// A branch of the store.
 /// </summary>
 public sealed record BranchInfo(EntityId Id, string Name, bool IsDefault);
 
 /// <summary>
-/// Tóm tắt khách hàng — chỉ Id + Name + Mobile.
+/// A customer in brief: Id, Name and Mobile only.
 /// </summary>
 public sealed record CustomerBrief(long Id, string Name, string Mobile);
 
 /// <summary>
-/// Một dòng sản phẩm gửi lên POS để tạo đơn hàng mới.
+/// One product line that the POS sends to create a new order.
 /// </summary>
 public sealed record PosOrderLine(
     EntityId ProductId,

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.Json.Nodes;
 using MelveRo.Core.Models;
 
 #pragma warning disable CS1591 // public API; documentation not required
@@ -18,20 +19,20 @@ public sealed class ZidAdapter : IStoreAdapter
     private string _base = "";
 
     // Cached full product list for the store (built on first analyze/fetch)
-    private List<System.Text.Json.Nodes.JsonNode>? _allProducts;
+    private List<JsonNode>? _allProducts;
 
     public async Task<AnalyzedStore?> AnalyzeAsync(string baseUrl, CancellationToken ct)
     {
         _base = NormalizeBase(baseUrl);
 
         // Zid categories endpoint
-        System.Text.Json.Nodes.JsonArray? catsArr;
+        JsonArray? catsArr;
         try
         {
             using var resp = await _http.GetAsync(_base + "/api/v1/categories", ct);
             if (!resp.IsSuccessStatusCode) return null;
-            var j = System.Text.Json.Nodes.JsonNode.Parse(await resp.Content.ReadAsStringAsync(ct));
-            catsArr = j as System.Text.Json.Nodes.JsonArray;
+            var j = JsonNode.Parse(await resp.Content.ReadAsStringAsync(ct));
+            catsArr = j as JsonArray;
         }
         catch { return null; }
 
@@ -43,11 +44,11 @@ public sealed class ZidAdapter : IStoreAdapter
         var counts = new Dictionary<long, int>();
         foreach (var p in _allProducts)
         {
-            var catArr = p["categories"] as System.Text.Json.Nodes.JsonArray;
+            var catArr = p["categories"] as JsonArray;
             if (catArr is null) continue;
             foreach (var c in catArr)
             {
-                var cid = (c as System.Text.Json.Nodes.JsonObject)?["id"]?.GetValue<long?>();
+                var cid = (c as JsonObject)?["id"]?.GetValue<long?>();
                 if (cid != null && cid.Value != 0) counts[cid.Value] = counts.GetValueOrDefault(cid.Value) + 1;
             }
         }
@@ -55,14 +56,13 @@ public sealed class ZidAdapter : IStoreAdapter
         var cats = new List<SourceCategory>();
         foreach (var c in catsArr)
         {
-            var cid = (c as System.Text.Json.Nodes.JsonObject)?["id"]?.GetValue<long?>();
-            var cid2 = cid ?? 0;
-            if (cid2 == 0) continue;
-            var cnt = counts.GetValueOrDefault(cid2);
+            var cid = (c as JsonObject)?["id"]?.GetValue<long?>() ?? 0;
+            if (cid == 0) continue;
+            var cnt = counts.GetValueOrDefault(cid);
             if (cnt == 0) continue;
             cats.Add(new SourceCategory
             {
-                Id = cid2,
+                Id = cid,
                 Name = c["name"]?.GetValue<string>() ?? "",
                 ProductCount = cnt,
             });
@@ -89,10 +89,10 @@ public sealed class ZidAdapter : IStoreAdapter
         var result = new List<SourceProduct>();
         foreach (var p in _allProducts)
         {
-            var catArr = p["categories"] as System.Text.Json.Nodes.JsonArray;
+            var catArr = p["categories"] as JsonArray;
             if (catArr is null) continue;
             var inCat = catArr.Any(c =>
-                ((c as System.Text.Json.Nodes.JsonObject)?["id"]?.GetValue<long?>() ?? 0) == categoryId);
+                ((c as JsonObject)?["id"]?.GetValue<long?>() ?? 0) == categoryId);
             if (!inCat) continue;
 
             result.Add(MapProduct(p));
@@ -101,21 +101,21 @@ public sealed class ZidAdapter : IStoreAdapter
         return result;
     }
 
-    private async Task<List<System.Text.Json.Nodes.JsonNode>> FetchAllProductsAsync(
+    private async Task<List<JsonNode>> FetchAllProductsAsync(
         IProgress<FetchProgress>? progress, CancellationToken ct)
     {
-        var all = new List<System.Text.Json.Nodes.JsonNode>();
+        var all = new List<JsonNode>();
         int page = 1, totalPages = 1;
 
         do
         {
             using var resp = await _http.GetAsync($"{_base}/api/v1/products?page={page}", ct);
             if (!resp.IsSuccessStatusCode) break;
-            var json = System.Text.Json.Nodes.JsonNode.Parse(await resp.Content.ReadAsStringAsync(ct));
-            if (json is not System.Text.Json.Nodes.JsonObject obj) break;
+            var json = JsonNode.Parse(await resp.Content.ReadAsStringAsync(ct));
+            if (json is not JsonObject obj) break;
 
             totalPages = obj["pages_count"]?.GetValue<int?>() ?? 1;
-            var results = obj["results"] as System.Text.Json.Nodes.JsonArray;
+            var results = obj["results"] as JsonArray;
             if (results != null)
                 foreach (var item in results) if (item != null) all.Add(item);
 
@@ -126,7 +126,7 @@ public sealed class ZidAdapter : IStoreAdapter
         return all;
     }
 
-    private static SourceProduct MapProduct(System.Text.Json.Nodes.JsonNode n)
+    private static SourceProduct MapProduct(JsonNode n)
     {
         var price      = n["price"]?.GetValue<double?>() ?? 0;
         var salePrice  = n["sale_price"]?.GetValue<double?>();
@@ -134,19 +134,19 @@ public sealed class ZidAdapter : IStoreAdapter
 
         // Zid images: [{"id":1,"image":{"full_size":"https://…"}, ...}]
         var urls = new List<string>();
-        if (n["images"] is System.Text.Json.Nodes.JsonArray imgArr)
+        if (n["images"] is JsonArray imgArr)
             foreach (var img in imgArr)
             {
-                var src = (img as System.Text.Json.Nodes.JsonObject)?["image"]?["full_size"]?.GetValue<string>();
+                var src = (img as JsonObject)?["image"]?["full_size"]?.GetValue<string>();
                 if (!string.IsNullOrWhiteSpace(src)) urls.Add(src);
             }
 
         // Categories: [{"id":3621051, ...}]
         var catIds = new List<long>();
-        if (n["categories"] is System.Text.Json.Nodes.JsonArray catArr)
+        if (n["categories"] is JsonArray catArr)
             foreach (var c in catArr)
             {
-                var cid = (c as System.Text.Json.Nodes.JsonObject)?["id"]?.GetValue<long?>() ?? 0;
+                var cid = (c as JsonObject)?["id"]?.GetValue<long?>() ?? 0;
                 if (cid != 0) catIds.Add(cid);
             }
 
