@@ -845,10 +845,10 @@ public partial class LiveChatPage : Page
         if (!_emojiBuilt)
         {
             // نقسّم السلسلة إلى عناقيد نصّية حتى تبقى الرموز متعدّدة الكود كاملة.
-            var enumr = StringInfo.GetTextElementEnumerator(Emojis);
-            while (enumr.MoveNext())
+            var elements = StringInfo.GetTextElementEnumerator(Emojis);
+            while (elements.MoveNext())
             {
-                var glyph = (string)enumr.Current;
+                var glyph = (string)elements.Current;
                 var btn = new Button
                 {
                     // مكوّن الإيموجي الملوّن (مطلوب في WPF — الخط الطبيعي يعرضها أسود أحادي).

@@ -81,13 +81,13 @@ public partial class ProductsPage : Page
 
     private void ApplyPerms()
     {
-        var ses = ServiceHost.Employee;
-        if (!ses.CanEdit("products"))
+        var employee = ServiceHost.Employee;
+        if (!employee.CanEdit("products"))
         {
             ImportExcelButton.Visibility = Visibility.Collapsed;
             TranslateAllButton.Visibility = Visibility.Collapsed;
         }
-        if (!ses.CanDelete("products"))
+        if (!employee.CanDelete("products"))
         {
             DeleteAllButton.Visibility = Visibility.Collapsed;
         }

@@ -13,7 +13,7 @@ namespace MelveRo.Zid.Api;
 public sealed partial class ZidApiClient : IStoreApi
 {
     /// <summary>موضع الصفحة التالية في قوائم زد (الرابط next) وهل فيه صفحات بعدها.</summary>
-    internal readonly partial struct PageCursor : IEquatable<PageCursor>
+    internal readonly struct PageCursor : IEquatable<PageCursor>
     {
         private readonly string _next;
         private readonly bool _hasMore;
