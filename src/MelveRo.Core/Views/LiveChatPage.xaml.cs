@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using MelveRo.Core.Services;
 using MelveRo.Core.Services.Auth;
+using MelveRo.Core.Services.LiveChat;
 
 namespace MelveRo.Core.Views;
 
@@ -78,11 +79,11 @@ public partial class LiveChatPage : Page
         "❤️🧡💛💚💙💜🖤🤍💔❣️💕💞💓💗💖💘💝💯🔥⭐🌟✨✅❌❓❗💰🎉🎊🎁📦🛒📞📱📷🎥🎙️";
     private bool _emojiBuilt;
     private readonly MainWindow _main;
-    private readonly MelveRo.Core.Services.LiveChat.LiveChatClient _client = ServiceHost.LiveChat;
+    private readonly LiveChatClient _client = ServiceHost.LiveChat;
     private readonly ObservableCollection<ConvVM> _convos = new();
-    private readonly List<MelveRo.Core.Services.LiveChat.ChatVisitor> _visitorsAll = new();
-    private readonly ObservableCollection<MelveRo.Core.Services.LiveChat.ChatVisitor> _visPaged = new();
-    private readonly List<MelveRo.Core.Services.LiveChat.ChatConversation> _raw = new();
+    private readonly List<ChatVisitor> _visitorsAll = new();
+    private readonly ObservableCollection<ChatVisitor> _visPaged = new();
+    private readonly List<ChatConversation> _raw = new();
     private readonly ObservableCollection<QuickReplyVM> _quick = new();
     private readonly ObservableCollection<AgentComboVM> _agents = new();
 
@@ -94,7 +95,7 @@ public partial class LiveChatPage : Page
     private bool _suppressAssign;
     private readonly DispatcherTimer _statusTimer;
     private string? _currentId;
-    private MelveRo.Core.Services.LiveChat.ChatConversation? _current;
+    private ChatConversation? _current;
     private bool _connected;
     private bool _suppressStatus;
 
@@ -160,7 +161,7 @@ public partial class LiveChatPage : Page
     /// يجلب قائمة الزوّار الحاضرين (متصفّحون لم يتحدّثوا بعد) من الخادم.
     private async Task RefreshVisitorsAsync()
     {
-        List<MelveRo.Core.Services.LiveChat.ChatVisitor> all;
+        List<ChatVisitor> all;
         try { all = await _client.GetVisitorsAsync(); } catch { return; }
 
         // الزوّار الذين لديهم محادثة لا يُعرضون هنا — المحادثة أولى وأوضح.
@@ -219,8 +220,8 @@ public partial class LiveChatPage : Page
 
     private async void Visitor_Click(object sender, MouseButtonEventArgs e)
     {
-        if (sender is not FrameworkElement fe || fe.Tag is not MelveRo.Core.Services.LiveChat.ChatVisitor v) return;
-        MelveRo.Core.Services.LiveChat.ChatConversation? conv;
+        if (sender is not FrameworkElement fe || fe.Tag is not ChatVisitor v) return;
+        ChatConversation? conv;
         try { conv = await _client.OpenVisitorAsync(v.ThreadId, v.DisplayName); }
         catch (Exception ex) { _main.ShowToast("تعذّر بدء المحادثة: " + ex.Message, false); return; }
         if (conv == null) return;
@@ -332,7 +333,7 @@ public partial class LiveChatPage : Page
 
     private async Task RefreshStatusAsync()
     {
-        MelveRo.Core.Services.LiveChat.ChatStatus? s = null;
+        ChatStatus? s = null;
         try { s = await _client.GetStatusAsync(); } catch { }
         _connected = s?.Status == "connected";
         UpdateTopChip();
@@ -388,7 +389,7 @@ public partial class LiveChatPage : Page
     }
 
     /// المحادثات التي يحقّ للموظف الحالي رؤيتها.
-    private IEnumerable<MelveRo.Core.Services.LiveChat.ChatConversation> ScopedConversations() =>
+    private IEnumerable<ChatConversation> ScopedConversations() =>
         ServiceHost.Employee.Current.ScopeChats(_raw, _client.CurrentAgentId, c => c.AssignedTo);
 
     private void ApplyFilter()
@@ -431,7 +432,7 @@ public partial class LiveChatPage : Page
 
     private async Task LoadConvosAsync()
     {
-        List<MelveRo.Core.Services.LiveChat.ChatConversation> list;
+        List<ChatConversation> list;
         try { list = await _client.GetConversationsAsync(); } catch { return; }
 
         _raw.Clear();
@@ -456,7 +457,7 @@ public partial class LiveChatPage : Page
             _ = OpenConvAsync(vm.C);
     }
 
-    private async Task OpenConvAsync(MelveRo.Core.Services.LiveChat.ChatConversation c, long? jumpSeq = null)
+    private async Task OpenConvAsync(ChatConversation c, long? jumpSeq = null)
     {
         _currentId = c.Id;
         _current = c;
@@ -496,14 +497,14 @@ public partial class LiveChatPage : Page
 
     private async Task LoadAgentsAsync()
     {
-        List<MelveRo.Core.Services.LiveChat.ChatAgent> agents;
+        List<ChatAgent> agents;
         try { agents = await _client.GetAgentsAsync(); } catch { return; }
         _agents.Clear();
         foreach (var a in agents)
             _agents.Add(new AgentComboVM { AgentId = a.AgentId, Name = a.Name, Display = $"{a.Name} ({a.Load})" });
     }
 
-    private void SetAssigneeText(MelveRo.Core.Services.LiveChat.ChatConversation c)
+    private void SetAssigneeText(ChatConversation c)
     {
         AssigneeText.Text = string.IsNullOrWhiteSpace(c.AssignedName) ? "غير مسند" : c.AssignedName;
         var mine = !string.IsNullOrEmpty(_client.CurrentAgentId) && c.AssignedTo == _client.CurrentAgentId;
@@ -597,9 +598,9 @@ public partial class LiveChatPage : Page
 
     private async Task LoadNotesAsync(string id)
     {
-        List<MelveRo.Core.Services.LiveChat.ChatNote> notes;
+        List<ChatNote> notes;
         try { notes = await _client.GetNotesAsync(id); }
-        catch { notes = new List<MelveRo.Core.Services.LiveChat.ChatNote>(); }
+        catch { notes = new List<ChatNote>(); }
         var list = new List<NoteVM>();
         foreach (var n in notes)
         {
@@ -625,7 +626,7 @@ public partial class LiveChatPage : Page
 
     // ---------------------------------------------------------------- ميدجت سلة (الطلبات والمبيعات للعميل)
 
-    private void ShowSallaFor(MelveRo.Core.Services.LiveChat.ChatConversation c)
+    private void ShowSallaFor(ChatConversation c)
     {
         SallaBusy.Visibility = Visibility.Collapsed;
         SallaResult.Visibility = Visibility.Collapsed;
@@ -652,7 +653,7 @@ public partial class LiveChatPage : Page
         await LookupSallaAsync(_current);
     }
 
-    private async Task LookupSallaAsync(MelveRo.Core.Services.LiveChat.ChatConversation c)
+    private async Task LookupSallaAsync(ChatConversation c)
     {
         var phone = System.Text.RegularExpressions.Regex.Replace(c.CustomerPhone ?? "", @"\D", "");
         if (phone.Length < 6)
@@ -1010,7 +1011,7 @@ public partial class LiveChatPage : Page
 
     // ---------------------------------------------------------------- العرض
 
-    private MsgVM ToMsgVM(MelveRo.Core.Services.LiveChat.ChatMessage m)
+    private MsgVM ToMsgVM(ChatMessage m)
     {
         var accent = (Brush)FindResource("AccentBrush");
         var alt = (Brush)FindResource("PanelAltBrush");
@@ -1058,7 +1059,7 @@ public partial class LiveChatPage : Page
 
     private async Task LoadMessagesAsync(string id, bool scroll)
     {
-        MelveRo.Core.Services.LiveChat.MessagesResult? r;
+        MessagesResult? r;
         try { r = await _client.GetMessagesAsync(id); }
         catch (Exception ex) { Logger.Log("تحميل الرسائل فشل: " + ex.Message); return; }
         if (r == null || id != _currentId) return;
@@ -1188,7 +1189,7 @@ public partial class LiveChatPage : Page
     /// تحميل نافذة حول رسالة معيّنة (للنقر على نتيجة بحث) ثم إبرازها والانتقال إليها.
     private async Task LoadMessagesAroundAsync(string id, long seq)
     {
-        MelveRo.Core.Services.LiveChat.MessagesResult? r;
+        MessagesResult? r;
         try { r = await _client.GetMessagesAsync(id, null, null, seq); } catch { return; }
         if (r == null || id != _currentId) return;
 
@@ -1240,13 +1241,13 @@ public partial class LiveChatPage : Page
     /// عنصر في قائمة المحادثات.
     public sealed class ConvVM
     {
-        public ConvVM(MelveRo.Core.Services.LiveChat.ChatConversation c, bool selected = false)
+        public ConvVM(ChatConversation c, bool selected = false)
         {
             C = c;
             IsSelected = selected;
         }
 
-        public MelveRo.Core.Services.LiveChat.ChatConversation C { get; }
+        public ChatConversation C { get; }
         public bool IsSelected { get; }
         public string Id => C.Id;
         public string CustomerName => !string.IsNullOrWhiteSpace(C.CustomerName) ? C.CustomerName : "زائر";
