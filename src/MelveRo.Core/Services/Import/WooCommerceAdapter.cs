@@ -63,7 +63,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
             if (resp.IsSuccessStatusCode) return ReadIntHeader(resp, "X-WP-Total", 0);
         }
         catch { }
-        return default;
+        return 0;
     }
 
     public async Task<List<SourceProduct>> GetProductsAsync(long categoryId, int? limit, bool fetchTranslations,
@@ -146,10 +146,10 @@ public sealed class WooCommerceAdapter : IStoreAdapter
             if ((v as JsonObject)?["attributes"] is JsonArray eachOption)
                 foreach (var va in eachOption)
                 {
-                    var an = (string?)(va as JsonObject)?["name"] ?? "";
-                    var av = (string?)(va as JsonObject)?["value"] ?? "";
-                    var slug = termsByAttr.TryGetValue(an, out var bySlug) && bySlug.TryGetValue(av.ToLowerInvariant(), out var en) ? en : av;
-                    if (!string.IsNullOrEmpty(an) && !string.IsNullOrEmpty(slug)) opts[an] = slug;
+                    var name = (string?)(va as JsonObject)?["name"] ?? "";
+                    var slug = (string?)(va as JsonObject)?["value"] ?? "";
+                    var term = termsByAttr.TryGetValue(name, out var bySlug) && bySlug.TryGetValue(slug.ToLowerInvariant(), out var termName) ? termName : slug;
+                    if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(term)) opts[name] = term;
                 }
             tasks.Add(FetchVariantAsync(vid, opts, gate, ct));
         }
@@ -285,8 +285,8 @@ public sealed class WooCommerceAdapter : IStoreAdapter
     static SourceProduct MapProduct(JsonNode def, JsonNode? ar, JsonNode? en)
     {
         var prices = def["prices"];
-        int div = (int?)(prices as JsonObject)?["currency_minor_unit"] ?? 2;
-        var minor = Math.Pow(10, div);
+        int minorUnits = (int?)(prices as JsonObject)?["currency_minor_unit"] ?? 2;
+        var minor = Math.Pow(10, minorUnits);
         double regular = ParseMinor((prices as JsonObject)?["regular_price"]?.GetValue<string>(), minor);
         double sale    = ParseMinor((prices as JsonObject)?["sale_price"]?.GetValue<string>(), minor);
         double current = regular > 0 ? regular : ParseMinor((prices as JsonObject)?["price"]?.GetValue<string>(), minor);
@@ -297,7 +297,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
             foreach (var im in imgs)
             {
                 var src = (im as JsonObject)?["src"]?.GetValue<string>();
-                if (!string.IsNullOrWhiteSpace(src)) images.Add(src!);
+                if (!string.IsNullOrWhiteSpace(src)) images.Add(src);
             }
 
         var catIds = new List<long>();
@@ -341,7 +341,7 @@ public sealed class WooCommerceAdapter : IStoreAdapter
     static double ParseMinor(string? raw, double div)
     {
         if (string.IsNullOrWhiteSpace(raw)) return 0;
-        return double.TryParse(raw, NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v / div : 0;
+        return double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v / div : 0;
     }
 
     static int ReadIntHeader(HttpResponseMessage resp, string name, int fallback = 0)
