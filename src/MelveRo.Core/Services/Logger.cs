@@ -32,7 +32,7 @@ public static class Logger
     private static readonly object Gate = new();
     private static string? _logPath;
     private static string LogPath => _logPath ??= AppPaths.File("log.txt");
-    public static string Path_ => LogPath;
+    public static string FilePath => LogPath;
     private const long MaxBytes = 1_000_000;
     public static Action<string, Exception?>? ExceptionSink;
 

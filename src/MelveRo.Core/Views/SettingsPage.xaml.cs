@@ -725,8 +725,8 @@ namespace MelveRo.Core.Views
                 using (var zip = new ZipArchive(fs, ZipArchiveMode.Create))
                 {
                     AddTextEntry(zip, "info.txt", info.ToString());
-                    AddScrubbedTextFile(zip, Logger.Path_, "log.txt");
-                    AddScrubbedTextFile(zip, Logger.Path_ + ".1", "log.previous.txt");
+                    AddScrubbedTextFile(zip, Logger.FilePath, "log.txt");
+                    AddScrubbedTextFile(zip, Logger.FilePath + ".1", "log.previous.txt");
                 }
 
                 DiagStatus.Foreground = (Brush)FindResource("AccentBrush");

@@ -1,3 +1,5 @@
+using System.Text.Json.Nodes;
+
 namespace MelveRo.Core.Services.Auth;
 
 /// <summary>An outlet (branch) a sub-employee was assigned to, with its walk-in customer.</summary>
@@ -69,7 +71,7 @@ public sealed class EmployeeIdentity
     /// <summary>Builds the identity from a token payload:
     /// "kind" (master/owner/sub), "role", "emp", "outlets" and "perms"
     /// where perms are "none|view|edit|full".</summary>
-    public static EmployeeIdentity FromToken(System.Text.Json.Nodes.JsonObject payload)
+    public static EmployeeIdentity FromToken(JsonObject payload)
     {
         var kind = (payload["kind"]?.ToString() ?? "").Trim().ToLowerInvariant();
         if (kind.Length == 0 || kind == "master" || kind == "owner")
@@ -77,7 +79,7 @@ public sealed class EmployeeIdentity
         if (kind != "sub")
             return new EmployeeIdentity { IsMaster = false, Role = kind }; // unknown kind: no permissions
 
-        var emp = payload["emp"] as System.Text.Json.Nodes.JsonObject;
+        var emp = payload["emp"] as JsonObject;
         var id = new EmployeeIdentity
         {
             IsMaster = false,
@@ -85,13 +87,13 @@ public sealed class EmployeeIdentity
             Name = emp?["name"]?.ToString() ?? "",
             Email = emp?["email"]?.ToString() ?? "",
             Phone = emp?["phone"]?.ToString() ?? "",
-            Outlets = ParseOutlets(payload["outlets"] as System.Text.Json.Nodes.JsonArray),
+            Outlets = ParseOutlets(payload["outlets"] as JsonArray),
             ChatScope = emp?["chatScope"]?.ToString() == "assigned" ? "assigned" : "all",
-            OrderPayments = (emp?["orderPayments"] as System.Text.Json.Nodes.JsonArray)?
+            OrderPayments = (emp?["orderPayments"] as JsonArray)?
                 .Select(n => n?.ToString() ?? "").Where(x => x.Length > 0).ToArray()
                 ?? Array.Empty<string>(),
         };
-        if (payload["perms"] is System.Text.Json.Nodes.JsonObject perms)
+        if (payload["perms"] is JsonObject perms)
             foreach (var kv in perms)
                 id._perms[kv.Key] = ParseLevel(kv.Value?.ToString());
         return id;
@@ -99,17 +101,17 @@ public sealed class EmployeeIdentity
 
     /// <summary>outlets[] → [{branchId,branchName,walkinCustomerId,
     /// walkinCustomerName}]; entries without a branch id are skipped.</summary>
-    private static IReadOnlyList<OutletAssignment> ParseOutlets(System.Text.Json.Nodes.JsonArray? arr)
+    private static IReadOnlyList<OutletAssignment> ParseOutlets(JsonArray? arr)
     {
         if (arr is null) return Array.Empty<OutletAssignment>();
         var list = new List<OutletAssignment>();
         foreach (var node in arr)
         {
-            if (node is not System.Text.Json.Nodes.JsonObject o) continue;
+            if (node is not JsonObject o) continue;
             var id = o["branchId"]?.ToString();
             if (string.IsNullOrWhiteSpace(id)) continue;
             list.Add(new OutletAssignment(
-                id!,
+                id,
                 o["branchName"]?.ToString() ?? "",
                 o["walkinCustomerId"]?.ToString() ?? "",
                 o["walkinCustomerName"]?.ToString() ?? ""));

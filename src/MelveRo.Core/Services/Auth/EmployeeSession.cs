@@ -44,8 +44,7 @@ public sealed class EmployeeSession
             PermLevel.Full => "الحذف/التحكّم الكامل",
             _ => "العرض",
         };
-        var h = AppModule.Find(module);
-        var mod = h?.Label ?? module;
+        var mod = AppModule.Find(module)?.Label ?? module;
         message = $"صلاحيتك على «{mod}» لا تسمح بـ{label}. كلّم مدير المتجر لو محتاجها.";
         return true;
     }
