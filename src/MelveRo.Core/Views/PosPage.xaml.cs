@@ -113,7 +113,7 @@ namespace MelveRo.Core.Views
                 BranchPickBar.Visibility = Visibility.Collapsed;
                 return;
             }
-            var items = branches.Select(b => new BranchPickVM(b.Item1, b.Item2)).ToList();
+            var items = branches.Select(b => new BranchPickVM(b.Id, b.Name)).ToList();
             _suppressBranchPick = true;
             BranchPick.ItemsSource = items;
             BranchPick.SelectedItem = items.FirstOrDefault(x => (EntityId)x.Id == _pos.Settings.BranchId) ?? items[0];
@@ -425,11 +425,11 @@ namespace MelveRo.Core.Views
 
             if (c.MinAmount > 0 && subtotal < c.MinAmount)
             {
-                hint = $"الكوبون يتطلّب حدًّا أدنى {c.MinAmount!.Value:0.##} {currency}";
+                hint = $"الكوبون يتطلّب حدًّا أدنى {c.MinAmount.Value:0.##} {currency}";
                 return 0;
             }
             double d = c.Type == "percentage" ? subtotal * c.Amount / 100.0 : c.Amount;
-            if (c.Type == "percentage" && c.MaxAmount is > 0) d = Math.Min(d, c.MaxAmount!.Value);
+            if (c.Type == "percentage" && c.MaxAmount is > 0) d = Math.Min(d, c.MaxAmount.Value);
             return Math.Min(d, subtotal);
         }
 

@@ -49,9 +49,9 @@ public partial class ReportsPage : Page
             var accent = "#5A6B7C";
             foreach (var entry in ServiceHost.Profile.ThemePalette)
             {
-                if (entry.Item1 == "AccentBrush")
+                if (entry.Key == "AccentBrush")
                 {
-                    accent = entry.Item3;
+                    accent = entry.LightHex;
                     break;
                 }
             }

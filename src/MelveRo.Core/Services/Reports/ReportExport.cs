@@ -15,9 +15,9 @@ public static class ReportExport
 {
     // هوية التقارير — صف عناوين ملوّن وحدود رفيعة. الألوان الثلاثة (الترويسة، الصف
     // المتناوب، الخط) تأتي من إعدادات ReportColors.
-    private static string HeadHex => ServiceHost.Profile.ReportColors.Item1;
-    private static string ZebraHex => ServiceHost.Profile.ReportColors.Item2;
-    private static string LineHex => ServiceHost.Profile.ReportColors.Item3;
+    private static string HeadHex => ServiceHost.Profile.ReportColors.Head;
+    private static string ZebraHex => ServiceHost.Profile.ReportColors.Zebra;
+    private static string LineHex => ServiceHost.Profile.ReportColors.Line;
 
     // =================================================================== Excel
 
